@@ -1,0 +1,8 @@
+namespace RentaRia
+{
+    public enum RenderMode
+    {
+        ImGui,
+        Native
+    }
+}
