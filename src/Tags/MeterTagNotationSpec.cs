@@ -2,12 +2,12 @@ namespace RentaRia.Tags;
 
 public enum TagKind : byte
 {
-    Dps,
-    Amount,
-    Amount0,
+    Number,
+    Damage,
+    Magnitude,
     Percent,
     Count,
     Text,
 }
 
-public delegate TagValue TagResolver(in TagContext ctx);
+public delegate TagValue TagResolver(TagContext ctx);

@@ -1,7 +1,7 @@
 namespace RentaRia.Models.Buffs
 {
     /// <summary>Primary stat effect of a buff.</summary>
-    public enum BuffPrimaryType { Damage, CritRate, DirectHitRate, Mixed }
+    public enum BuffPrimaryType { Damage, CritRate, DirectHitRate, Mixed, CritMultiplier, DhMultiplier }
 
     /// <summary>Determines how/where a buff is tracked: party-wide, debuff on target, partner-only, or self buff.</summary>
     public enum BuffScope { PartyBuff, TargetDebuff, PartnerBuff, SelfOnly }

@@ -1,5 +1,4 @@
 using RentaRia.Models;
-using RentaRia.Models.Breakdown;
 using RentaRia.Models.Combat;
 using RentaRia.Services.Breakdown;
 using RentaRia.Utilities;

@@ -441,7 +441,7 @@ public class Type24HotDotParser
                 displayName,
                 amount);
 
-            GetOrCreateTimeSeries(casterKey).AddDamage(secondIndex, amount);
+            GetOrCreateTimeSeries(casterKey).AddDamage(secondIndex, amount, false, false);
         }
     }
 
