@@ -62,8 +62,8 @@ public class Encounter
     /// </summary>
     public Dictionary<string, UtilityCounter> UtilityCounts { get; set; } = new();
 
-    /// <summary>True once an event was not recorded because of the
-    /// <see cref="TimelineEvent.MaxPerEncounter"/> cap.</summary>
+    /// <summary>True once history retention dropped this encounter's timeline
+    /// (<see cref="Configuration.MaxTimelineHistoryEntries"/>).</summary>
     public bool TimelineDropped { get; set; }
 
     /// <summary>Per-player estimated DoT damage that couldn't be attributed. Display-only.</summary>
