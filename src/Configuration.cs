@@ -206,7 +206,7 @@ public class Configuration : IPluginConfiguration
     public int AutoHideTime { get; set; } = 5;
     public bool AutoShowOnNewCombatData { get; set; } = true;
     public bool FilterUnknowns { get; set; } = true;
-    public string WindowClippingMode { get; set; } = "Hide";  // "Hide" or "Key"
+    public string WindowClippingMode { get; set; } = "Hide";  // "Hide" or "Full"
     public bool ReplaceYouWithPlayerName { get; set; } = true;
 
     // Section visibility settings
