@@ -1,0 +1,67 @@
+// Stands in for Dalamud's UI builder, managed font atlas and texture wraps.
+using System.Numerics;
+using Dalamud.Bindings.ImGui;
+using Dalamud.Interface.ManagedFontAtlas;
+
+namespace Dalamud.Interface
+{
+    public interface IUiBuilder
+    {
+        event Action Draw;
+        event Action OpenConfigUi;
+        event Action OpenMainUi;
+        IFontAtlas FontAtlas { get; }
+    }
+}
+
+namespace Dalamud.Interface.ManagedFontAtlas
+{
+    public interface IFontAtlas
+    {
+        IFontHandle NewDelegateFontHandle(FontAtlasBuildStepDelegate buildStepDelegate);
+    }
+
+    public interface IFontHandle : IDisposable
+    {
+        bool Available { get; }
+        IDisposable Push();
+    }
+
+    public delegate void FontAtlasBuildStepDelegate(IFontAtlasBuildToolkit toolkit);
+
+    public interface IFontAtlasBuildToolkit
+    {
+    }
+
+    public interface IFontAtlasBuildToolkitPreBuild : IFontAtlasBuildToolkit
+    {
+        ImFontPtr AddFontFromFile(string path, in SafeFontConfig fontConfig);
+    }
+
+    public struct SafeFontConfig
+    {
+        public float SizePx { get; set; }
+    }
+
+    public static class FontAtlasBuildToolkitUtilities
+    {
+        /// <summary>Runs the action at once when the toolkit is a pre-build one, as the host's atlas hands it.</summary>
+        public static IFontAtlasBuildToolkit OnPreBuild(this IFontAtlasBuildToolkit toolkit, Action<IFontAtlasBuildToolkitPreBuild> action)
+        {
+            if (toolkit is IFontAtlasBuildToolkitPreBuild preBuild)
+                action(preBuild);
+            return toolkit;
+        }
+    }
+}
+
+namespace Dalamud.Interface.Textures.TextureWraps
+{
+    public interface IDalamudTextureWrap : IDisposable
+    {
+        ImTextureID Handle { get; }
+        int Width { get; }
+        int Height { get; }
+        Vector2 Size => new(Width, Height);
+    }
+}

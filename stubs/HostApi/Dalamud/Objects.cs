@@ -1,0 +1,87 @@
+// Stands in for Dalamud's game object wrappers (object table entries, party members) and SeString.
+using Dalamud.Game.ClientState.Objects.Enums;
+using Dalamud.Game.ClientState.Objects.Types;
+using Dalamud.Game.Text.SeStringHandling;
+using Lumina.Excel;
+
+namespace Dalamud.Game.Text.SeStringHandling
+{
+    public class SeString(string text)
+    {
+        public string TextValue { get; } = text;
+
+        public override string ToString() => TextValue;
+
+        public static implicit operator SeString(string text) => new(text);
+    }
+}
+
+namespace Dalamud.Game.ClientState.Objects.Enums
+{
+    public enum ObjectKind : byte
+    {
+        None = 0,
+        Player = 1,
+        BattleNpc = 2,
+        EventNpc = 3,
+        Companion = 9,
+    }
+
+    public enum BattleNpcSubKind : byte
+    {
+        None = 0,
+        Pet = 2,
+        Chocobo = 3,
+        Enemy = 5,
+    }
+}
+
+namespace Dalamud.Game.ClientState.Objects.Types
+{
+    public interface IGameObject
+    {
+        SeString Name { get; }
+        uint EntityId { get; }
+        ulong GameObjectId { get; }
+        ObjectKind ObjectKind { get; }
+        uint OwnerId { get; }
+        nint Address { get; }
+    }
+
+    public interface ICharacter : IGameObject
+    {
+        RowRef<Lumina.Excel.Sheets.ClassJob> ClassJob { get; }
+        byte Level { get; }
+        uint CurrentHp { get; }
+        uint MaxHp { get; }
+    }
+
+    public interface IBattleChara : ICharacter
+    {
+    }
+
+    public interface IBattleNpc : IBattleChara
+    {
+        BattleNpcSubKind BattleNpcKind { get; }
+    }
+}
+
+namespace Dalamud.Game.ClientState.Objects.SubKinds
+{
+    public interface IPlayerCharacter : IBattleChara
+    {
+    }
+}
+
+namespace Dalamud.Game.ClientState.Party
+{
+    public interface IPartyMember
+    {
+        SeString Name { get; }
+        uint EntityId { get; }
+        long ContentId { get; }
+        RowRef<Lumina.Excel.Sheets.ClassJob> ClassJob { get; }
+        byte Level { get; }
+        IGameObject? GameObject { get; }
+    }
+}

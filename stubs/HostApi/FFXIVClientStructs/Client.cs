@@ -1,0 +1,82 @@
+// Stands in for FFXIVClientStructs' client structs: UIModule (chat box entry), Utf8String, and the game namespaces
+// the plugin imports.
+using System.Runtime.InteropServices;
+using System.Text;
+using FFXIVClientStructs.FFXIV.Client.System.String;
+
+namespace FFXIVClientStructs.FFXIV.Client.UI
+{
+    public unsafe struct UIModule
+    {
+        private static UIModule* _instance;
+
+        public static UIModule* Instance()
+        {
+            if (_instance == null)
+                _instance = (UIModule*)NativeMemory.AllocZeroed((nuint)sizeof(UIModule));
+            return _instance;
+        }
+
+        /// <summary>Hands the line to the game as if typed into the chat box.</summary>
+        public void ProcessChatBoxEntry(Utf8String* message, nint a4 = 0, bool saveToHistory = false)
+        {
+            var length = (int)message->BufUsed;
+            var span = new ReadOnlySpan<byte>(message->StringPtr, length);
+            var end = span.IndexOf((byte)0);
+            GameState.Current.ChatBoxEntry?.Invoke(Encoding.UTF8.GetString(end >= 0 ? span[..end] : span));
+        }
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.System.String
+{
+    public unsafe struct Utf8String
+    {
+        public byte* StringPtr;
+        public long BufSize;
+        public long BufUsed;
+        public long StringLength;
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.System.Framework
+{
+    public struct Framework
+    {
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.Game
+{
+    public struct StatusManager
+    {
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.Character
+{
+    public struct Character
+    {
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.Object
+{
+    public struct GameObject
+    {
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.Info
+{
+    public struct InfoModule
+    {
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.Game.UI
+{
+    public struct PlayerState
+    {
+    }
+}

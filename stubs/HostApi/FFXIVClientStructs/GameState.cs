@@ -1,0 +1,61 @@
+// Stands in for the game's own memory behind FFXIVClientStructs: a settable state object the host fills in
+// (the game windows that exist, what the chat box does with a typed line, the player's level and stats).
+using System.Runtime.InteropServices;
+using System.Text;
+using FFXIVClientStructs.FFXIV.Component.GUI;
+
+namespace FFXIVClientStructs;
+
+public sealed unsafe class GameState
+{
+    public static GameState Current { get; set; } = new();
+
+    private readonly Dictionary<string, nint> _addons = new();
+
+    /// <summary>What the game does with a line typed into the chat box.</summary>
+    public Action<string>? ChatBoxEntry { get; set; }
+
+    public int Level { get; set; } = 100;
+    public int CriticalHit { get; set; } = 3000;
+    public int DirectHit { get; set; } = 2000;
+    public int Determination { get; set; } = 2500;
+
+    public IReadOnlyCollection<string> AddonNames
+    {
+        get { lock (_addons) return _addons.Keys.ToList(); }
+    }
+
+    /// <summary>Makes the named game window exist (visible); returns its address.</summary>
+    public nint OpenAddon(string name)
+    {
+        lock (_addons)
+        {
+            if (_addons.TryGetValue(name, out var existing))
+                return existing;
+            var addon = (AtkUnitBase*)NativeMemory.AllocZeroed((nuint)sizeof(AtkUnitBase));
+            var bytes = Encoding.UTF8.GetBytes(name);
+            for (var i = 0; i < Math.Min(bytes.Length, 31); i++)
+                addon->Name[i] = bytes[i];
+            addon->Scale = 1f;
+            addon->IsVisible = true;
+            _addons[name] = (nint)addon;
+            return (nint)addon;
+        }
+    }
+
+    public void CloseAddon(string name)
+    {
+        lock (_addons)
+        {
+            if (_addons.Remove(name, out var addon))
+                NativeMemory.Free((void*)addon);
+        }
+    }
+
+    /// <summary>The named game window's address, 0 when it does not exist.</summary>
+    public nint GetAddon(string name)
+    {
+        lock (_addons)
+            return _addons.GetValueOrDefault(name);
+    }
+}
