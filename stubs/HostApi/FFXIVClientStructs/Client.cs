@@ -1,5 +1,5 @@
-// Stands in for FFXIVClientStructs' client structs: UIModule (chat box entry), Utf8String, and the game namespaces
-// the plugin imports.
+// Stands in for FFXIVClientStructs' client structs: UIModule (chat box entry), RaptureAtkUnitManager (the loaded game
+// windows), Utf8String, Pointer, and the game namespaces the plugin imports.
 using System.Runtime.InteropServices;
 using System.Text;
 using FFXIVClientStructs.FFXIV.Client.System.String;
@@ -25,6 +25,30 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
             var end = span.IndexOf((byte)0);
             GameState.Current.ChatBoxEntry?.Invoke(Encoding.UTF8.GetString(end >= 0 ? span[..end] : span));
         }
+    }
+
+    public unsafe struct RaptureAtkUnitManager
+    {
+        private static RaptureAtkUnitManager* _instance;
+
+        public FFXIVClientStructs.FFXIV.Component.GUI.AtkUnitManager AtkUnitManager;
+
+        public static RaptureAtkUnitManager* Instance()
+        {
+            if (_instance == null)
+                _instance = (RaptureAtkUnitManager*)NativeMemory.AllocZeroed((nuint)sizeof(RaptureAtkUnitManager));
+            return _instance;
+        }
+    }
+}
+
+namespace FFXIVClientStructs.Interop
+{
+    public readonly unsafe struct Pointer<T> where T : unmanaged
+    {
+        public Pointer(T* value) => Value = value;
+
+        public T* Value { get; }
     }
 }
 

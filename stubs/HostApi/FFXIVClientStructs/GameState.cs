@@ -25,7 +25,8 @@ public sealed unsafe class GameState
         get { lock (_addons) return _addons.Keys.ToList(); }
     }
 
-    /// <summary>Makes the named game window exist (visible); returns its address.</summary>
+    /// <summary>Makes the named game window exist (visible, 400x300 at the screen's top left, so it overlaps the
+    /// host's ImGui windows); returns its address.</summary>
     public nint OpenAddon(string name)
     {
         lock (_addons)
@@ -38,6 +39,9 @@ public sealed unsafe class GameState
                 addon->Name[i] = bytes[i];
             addon->Scale = 1f;
             addon->IsVisible = true;
+            addon->RootNode = (AtkResNode*)NativeMemory.AllocZeroed((nuint)sizeof(AtkResNode));
+            addon->RootNode->Width = 400;
+            addon->RootNode->Height = 300;
             _addons[name] = (nint)addon;
             return (nint)addon;
         }
@@ -48,7 +52,10 @@ public sealed unsafe class GameState
         lock (_addons)
         {
             if (_addons.Remove(name, out var addon))
+            {
+                NativeMemory.Free(((AtkUnitBase*)addon)->RootNode);
                 NativeMemory.Free((void*)addon);
+            }
         }
     }
 

@@ -1,6 +1,7 @@
 // Stands in for FFXIVClientStructs' UI component structs (FFXIV.Component.GUI): game windows (AtkUnitBase),
-// event types and data, and the text/node enums the plugin's native nodes use.
+// event types and data, the loaded-windows list, and the text/node enums the plugin's native nodes use.
 using System.Text;
+using FFXIVClientStructs.Interop;
 
 namespace FFXIVClientStructs.FFXIV.Component.GUI;
 
@@ -11,6 +12,7 @@ public unsafe struct AtkUnitBase
     public short Y;
     public float Scale;
     public bool IsVisible;
+    public AtkResNode* RootNode;
 
     public string NameString
     {
@@ -22,6 +24,32 @@ public unsafe struct AtkUnitBase
                 var end = span.IndexOf((byte)0);
                 return Encoding.UTF8.GetString(end >= 0 ? span[..end] : span);
             }
+        }
+    }
+}
+
+public struct AtkResNode
+{
+    public ushort Width;
+    public ushort Height;
+}
+
+public struct AtkUnitManager
+{
+    public AtkUnitList AllLoadedUnitsList;
+}
+
+/// <summary>The game windows that exist, read from the host's game state.</summary>
+public unsafe struct AtkUnitList
+{
+    public ushort Count => (ushort)GameState.Current.AddonNames.Count;
+
+    public Pointer<AtkUnitBase>[] Entries
+    {
+        get
+        {
+            var names = GameState.Current.AddonNames;
+            return names.Select(n => new Pointer<AtkUnitBase>((AtkUnitBase*)GameState.Current.GetAddon(n))).ToArray();
         }
     }
 }
