@@ -14,7 +14,7 @@ public class CombatDataParserTests
         var combatant = new Combatant();
         new CombatDataParser(encounter).ParseCombatant(combatant, JObject.Parse("""
             {"name":"Lvl 100 Mira Solis","Job":"Ast","encdps":"5790.50","damage":"115810","damage%":"13%",
-             "crithit%":"31%","DirectHitPct":"20%","maxhit":"Malefic IV-9100","healed":"94300","overHeal":"3590",
+             "crithit%":"31%","DirectHitPct":"20%","maxhit":"Malefic IV-9100","healed":"94300","maxheal":"Benefic II-28300","overHeal":"3590",
              "damageShield":"16800","healed%":"100%","deaths":"1","damagetaken":"20100","hits":"12"}
             """));
 
@@ -25,7 +25,9 @@ public class CombatDataParserTests
         Assert.Equal(13, combatant.DamagePct);
         Assert.Equal(31, combatant.CritHitPct);
         Assert.Equal(9100, combatant.MaxHit);
+        Assert.Equal("Malefic IV", combatant.MaxHitName);
         Assert.Equal(1, combatant.Deaths);
+        Assert.Equal((28300, "Benefic II"), (combatant.MaxHeal, combatant.MaxHealName));
         // Overheal is part of "healed"; HPS and merged healing leave it out, effective healing leaves shields out too.
         Assert.Equal(90710, combatant.MergedHealed);
         Assert.Equal(90710 / 20.0, combatant.EncHps);

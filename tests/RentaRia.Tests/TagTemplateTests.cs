@@ -20,7 +20,7 @@ public class TagTemplateTests
 
     private static string Resolve(string template, IMeterValueSource source, Configuration config, out TagRunList runs)
     {
-        var combatant = new Combatant { Name = "YOU", Job = "WAR", MergedDamage = 1_234_567, MergedDamagePct = 48.25, MaxHit = 70540, Deaths = 2 };
+        var combatant = new Combatant { Name = "YOU", Job = "WAR", MergedDamage = 1_234_567, MergedDamagePct = 48.26, MaxHit = 70540, Deaths = 2 };
         var ctx = new TagContext(source, combatant, config);
         return TagTemplateCache.Get(template).Resolve(in ctx, out runs);
     }

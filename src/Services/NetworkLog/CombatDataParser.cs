@@ -57,11 +57,11 @@ public class CombatDataParser
         if (TryParseDouble(data["CritDirectHitPct"]?.ToString()?.TrimEnd('%'), out var cdhPct))
             combatant.CritDirectHitPct = cdhPct;
 
-        if (long.TryParse(data["maxhit"]?.ToString()?.Split('-')[0], out var maxHit))
+        if (long.TryParse(data["maxhit"]?.ToString()?.Split('-')[^1], out var maxHit))
             combatant.MaxHit = maxHit;
 
         combatant.MaxHitName = data["maxhit"]?.ToString()?.Split('-').Length > 1
-            ? AbilityNameResolver.Resolve(data["maxhit"]?.ToString()?.Split('-')[1].Trim() ?? "")
+            ? AbilityNameResolver.Resolve(data["maxhit"]?.ToString()?.Split('-')[^2].Trim() ?? "")
             : "";
 
         if (int.TryParse(data["deaths"]?.ToString(), out var deaths))
@@ -109,11 +109,11 @@ public class CombatDataParser
         if (TryParseDouble(data["healed%"]?.ToString()?.TrimEnd('%'), out var healPct))
             combatant.HealedPct = healPct;
 
-        if (long.TryParse(data["maxheal"]?.ToString()?.Split('-')[0], out var maxHeal))
+        if (long.TryParse(data["maxheal"]?.ToString()?.Split('-')[^1], out var maxHeal))
             combatant.MaxHeal = maxHeal;
 
         combatant.MaxHealName = data["maxheal"]?.ToString()?.Split('-').Length > 1
-            ? data["maxheal"]?.ToString()?.Split('-')[1].Trim() ?? ""
+            ? data["maxheal"]?.ToString()?.Split('-')[^2].Trim() ?? ""
             : "";
 
         if (long.TryParse(data["damagetaken"]?.ToString(), out var dmgTaken))
