@@ -50,6 +50,7 @@ public static partial class ImGui
     {
         public readonly int Columns = Math.Max(1, columns);
         public readonly List<string> Headers = new();
+        public readonly List<string> After = new();
         public List<string>[]? Row;
         public int Col = -1;
     }
@@ -109,6 +110,12 @@ public static partial class ImGui
             table.Row[table.Col].Add(text);
             return;
         }
+        // A tooltip or popup inside a table row shows after that row.
+        if (Tables.FirstOrDefault(t => t != null) is { Row: not null } outer)
+        {
+            outer.After.Add(text);
+            return;
+        }
         ImGuiHost.Lines.Add(text);
     }
 
@@ -124,6 +131,8 @@ public static partial class ImGui
     {
         if (table.Row != null && table.Row.Any(c => c.Count > 0))
             ImGuiHost.Lines.Add(string.Join(" | ", table.Row.Select(c => string.Join(" ", c))).TrimEnd());
+        ImGuiHost.Lines.AddRange(table.After);
+        table.After.Clear();
         table.Row = null;
         table.Col = -1;
     }
