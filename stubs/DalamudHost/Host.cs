@@ -31,7 +31,7 @@ public sealed class Host : IDisposable
     private readonly CommandManager _commandManager = new();
     private readonly List<Character> _characters = new();
     private readonly HashSet<string> _inputLabels = new();
-    private readonly IDisposable? _iinact;
+    private readonly IinactStandIn? _iinact;
     private bool _capturing;
 
     public Host(params string[] args)
@@ -76,7 +76,8 @@ public sealed class Host : IDisposable
         {
             var port = (Plugin?.GetType().GetProperty("Configuration")?.GetValue(Plugin) as RentaRia.Configuration
                         ?? new RentaRia.Configuration()).WebSocketPort;
-            _iinact = StartIinact(session, speed, port);
+            _iinact = new IinactStandIn(session, speed, port, Ipc,
+                inCombat => _condition[ConditionFlag.InCombat] = inCombat, s => Print("[iinact] " + s));
         }
 
         if (!options.ContainsKey("--logged-out"))
@@ -117,19 +118,6 @@ public sealed class Host : IDisposable
 
     /// <summary>The characters in the object table: the local player first, then the party.</summary>
     internal IReadOnlyList<Character> Characters => _characters;
-
-    /// <summary>The IINACT stand-in's factory (session file, speed, port); null until it is part of the host.</summary>
-    private IDisposable? StartIinact(string session, double speed, int port)
-    {
-        var type = Type.GetType("DalamudHost.IinactStandIn");
-        if (type == null)
-        {
-            Print("[host] the IINACT stand-in is not part of this build; --session ignored");
-            return null;
-        }
-        return (IDisposable)Activator.CreateInstance(type, session, speed, port, Ipc,
-            (Action<bool>)(inCombat => _condition[ConditionFlag.InCombat] = inCombat), (Action<string>)(s => Print("[iinact] " + s)))!;
-    }
 
     public void Print(string line)
     {

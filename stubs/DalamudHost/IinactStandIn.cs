@@ -49,7 +49,7 @@ public sealed class IinactStandIn : IDisposable
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
         _ = Task.Run(AcceptLoop);
-        _log($"IINACT stand-in: ws://127.0.0.1:{port}/ws and IPC, {_records.Count} session lines, speed {speed}");
+        _log($"ws://127.0.0.1:{port}/ws and IPC, {_records.Count} session lines, speed {speed}");
     }
 
     private bool CreateSubscriber(string name)
@@ -175,7 +175,7 @@ public sealed class IinactStandIn : IDisposable
 
     private void Replay()
     {
-        _log("IINACT stand-in: replay started");
+        _log("replay started");
         var clock = Stopwatch.StartNew();
         foreach (var (t, inCombat, record) in _records)
         {
@@ -198,7 +198,7 @@ public sealed class IinactStandIn : IDisposable
             }
             Send(type, msg);
         }
-        _log("IINACT stand-in: replay finished");
+        _log("replay finished");
     }
 
     // The send time, kept strictly increasing so lines sent in one burst stay in order.
@@ -238,7 +238,7 @@ public sealed class IinactStandIn : IDisposable
             }
             catch (Exception ex)
             {
-                _log($"IINACT stand-in: IPC push to {name} failed: {ex.InnerException?.Message ?? ex.Message}");
+                _log($"IPC push to {name} failed: {ex.InnerException?.Message ?? ex.Message}");
             }
         }
     }
