@@ -361,9 +361,9 @@ public class DerivedStatsCalculator
         string? actorId = null;
         foreach (var kvp in context.ActorIdByName)
         {
-            if (_namingHelper.GetCombatantKey(kvp.Value) == combatantKey)
+            if (_namingHelper.GetCombatantKey(kvp.Key) == combatantKey)
             {
-                actorId = kvp.Key;
+                actorId = kvp.Value;
                 break;
             }
         }

@@ -251,9 +251,9 @@ public class BuffSnapshotBuilder
         var unbuffedCritRate = 0.05;
         var unbuffedDhRate = 0.05;
 
-        // This is a reverse lookup by value, so the first matching name wins. With no match the
-        // key is null, which the IsNullOrEmpty check catches.
-        var sourceName = _context.ActorIdByName.FirstOrDefault(kvp => kvp.Value == sourceId).Key;
+        // This is a reverse lookup by value, so the first matching name wins, taken as its combatant
+        // key. With no match the key is empty, which the IsNullOrEmpty check catches.
+        var sourceName = _context.NamingHelper.GetCombatantKey(_context.ActorIdByName.FirstOrDefault(kvp => kvp.Value == sourceId).Key);
         if (!string.IsNullOrEmpty(sourceName) && _context.CurrentEncounter.Combatants.TryGetValue(sourceName, out var watcherCombatant))
         {
             // Parsed percentages such as 25.3 become 0.253. Zero keeps the 0.05 default.

@@ -127,7 +127,7 @@ public class CritDhRecalculator
 
             // Find source combatant
             var sourceCombatant = _context.CurrentEncounter.Combatants.Values
-                .FirstOrDefault(c => _context.ActorIdByName.GetValueOrDefault(c.Name) == sourceId);
+                .FirstOrDefault(c => _context.ActorIdByName.Any(kvp => kvp.Value == sourceId && _context.NamingHelper.GetCombatantKey(kvp.Key) == c.Name));
 
             if (sourceCombatant == null)
                 continue;
