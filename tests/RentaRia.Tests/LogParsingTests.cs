@@ -24,7 +24,8 @@ public class LogParsingTests
     private readonly LogParsingContext _context;
     private readonly LogLineService _lines;
 
-    // Built as IinactWebSocketService's constructor builds them.
+    // Built as IinactWebSocketService's constructor builds them, less its pre-combat buffer
+    // (21/22 lines are then parsed at once, as after the buffer merge).
     public LogParsingTests()
     {
         var log = new TestLog();
