@@ -27,8 +27,6 @@ public sealed class ExamineStatsService : IDisposable
     private const int CriticalHitAttribute = 27;
     private const int DeterminationAttribute = 44;
 
-    private static readonly TimeSpan DirtyCheckInterval = TimeSpan.FromSeconds(1);
-
     private readonly IFramework _framework;
     private readonly IPartyList _partyList;
     private readonly IObjectTable _objectTable;
@@ -44,7 +42,6 @@ public sealed class ExamineStatsService : IDisposable
     private readonly Dictionary<uint, ulong[]> _gearById = new();
 
     private Func<List<string>>? _meterCombatantNames;
-    private DateTime _lastDirtyCheck = DateTime.MinValue;
 
     public ExamineStatsService(IFramework framework, IPartyList partyList, IObjectTable objectTable,
         ICondition condition, IClientState clientState, IGameGui gameGui, IAddonLifecycle addonLifecycle,
@@ -131,11 +128,6 @@ public sealed class ExamineStatsService : IDisposable
 
     private void OnFrameworkUpdate(IFramework framework)
     {
-        var now = DateTime.Now;
-        if (now - _lastDirtyCheck < DirtyCheckInterval)
-            return;
-        _lastDirtyCheck = now;
-
         lock (_lock)
         {
             foreach (var stats in _byEntityId.Values.ToList())

@@ -4,7 +4,6 @@ using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Plugin.Services;
 using RentaRia.Services.Snapshot;
-using RentaRia.Utilities;
 
 namespace RentaRia.Services.Memory;
 
@@ -30,10 +29,7 @@ public sealed class StatusSnapshotService : IDisposable
     private readonly IObjectTable _objectTable;
     private readonly Configuration _config;
     private readonly IPluginLog _log;
-    private readonly NamingHelper _namingHelper;
-    private StatusIntervalReconciler? _reconciler;
     private volatile Snapshot? _snapshot;
-    private bool _wasInCombat;
 
     public StatusSnapshotService(IFramework framework, IObjectTable objectTable, Configuration config, IPluginLog log)
     {
@@ -41,17 +37,11 @@ public sealed class StatusSnapshotService : IDisposable
         _objectTable = objectTable;
         _config = config;
         _log = log;
-        _namingHelper = new NamingHelper(log, config);
         _framework.Update += OnFrameworkUpdate;
     }
 
     /// <summary>Time since the last snapshot; <see cref="TimeSpan.MaxValue"/> before the first.</summary>
     public TimeSpan SnapshotAge => _snapshot is { } snapshot ? DateTime.Now - snapshot.TakenAt : TimeSpan.MaxValue;
-
-    public void SetReconciler(StatusIntervalReconciler reconciler)
-    {
-        _reconciler = reconciler;
-    }
 
     /// <summary>The statuses the last snapshot saw on the character with this upper-case hex entity id.</summary>
     public bool TryGetStatusesOn(string entityIdHex, out IEnumerable<StatusSnapshotEntry> statuses)
@@ -68,28 +58,12 @@ public sealed class StatusSnapshotService : IDisposable
 
     private void OnFrameworkUpdate(IFramework framework)
     {
-        var snapshot = TakeSnapshot();
-        _snapshot = snapshot;
-
-        var reconciler = _reconciler;
-        if (reconciler == null)
-            return;
-
-        var inCombat = reconciler.IsInCombat;
-        if (inCombat && !_wasInCombat)
-        {
-            if (_config.DebugMode)
-                _log.Info($"[STATUS-SNAPSHOT] Combat start: {snapshot.Statuses.Count} characters in the snapshot");
-            reconciler.OnCombatStart(snapshot);
-        }
-        _wasInCombat = inCombat;
-
-        reconciler.Reconcile(snapshot);
+        _snapshot = TakeSnapshot();
     }
 
     private Snapshot TakeSnapshot()
     {
-        _namingHelper.CachedPlayerName = _objectTable.LocalPlayer?.Name.TextValue;
+        var localPlayerId = _objectTable.LocalPlayer?.EntityId;
 
         var objectsById = new Dictionary<uint, IGameObject>();
         foreach (var obj in _objectTable)
@@ -112,16 +86,22 @@ public sealed class StatusSnapshotService : IDisposable
                 entries.Add(new StatusSnapshotEntry(
                     status.StatusId.ToString("X4"),
                     status.Param,
-                    source == null ? "" : _namingHelper.GetCombatantKey(source.Name.TextValue),
+                    source == null ? "" : CombatantKey(source, localPlayerId),
                     source?.ObjectKind == ObjectKind.Player));
             }
 
             var id = chara.EntityId.ToString("X8");
-            snapshot.TargetKeys[id] = _namingHelper.GetCombatantKey(chara.Name.TextValue);
+            snapshot.TargetKeys[id] = CombatantKey(chara, localPlayerId);
             snapshot.Statuses[id] = entries;
         }
 
         return snapshot;
+    }
+
+    // The NamingHelper key convention: the local player is "YOU", everyone else goes by name.
+    private static string CombatantKey(IGameObject obj, uint? localPlayerId)
+    {
+        return obj.EntityId == localPlayerId ? "YOU" : obj.Name.TextValue;
     }
 
     public void Dispose()

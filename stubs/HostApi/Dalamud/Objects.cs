@@ -1,4 +1,4 @@
-// Stands in for Dalamud's game object wrappers (object table entries, party members) and SeString.
+// Stands in for Dalamud's game object wrappers (object table entries, their status lists, party members) and SeString.
 using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Game.Text.SeStringHandling;
@@ -58,11 +58,32 @@ namespace Dalamud.Game.ClientState.Objects.Types
 
     public interface IBattleChara : ICharacter
     {
+        Dalamud.Game.ClientState.Statuses.StatusList StatusList { get; }
     }
 
     public interface IBattleNpc : IBattleChara
     {
         BattleNpcSubKind BattleNpcKind { get; }
+    }
+}
+
+namespace Dalamud.Game.ClientState.Statuses
+{
+    /// <summary>One status on a character: what the game's status list holds.</summary>
+    public sealed class Status(uint statusId, ushort param, uint sourceId)
+    {
+        public uint StatusId { get; } = statusId;
+        public ushort Param { get; } = param;
+        public uint SourceId { get; } = sourceId;
+    }
+
+    public sealed class StatusList(IEnumerable<Status> statuses) : IEnumerable<Status>
+    {
+        private readonly List<Status> _statuses = statuses.ToList();
+
+        public int Length => _statuses.Count;
+        public IEnumerator<Status> GetEnumerator() => _statuses.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
 

@@ -1,4 +1,6 @@
 // Stands in for Dalamud's injected services (Dalamud.Plugin.Services); the host program implements them.
+using Dalamud.Game.Addon.Lifecycle;
+using Dalamud.Game.Addon.Lifecycle.AddonArgTypes;
 using Dalamud.Game.ClientState.Conditions;
 using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
@@ -93,6 +95,29 @@ namespace Dalamud.Plugin.Services
 
     public interface IAddonLifecycle
     {
+        public delegate void AddonEventDelegate(AddonEvent type, AddonArgs args);
+
+        void RegisterListener(AddonEvent eventType, string addonName, AddonEventDelegate handler);
+        void UnregisterListener(AddonEvent eventType, string addonName, AddonEventDelegate? handler = null);
+    }
+}
+
+namespace Dalamud.Game.Addon.Lifecycle
+{
+    public enum AddonEvent
+    {
+        PreSetup,
+        PostSetup,
+        PreFinalize,
+    }
+}
+
+namespace Dalamud.Game.Addon.Lifecycle.AddonArgTypes
+{
+    public class AddonArgs(string addonName, nint addon)
+    {
+        public string AddonName { get; } = addonName;
+        public nint Addon { get; } = addon;
     }
 }
 

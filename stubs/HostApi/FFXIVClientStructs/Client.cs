@@ -1,5 +1,6 @@
 // Stands in for FFXIVClientStructs' client structs: UIModule (chat box entry), RaptureAtkUnitManager (the loaded game
-// windows), Utf8String, Pointer, and the game namespaces the plugin imports.
+// windows), Utf8String, Pointer, PlayerState (level and attributes), AgentInspect (the examined character), Character
+// (equipment model ids), and the game namespaces the plugin imports.
 using System.Runtime.InteropServices;
 using System.Text;
 using FFXIVClientStructs.FFXIV.Client.System.String;
@@ -81,6 +82,24 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.Character
 {
     public struct Character
     {
+        public DrawDataContainer DrawData;
+    }
+
+    public struct DrawDataContainer
+    {
+        /// <summary>Head, body, hands, legs, feet, ears, neck, wrists, right ring, left ring.</summary>
+        public EquipmentModelIdArray EquipmentModelIds;
+    }
+
+    [global::System.Runtime.CompilerServices.InlineArray(10)]
+    public struct EquipmentModelIdArray
+    {
+        private EquipmentModelId _element;
+    }
+
+    public struct EquipmentModelId
+    {
+        public ulong Value;
     }
 }
 
@@ -100,7 +119,57 @@ namespace FFXIVClientStructs.FFXIV.Client.Game.Info
 
 namespace FFXIVClientStructs.FFXIV.Client.Game.UI
 {
-    public struct PlayerState
+    public unsafe struct PlayerState
     {
+        private static PlayerState* _instance;
+
+        public bool IsLoaded;
+        public short CurrentLevel;
+
+        /// <summary>Indexed by BaseParam row: 22 direct hit, 27 critical hit, 44 determination.</summary>
+        public fixed int Attributes[74];
+
+        /// <summary>The player state, filled from the host's game state on each call.</summary>
+        public static PlayerState* Instance()
+        {
+            if (_instance == null)
+                _instance = (PlayerState*)NativeMemory.AllocZeroed((nuint)sizeof(PlayerState));
+            var state = GameState.Current;
+            _instance->IsLoaded = state.PlayerLoaded;
+            _instance->CurrentLevel = (short)state.Level;
+            _instance->Attributes[22] = state.DirectHit;
+            _instance->Attributes[27] = state.CriticalHit;
+            _instance->Attributes[44] = state.Determination;
+            return _instance;
+        }
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.UI.Agent
+{
+    /// <summary>The examine window's agent: which character it shows, with its item level and attributes.</summary>
+    public unsafe struct AgentInspect
+    {
+        private static AgentInspect* _instance;
+
+        public uint CurrentEntityId;
+        public ushort ItemLevel;
+
+        /// <summary>Indexed by BaseParam row, as <see cref="Game.UI.PlayerState.Attributes"/>.</summary>
+        public fixed int Attributes[74];
+
+        /// <summary>The agent, filled from the host's game state on each call.</summary>
+        public static AgentInspect* Instance()
+        {
+            if (_instance == null)
+                _instance = (AgentInspect*)NativeMemory.AllocZeroed((nuint)sizeof(AgentInspect));
+            var state = GameState.Current;
+            _instance->CurrentEntityId = state.InspectedEntityId;
+            _instance->ItemLevel = (ushort)state.InspectedItemLevel;
+            _instance->Attributes[22] = state.DirectHit;
+            _instance->Attributes[27] = state.CriticalHit;
+            _instance->Attributes[44] = state.Determination;
+            return _instance;
+        }
     }
 }

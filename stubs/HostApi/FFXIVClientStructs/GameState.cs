@@ -1,5 +1,6 @@
 // Stands in for the game's own memory behind FFXIVClientStructs: a settable state object the host fills in
-// (the game windows that exist, what the chat box does with a typed line, the player's level and stats).
+// (the game windows that exist, what the chat box does with a typed line, the player's level and stats, the examined
+// character, the characters' equipment).
 using System.Runtime.InteropServices;
 using System.Text;
 using FFXIVClientStructs.FFXIV.Component.GUI;
@@ -19,6 +20,26 @@ public sealed unsafe class GameState
     public int CriticalHit { get; set; } = 3000;
     public int DirectHit { get; set; } = 2000;
     public int Determination { get; set; } = 2500;
+
+    /// <summary>Whether the player state is loaded (the character is logged in).</summary>
+    public bool PlayerLoaded { get; set; }
+
+    /// <summary>The character the examine window shows (0: none) and its item level; it shows the stats above.</summary>
+    public uint InspectedEntityId { get; set; }
+    public int InspectedItemLevel { get; set; }
+
+    private readonly Dictionary<uint, nint> _characters = new();
+
+    /// <summary>The game's character struct of an entity (its equipment), made on first use.</summary>
+    public nint GetCharacter(uint entityId)
+    {
+        lock (_characters)
+        {
+            if (!_characters.TryGetValue(entityId, out var address))
+                _characters[entityId] = address = (nint)NativeMemory.AllocZeroed((nuint)sizeof(FFXIV.Client.Game.Character.Character));
+            return address;
+        }
+    }
 
     public IReadOnlyCollection<string> AddonNames
     {
