@@ -5,9 +5,12 @@ using System.Globalization;
 using System.Reflection;
 using System.Text;
 using Dalamud.Bindings.ImGui;
+using Dalamud.Game.Addon.Lifecycle;
+using Dalamud.Game.Addon.Lifecycle.AddonArgTypes;
 using Dalamud.Game.ClientState.Conditions;
 using Dalamud.Plugin;
 using Dalamud.Plugin.Ipc;
+using Dalamud.Plugin.Services;
 using FFXIVClientStructs;
 using FFXIVClientStructs.FFXIV.Component.GUI;
 using KamiToolKit;
@@ -29,6 +32,7 @@ public sealed class Host : IDisposable
     private readonly Framework _framework = new();
     private readonly UiBuilder _uiBuilder = new();
     private readonly CommandManager _commandManager = new();
+    private readonly AddonLifecycle _addonLifecycle = new();
     private readonly List<Character> _characters = new();
     private readonly HashSet<string> _inputLabels = new();
     private readonly IDisposable? _iinact;
@@ -67,7 +71,7 @@ public sealed class Host : IDisposable
         {
             new PluginInterface(new DirectoryInfo(ConfigDirectory), new FileInfo(pluginAssembly.Location), _uiBuilder, Ipc),
             _commandManager, new ChatGui(Print), new PluginLog(Print), new TextureProvider(), _condition, _clientState,
-            _framework, new ObjectTable(_clientState, _characters), new GameGui(), new AddonLifecycle(),
+            _framework, new ObjectTable(_clientState, _characters), new GameGui(), _addonLifecycle,
             new PartyList(_clientState, _characters), new DataManager(),
         };
         Plugin = LoadPlugin(pluginAssembly, services);
@@ -111,9 +115,6 @@ public sealed class Host : IDisposable
     {
         get { lock (_outputLock) return _transcript.ToString(); }
     }
-
-    /// <summary>Opens the game's examine window for a party member; supplied by whoever stands in for that window.</summary>
-    public static Action<Host, string>? ExamineHandler { get; set; }
 
     /// <summary>The characters in the object table: the local player first, then the party.</summary>
     internal IReadOnlyList<Character> Characters => _characters;
@@ -285,10 +286,7 @@ public sealed class Host : IDisposable
                     GameState.Current.CloseAddon(name);
                 break;
             case ":examine":
-                if (ExamineHandler == null)
-                    Print("[host] the examine window is not part of this build");
-                else
-                    ExamineHandler(this, rest);
+                Examine(rest);
                 break;
             case ":quit":
                 Quit();
@@ -342,9 +340,49 @@ public sealed class Host : IDisposable
             Print($"[host] no input labelled: {label}");
     }
 
+    /// <summary>The item level the examine window shows.</summary>
+    private const int ExaminedItemLevel = 710;
+
+    private const string InspectAddon = "CharacterInspect";
+
+    /// <summary>`:examine NAME`: the game's examine window opens on that party member, showing its job, level and the
+    /// --stats values.</summary>
+    private void Examine(string name)
+    {
+        var character = _characters.FirstOrDefault(c => c.Name.TextValue.Equals(name, StringComparison.OrdinalIgnoreCase));
+        if (character == null || !_clientState.IsLoggedIn)
+        {
+            Print($"[host] no party member named {name}");
+            return;
+        }
+        GameState.Current.InspectedEntityId = character.EntityId;
+        GameState.Current.InspectedItemLevel = ExaminedItemLevel;
+        GameState.Current.CloseAddon(InspectAddon);
+        var addon = GameState.Current.OpenAddon(InspectAddon);
+        foreach (var handler in _addonLifecycle.Listeners(AddonEvent.PostSetup, InspectAddon))
+            Guarded("IAddonLifecycle PostSetup", handler,
+                () => ((IAddonLifecycle.AddonEventDelegate)handler)(AddonEvent.PostSetup, new AddonArgs(InspectAddon, addon)));
+    }
+
+    /// <summary>A 26 (status gained) or 30 (status lost) log line the session sends changes that character's status
+    /// list the same way, as in the game.</summary>
+    public void ApplyLogLine(string rawLine)
+    {
+        var parts = rawLine.Split('|');
+        if (parts.Length < 10 || (parts[0] != "26" && parts[0] != "30")
+            || !uint.TryParse(parts[2], NumberStyles.HexNumber, null, out var statusId)
+            || !uint.TryParse(parts[7], NumberStyles.HexNumber, null, out var targetId)
+            || _characters.FirstOrDefault(c => c.EntityId == targetId) is not { } target)
+            return;
+        uint.TryParse(parts[5], NumberStyles.HexNumber, null, out var sourceId);
+        ushort.TryParse(parts[9], NumberStyles.HexNumber, null, out var param);
+        target.SetStatus(statusId, param, sourceId, parts[0] == "26");
+    }
+
     private void Login()
     {
         _clientState.IsLoggedIn = true;
+        GameState.Current.PlayerLoaded = true;
         GameState.Current.OpenAddon("_PartyList");
         _clientState.RaiseLogin();
     }
@@ -353,6 +391,7 @@ public sealed class Host : IDisposable
     {
         _clientState.RaiseLogout();
         _clientState.IsLoggedIn = false;
+        GameState.Current.PlayerLoaded = false;
         GameState.Current.CloseAddon("_PartyList");
     }
 

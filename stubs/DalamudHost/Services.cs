@@ -5,11 +5,13 @@ using System.Collections;
 using System.Collections.Concurrent;
 using Dalamud.Bindings.ImGui;
 using Dalamud.Configuration;
+using Dalamud.Game.Addon.Lifecycle;
 using Dalamud.Game.ClientState.Conditions;
 using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Game.ClientState.Party;
+using Dalamud.Game.ClientState.Statuses;
 using Dalamud.Game.Command;
 using Dalamud.Game.NativeWrapper;
 using Dalamud.Game.Text.SeStringHandling;
@@ -152,19 +154,37 @@ internal sealed class Framework : IFramework
     }
 }
 
-/// <summary>A character of the game: the local player or a party member.</summary>
+/// <summary>A character of the game: the local player or a party member, with its status list.</summary>
 internal sealed class Character(string name, uint entityId, uint classJobId, byte level) : IPlayerCharacter
 {
+    private readonly List<Status> _statuses = new();
+
     public SeString Name { get; } = name;
     public uint EntityId { get; } = entityId;
     public ulong GameObjectId => EntityId;
     public ObjectKind ObjectKind => ObjectKind.Player;
     public uint OwnerId => 0xE0000000;
-    public nint Address => 0;
+    public nint Address => GameState.Current.GetCharacter(EntityId);
     public RowRef<ClassJob> ClassJob { get; } = new(classJobId);
     public byte Level { get; } = level;
     public uint CurrentHp => 100000;
     public uint MaxHp => 100000;
+
+    public StatusList StatusList
+    {
+        get { lock (_statuses) return new StatusList(_statuses); }
+    }
+
+    /// <summary>Gains a status (replacing the same status from the same source) or, with gained false, loses it.</summary>
+    public void SetStatus(uint statusId, ushort param, uint sourceId, bool gained)
+    {
+        lock (_statuses)
+        {
+            _statuses.RemoveAll(s => s.StatusId == statusId && s.SourceId == sourceId);
+            if (gained)
+                _statuses.Add(new Status(statusId, param, sourceId));
+        }
+    }
 }
 
 internal sealed class ObjectTable(ClientState clientState, List<Character> characters) : IObjectTable
@@ -218,6 +238,16 @@ internal sealed class TextureProvider : ITextureProvider
 
 internal sealed class AddonLifecycle : IAddonLifecycle
 {
+    private readonly List<(AddonEvent Event, string Name, IAddonLifecycle.AddonEventDelegate Handler)> _listeners = new();
+
+    public void RegisterListener(AddonEvent eventType, string addonName, IAddonLifecycle.AddonEventDelegate handler)
+        => _listeners.Add((eventType, addonName, handler));
+
+    public void UnregisterListener(AddonEvent eventType, string addonName, IAddonLifecycle.AddonEventDelegate? handler = null)
+        => _listeners.RemoveAll(l => l.Event == eventType && l.Name == addonName && (handler == null || l.Handler == handler));
+
+    public IEnumerable<Delegate> Listeners(AddonEvent eventType, string addonName)
+        => _listeners.Where(l => l.Event == eventType && l.Name == addonName).Select(l => (Delegate)l.Handler).ToList();
 }
 
 internal sealed class FontHandle : IFontHandle
