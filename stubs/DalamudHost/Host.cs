@@ -81,7 +81,7 @@ public sealed class Host : IDisposable
             var port = (Plugin?.GetType().GetProperty("Configuration")?.GetValue(Plugin) as RentaRia.Configuration
                         ?? new RentaRia.Configuration()).WebSocketPort;
             _iinact = new IinactStandIn(session, speed, port, Ipc,
-                inCombat => _condition[ConditionFlag.InCombat] = inCombat, s => Print("[iinact] " + s));
+                inCombat => _condition[ConditionFlag.InCombat] = inCombat, s => Print("[iinact] " + s), ApplyLogLine);
         }
 
         if (!options.ContainsKey("--logged-out"))

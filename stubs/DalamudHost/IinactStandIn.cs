@@ -22,6 +22,7 @@ public sealed class IinactStandIn : IDisposable
     private readonly CallGateRegistry _ipc;
     private readonly Action<bool> _setInCombat;
     private readonly Action<string> _log;
+    private readonly Action<string>? _logLineSent;
     private readonly HttpListener _listener = new();
     private readonly CancellationTokenSource _cts = new();
     private readonly object _lock = new();
@@ -30,7 +31,8 @@ public sealed class IinactStandIn : IDisposable
     private Thread? _replay;
     private DateTimeOffset _lastStamp;
 
-    public IinactStandIn(string sessionFile, double speed, int port, CallGateRegistry ipc, Action<bool> setInCombat, Action<string> log)
+    public IinactStandIn(string sessionFile, double speed, int port, CallGateRegistry ipc, Action<bool> setInCombat, Action<string> log,
+        Action<string>? logLineSent = null)
     {
         _records = File.ReadLines(sessionFile).Where(l => l.Trim().Length > 0).Select(l =>
         {
@@ -41,6 +43,7 @@ public sealed class IinactStandIn : IDisposable
         _ipc = ipc;
         _setInCombat = setInCombat;
         _log = log;
+        _logLineSent = logLineSent;
 
         _ipc.Register(ListeningGate, new Func<bool>(() => !_cts.IsCancellationRequested));
         _ipc.Register(CreateSubscriberGate, new Func<string, bool>(CreateSubscriber));
@@ -195,6 +198,7 @@ public sealed class IinactStandIn : IDisposable
                     parts[1] = SendStamp().ToString("yyyy-MM-dd'T'HH:mm:ss.fffffffzzz");
                     msg["rawLine"] = string.Join('|', parts);
                 }
+                _logLineSent?.Invoke(msg["rawLine"]!.ToString());
             }
             Send(type, msg);
         }
