@@ -305,6 +305,9 @@ public partial class MainWindow : Window, IDisposable, IMeterValueSource
         return true;
     }
 
+    /// <summary>The texture provider the windows draw with (the native meter makes its bar ramp with it).</summary>
+    internal ITextureProvider TextureProvider => _textureProvider;
+
     /// <summary>Folder of the job icons (<c>JOB.png</c>) of the configured icon set.</summary>
     internal string IconDirectory =>
         Path.Combine(_plugin.PluginInterface.AssemblyLocation.Directory?.FullName ?? "", "Media", "Icons", _config.IconSet);

@@ -45,14 +45,16 @@ internal sealed class NativeMeterWindow : NativeAddon
     private readonly MeterTableKind _kind;
 
     private readonly List<NativeMeterRowNode> _rows = new();
-    private readonly List<TextNode> _columnHeaders = new();
+    private readonly List<ColumnHeaderRow> _columnHeaders = new();
     private readonly Dictionary<MeterTableKind, int> _scrollOffsets = new();
+    private ResNode? _content;
     private ColorImageNode? _background;
     private TextNode? _titleText;
     private TextNode? _durationText;
 
     private Style _style;
     private bool _hasStyle;
+    private bool _boldTableHeaders;
     private IDalamudTextureWrap? _barRamp;
     private bool _barRampCreated;
     private bool _collisionListDirty;
@@ -70,19 +72,25 @@ internal sealed class NativeMeterWindow : NativeAddon
         _kind = kind;
     }
 
-    /// <summary>True while the game hides the window; the cells then take no mouse input.</summary>
+    /// <summary>True while the window or the meter is hidden; the cells then take no mouse input.</summary>
     public bool InputSuppressed { get; private set; }
 
     protected override unsafe void OnSetup(AtkUnitBase* addon)
     {
+        _content = new ResNode { IsVisible = true };
+        _content.AttachNode(this);
+
         _background = new ColorImageNode { IsVisible = true };
-        AddNode(_background);
+        _background.AttachNode(_content);
+
+        var headerRow = new ResNode { IsVisible = true };
+        headerRow.AttachNode(_content);
 
         _titleText = new TextNode { IsVisible = true, AlignmentType = AlignmentType.Left };
-        AddNode(_titleText);
+        _titleText.AttachNode(headerRow);
 
         _durationText = new TextNode { IsVisible = true, AlignmentType = AlignmentType.Right };
-        AddNode(_durationText);
+        _durationText.AttachNode(headerRow);
 
         _hasStyle = false;
         InputSuppressed = false;
@@ -111,8 +119,12 @@ internal sealed class NativeMeterWindow : NativeAddon
     {
         try
         {
-            UpdateInputSuppression(!addon->IsVisible);
-            Render();
+            var hidden = _mainWindow.IsMeterHidden;
+            if (_content != null)
+                _content.IsVisible = !hidden;
+            UpdateInputSuppression(hidden || !addon->IsVisible);
+            if (!hidden)
+                Render();
             _renderFailures = 0;
         }
         catch (Exception ex)
@@ -136,15 +148,10 @@ internal sealed class NativeMeterWindow : NativeAddon
     {
         PersistPosition();
         _hoverRow = null;
-        foreach (var row in _rows)
-            row.Dispose();
         _rows.Clear();
-        foreach (var header in _columnHeaders)
-            header.Dispose();
         _columnHeaders.Clear();
-        _titleText?.Dispose();
-        _durationText?.Dispose();
-        _background?.Dispose();
+        _content?.Dispose(); // with every node hanging from it
+        _content = null;
         _titleText = null;
         _durationText = null;
         _background = null;
@@ -188,18 +195,23 @@ internal sealed class NativeMeterWindow : NativeAddon
             var vm = _mainWindow.GetViewModel(kind);
             var (colX, colW) = LayoutColumns(vm);
 
+            var headerRow = ColumnHeaderRowNode(headerIndex++);
+            headerRow.Node.IsVisible = true;
+            headerRow.Node.Position = new Vector2(Padding, y);
             for (var i = 0; i < vm.Columns.Count; i++)
             {
-                var header = ColumnHeaderNode(headerIndex++);
+                var header = headerRow.Cell(i, StyleColumnHeader);
                 if (styleChanged)
-                    StyleText(header, ColumnHeaderFontSize, config.NativeBoldTableHeaders);
+                    StyleColumnHeader(header);
                 header.AlignmentType = vm.Columns[i].Def.RightAlign && vm.Columns[i].Kind == MeterCellKind.Value
                     ? AlignmentType.Right : AlignmentType.Left;
-                header.Position = new Vector2(Padding + colX[i] + 2f, y);
+                header.Position = new Vector2(colX[i] + 2f, 0f);
                 header.Size = new Vector2(MathF.Max(0f, colW[i] - 4f), ColumnHeaderHeight);
                 header.String = i < vm.HeaderCells.Length ? vm.HeaderCells[i] : "";
                 header.IsVisible = colW[i] > 0f;
             }
+            for (var i = vm.Columns.Count; i < headerRow.Cells.Count; i++)
+                headerRow.Cells[i].IsVisible = false;
             y += ColumnHeaderHeight;
 
             var visible = Math.Min(vm.MaxRows, vm.Rows.Count);
@@ -237,7 +249,7 @@ internal sealed class NativeMeterWindow : NativeAddon
         }
 
         for (var i = headerIndex; i < _columnHeaders.Count; i++)
-            _columnHeaders[i].IsVisible = false;
+            _columnHeaders[i].Node.IsVisible = false;
 
         if (!InputSuppressed && (DateTime.Now - _lastInputCheck).TotalSeconds >= 1)
         {
@@ -333,23 +345,25 @@ internal sealed class NativeMeterWindow : NativeAddon
             Width = MathF.Max(0f, width),
             BarHeight = config.BarHeight,
             BarOpacity = config.BarOpacity,
-            IconDirectory = Path.Combine(
-                _plugin.PluginInterface.AssemblyLocation.Directory?.FullName ?? "", "Media", "Icons", config.IconSet),
+            IconDirectory = _mainWindow.IconDirectory,
             Font = font,
             RowFontSize = (uint)MathF.Round(config.BarFontSize),
             // no explicit choice: bold only for Axis, the thin default font; the display fonts are heavy already
             BoldBars = config.NativeBoldHeaderAndBars ?? font == FontType.Axis,
         };
 
-        var changed = !_hasStyle
+        var changed = !_hasStyle || config.NativeBoldTableHeaders != _boldTableHeaders
                       || style.Font != _style.Font || style.RowFontSize != _style.RowFontSize
                       || style.BoldBars != _style.BoldBars || style.BarHeight != _style.BarHeight
                       || style.Width != _style.Width || style.BarOpacity != _style.BarOpacity
                       || style.IconDirectory != _style.IconDirectory;
         _style = style;
         _hasStyle = true;
+        _boldTableHeaders = config.NativeBoldTableHeaders;
         return changed;
     }
+
+    private void StyleColumnHeader(TextNode node) => StyleText(node, ColumnHeaderFontSize, _boldTableHeaders);
 
     private void StyleText(TextNode node, uint fontSize, bool bold)
     {
@@ -368,24 +382,43 @@ internal sealed class NativeMeterWindow : NativeAddon
         while (_rows.Count <= index)
         {
             var row = new NativeMeterRowNode(this);
-            AddNode(row);
+            row.AttachNode(_content);
             _rows.Add(row);
         }
 
         return _rows[index];
     }
 
-    private TextNode ColumnHeaderNode(int index)
+    private ColumnHeaderRow ColumnHeaderRowNode(int index)
     {
         while (_columnHeaders.Count <= index)
         {
-            var node = new TextNode { IsVisible = true };
-            StyleText(node, ColumnHeaderFontSize, _plugin.Configuration.NativeBoldTableHeaders);
-            AddNode(node);
-            _columnHeaders.Add(node);
+            var node = new ResNode { IsVisible = true };
+            node.AttachNode(_content);
+            _columnHeaders.Add(new ColumnHeaderRow(node));
         }
 
         return _columnHeaders[index];
+    }
+
+    /// <summary>The column headers of one table: a row node holding one text node per column.</summary>
+    private sealed class ColumnHeaderRow(ResNode node)
+    {
+        public readonly ResNode Node = node;
+        public readonly List<TextNode> Cells = new();
+
+        public TextNode Cell(int index, Action<TextNode> style)
+        {
+            while (Cells.Count <= index)
+            {
+                var text = new TextNode { IsVisible = true };
+                style(text);
+                text.AttachNode(Node);
+                Cells.Add(text);
+            }
+
+            return Cells[index];
+        }
     }
 
     private static Vector4 RainbowColor(float time, float alpha)

@@ -8,7 +8,8 @@ using KamiToolKit.Nodes;
 namespace RentaRia.Windows.Native;
 
 /// <summary>
-/// Labels on the game's party list: one KamiToolKit text node per party slot, attached to the slot's component.
+/// Labels on the game's party list: one KamiToolKit text node per party slot, attached to the party list window at
+/// its slot.
 /// Meter mode shows what an <see cref="IPartyListContentSource"/> resolves for each member; diagnostic mode
 /// (/brarerex pltest) writes a probe label on each slot. The two modes exclude each other. Works on the framework
 /// thread (IFramework.Update); the constructor touches no KamiToolKit.
@@ -161,7 +162,7 @@ internal sealed class PartyListAttachment : IDisposable
     private unsafe bool SyncSlots(AddonPartyList* partyList)
     {
         var hud = AgentHUD.Instance();
-        var wanted = new List<(int Slot, uint EntityId, string? Name)>();
+        var wanted = new List<(int Slot, uint EntityId, string? Name, Vector2 SlotPosition)>();
         if (hud != null)
         {
             for (var i = 0; i < hud->PartyMemberCount; i++)
@@ -172,23 +173,27 @@ internal sealed class PartyListAttachment : IDisposable
 
                 var component = partyList->PartyMembers[member.Index].PartyMemberComponent;
                 if (component != null && component->OwnerNode != null)
-                    wanted.Add((member.Index, member.EntityId, member.NameString));
+                {
+                    var slotNode = &component->OwnerNode->AtkResNode;
+                    wanted.Add((member.Index, member.EntityId, member.NameString, new Vector2(slotNode->X, slotNode->Y)));
+                }
             }
         }
 
         var changed = wanted.Count != _labels.Count;
         for (var i = 0; !changed && i < wanted.Count; i++)
-            changed = _labels[i].Slot != wanted[i].Slot || _labels[i].EntityId != wanted[i].EntityId;
+            changed = _labels[i].Slot != wanted[i].Slot || _labels[i].EntityId != wanted[i].EntityId
+                      || _labels[i].SlotPosition != wanted[i].SlotPosition;
 
         if (!changed)
             return false;
 
         RemoveLabels();
-        foreach (var (slot, entityId, name) in wanted)
+        foreach (var (slot, entityId, name, slotPosition) in wanted)
         {
             var node = new TextNode { IsVisible = false };
-            node.AttachNode(partyList->PartyMembers[slot].PartyMemberComponent->OwnerNode);
-            _labels.Add(new Label(slot, entityId, name, node));
+            node.AttachNode(&partyList->AtkUnitBase);
+            _labels.Add(new Label(slot, entityId, name, slotPosition, node));
         }
 
         if (_source?.DebugLogging == true)
@@ -209,7 +214,7 @@ internal sealed class PartyListAttachment : IDisposable
                 continue;
             }
 
-            node.Position = new Vector2(source.OffsetX, source.OffsetY);
+            node.Position = label.SlotPosition + new Vector2(source.OffsetX, source.OffsetY);
             node.FontSize = (uint)Math.Max(1, source.FontSize);
             node.TextColor = color;
             node.TextOutlineColor = new Vector4(0f, 0f, 0f, 1f);
@@ -227,7 +232,7 @@ internal sealed class PartyListAttachment : IDisposable
         foreach (var label in _labels)
         {
             var node = label.Node;
-            node.Position = new Vector2(100f, 26f);
+            node.Position = label.SlotPosition + new Vector2(100f, 26f);
             node.FontSize = 12;
             node.TextColor = new Vector4(1f, 0.3f, 1f, 1f);
             node.TextOutlineColor = new Vector4(0f, 0f, 0f, 1f);
@@ -247,5 +252,5 @@ internal sealed class PartyListAttachment : IDisposable
         _synced = false;
     }
 
-    private sealed record Label(int Slot, uint EntityId, string? Name, TextNode Node);
+    private sealed record Label(int Slot, uint EntityId, string? Name, Vector2 SlotPosition, TextNode Node);
 }

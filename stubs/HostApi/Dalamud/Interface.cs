@@ -1,4 +1,4 @@
-// Stands in for Dalamud's UI builder, managed font atlas and texture wraps.
+// Stands in for Dalamud's UI builder, managed font atlas, texture wraps and raw image specifications.
 using System.Numerics;
 using Dalamud.Bindings.ImGui;
 using Dalamud.Interface.ManagedFontAtlas;
@@ -63,5 +63,25 @@ namespace Dalamud.Interface.Textures.TextureWraps
         int Width { get; }
         int Height { get; }
         Vector2 Size => new(Width, Height);
+    }
+}
+
+namespace Dalamud.Interface.Textures
+{
+    public readonly record struct RawImageSpecification(int Width, int Height, int Pitch, int DxgiFormat)
+    {
+        public static RawImageSpecification Rgba32(int width, int height) => new(width, height, width * 4, 28);
+    }
+
+    /// <summary>A texture made from raw pixels: its size, no image.</summary>
+    public sealed class RawTextureWrap(int width, int height) : TextureWraps.IDalamudTextureWrap
+    {
+        public Dalamud.Bindings.ImGui.ImTextureID Handle => default;
+        public int Width => width;
+        public int Height => height;
+
+        public void Dispose()
+        {
+        }
     }
 }

@@ -5,6 +5,8 @@ using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Game.ClientState.Party;
 using Dalamud.Game.Command;
 using Dalamud.Game.NativeWrapper;
+using Dalamud.Interface.Textures;
+using Dalamud.Interface.Textures.TextureWraps;
 using Lumina.Excel;
 
 namespace Dalamud.Plugin.Services
@@ -89,6 +91,9 @@ namespace Dalamud.Plugin.Services
 
     public interface ITextureProvider
     {
+        /// <summary>A texture from raw pixels; the host keeps only its size.</summary>
+        IDalamudTextureWrap CreateFromRaw(RawImageSpecification specs, ReadOnlySpan<byte> bytes, string? debugName = null)
+            => new RawTextureWrap(specs.Width, specs.Height);
     }
 
     public interface IAddonLifecycle

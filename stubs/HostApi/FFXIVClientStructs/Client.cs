@@ -1,5 +1,7 @@
 // Stands in for FFXIVClientStructs' client structs: UIModule (chat box entry), RaptureAtkUnitManager (the loaded game
-// windows), Utf8String, Pointer, and the game namespaces the plugin imports.
+// windows), the party list window and the HUD agent's party members, Utf8String, Pointer, and the game namespaces
+// the plugin imports.
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using FFXIVClientStructs.FFXIV.Client.System.String;
@@ -39,6 +41,56 @@ namespace FFXIVClientStructs.FFXIV.Client.UI
                 _instance = (RaptureAtkUnitManager*)NativeMemory.AllocZeroed((nuint)sizeof(RaptureAtkUnitManager));
             return _instance;
         }
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.UI
+{
+    /// <summary>The game's party list window (`_PartyList`): one member component per slot.</summary>
+    public struct AddonPartyList
+    {
+        public FFXIVClientStructs.FFXIV.Component.GUI.AtkUnitBase AtkUnitBase;
+        public short MemberCount;
+        public PartyListMembers PartyMembers;
+    }
+
+    [InlineArray(8)]
+    public struct PartyListMembers
+    {
+        private PartyListMemberStruct _element;
+    }
+
+    public unsafe struct PartyListMemberStruct
+    {
+        public FFXIVClientStructs.FFXIV.Component.GUI.AtkComponentBase* PartyMemberComponent;
+    }
+}
+
+namespace FFXIVClientStructs.FFXIV.Client.UI.Agent
+{
+    /// <summary>The HUD agent: the party members in party-list order, read from the host's game state.</summary>
+    public unsafe struct AgentHUD
+    {
+        private static AgentHUD* _instance;
+
+        public static AgentHUD* Instance()
+        {
+            if (_instance == null)
+                _instance = (AgentHUD*)NativeMemory.AllocZeroed((nuint)sizeof(AgentHUD));
+            return _instance;
+        }
+
+        public short PartyMemberCount => (short)GameState.Current.PartyMembers.Count;
+
+        public HudPartyMember[] PartyMembers => GameState.Current.PartyMembers
+            .Select((m, i) => new HudPartyMember { EntityId = m.EntityId, Index = (byte)i, NameString = m.Name }).ToArray();
+    }
+
+    public struct HudPartyMember
+    {
+        public uint EntityId;
+        public byte Index;
+        public string NameString;
     }
 }
 

@@ -1,7 +1,8 @@
 // Stands in for the game's own memory behind FFXIVClientStructs: a settable state object the host fills in
-// (the game windows that exist, what the chat box does with a typed line, the player's level and stats).
+// (the game windows that exist, the party list's members, what the chat box does with a typed line, the player's level and stats).
 using System.Runtime.InteropServices;
 using System.Text;
+using FFXIVClientStructs.FFXIV.Client.UI;
 using FFXIVClientStructs.FFXIV.Component.GUI;
 
 namespace FFXIVClientStructs;
@@ -14,6 +15,9 @@ public sealed unsafe class GameState
 
     /// <summary>What the game does with a line typed into the chat box.</summary>
     public Action<string>? ChatBoxEntry { get; set; }
+
+    /// <summary>The party as the party list shows it, one slot each: the local player first.</summary>
+    public List<(string Name, uint EntityId)> PartyMembers { get; } = new();
 
     public int Level { get; set; } = 100;
     public int CriticalHit { get; set; } = 3000;
@@ -33,7 +37,8 @@ public sealed unsafe class GameState
         {
             if (_addons.TryGetValue(name, out var existing))
                 return existing;
-            var addon = (AtkUnitBase*)NativeMemory.AllocZeroed((nuint)sizeof(AtkUnitBase));
+            var isPartyList = name == "_PartyList";
+            var addon = (AtkUnitBase*)NativeMemory.AllocZeroed((nuint)(isPartyList ? sizeof(AddonPartyList) : sizeof(AtkUnitBase)));
             var bytes = Encoding.UTF8.GetBytes(name);
             for (var i = 0; i < Math.Min(bytes.Length, 31); i++)
                 addon->Name[i] = bytes[i];
@@ -42,6 +47,8 @@ public sealed unsafe class GameState
             addon->RootNode = (AtkResNode*)NativeMemory.AllocZeroed((nuint)sizeof(AtkResNode));
             addon->RootNode->Width = 400;
             addon->RootNode->Height = 300;
+            if (isPartyList)
+                AddPartySlots((AddonPartyList*)addon);
             _addons[name] = (nint)addon;
             return (nint)addon;
         }
@@ -53,9 +60,35 @@ public sealed unsafe class GameState
         {
             if (_addons.Remove(name, out var addon))
             {
+                if (name == "_PartyList")
+                    FreePartySlots((AddonPartyList*)addon);
                 NativeMemory.Free(((AtkUnitBase*)addon)->RootNode);
                 NativeMemory.Free((void*)addon);
             }
+        }
+    }
+
+    /// <summary>One member component per party member, stacked 40 pixels apart.</summary>
+    private void AddPartySlots(AddonPartyList* partyList)
+    {
+        partyList->MemberCount = (short)Math.Min(PartyMembers.Count, 8);
+        for (var i = 0; i < partyList->MemberCount; i++)
+        {
+            var component = (AtkComponentBase*)NativeMemory.AllocZeroed((nuint)sizeof(AtkComponentBase));
+            component->OwnerNode = (AtkComponentNode*)NativeMemory.AllocZeroed((nuint)sizeof(AtkComponentNode));
+            component->OwnerNode->AtkResNode.Y = 40 * i;
+            component->OwnerNode->AtkResNode.Width = 300;
+            component->OwnerNode->AtkResNode.Height = 40;
+            partyList->PartyMembers[i].PartyMemberComponent = component;
+        }
+    }
+
+    private static void FreePartySlots(AddonPartyList* partyList)
+    {
+        for (var i = 0; i < partyList->MemberCount; i++)
+        {
+            NativeMemory.Free(partyList->PartyMembers[i].PartyMemberComponent->OwnerNode);
+            NativeMemory.Free(partyList->PartyMembers[i].PartyMemberComponent);
         }
     }
 

@@ -1,5 +1,5 @@
 // Stands in for FFXIVClientStructs' UI component structs (FFXIV.Component.GUI): game windows (AtkUnitBase),
-// event types and data, the loaded-windows list, and the text/node enums the plugin's native nodes use.
+// components, event types and data, the loaded-windows list, and the text/node enums the plugin's native nodes use.
 using System.Text;
 using FFXIVClientStructs.Interop;
 
@@ -13,6 +13,11 @@ public unsafe struct AtkUnitBase
     public float Scale;
     public bool IsVisible;
     public AtkResNode* RootNode;
+
+    /// <summary>Makes the game re-read the window's collision nodes; nothing to do here.</summary>
+    public void UpdateCollisionNodeList(bool clearFocus)
+    {
+    }
 
     public string NameString
     {
@@ -32,6 +37,18 @@ public struct AtkResNode
 {
     public ushort Width;
     public ushort Height;
+    public float X;
+    public float Y;
+}
+
+public struct AtkComponentNode
+{
+    public AtkResNode AtkResNode;
+}
+
+public unsafe struct AtkComponentBase
+{
+    public AtkComponentNode* OwnerNode;
 }
 
 public struct AtkUnitManager

@@ -44,6 +44,14 @@ namespace KamiToolKit.Nodes
         public Vector3 MultiplyColor { get; set; } = new(100);
         public bool ShowClickableCursor { get; set; }
 
+        /// <summary>The tooltip text, and whether the game shows it now.</summary>
+        public ReadOnlySeString? Tooltip { get; set; }
+        public bool TooltipShown { get; private set; }
+
+        public void ShowTooltip() => TooltipShown = Tooltip != null;
+
+        public void HideTooltip() => TooltipShown = false;
+
         /// <summary>The nodes attached to the named game window (e.g. labels on `_PartyList`), for `:native`.</summary>
         public static IReadOnlyDictionary<string, List<NodeBase>> AttachedToGameWindows
         {
