@@ -60,6 +60,7 @@ public sealed class Host : IDisposable
             var (name, job) = (member.Split(':')[0], member.Split(':').ElementAtOrDefault(1) ?? "ADV");
             var jobId = jobs.FirstOrDefault(j => j.Abbreviation.ExtractText().Equals(job, StringComparison.OrdinalIgnoreCase)).RowId;
             _characters.Add(new Character(name, 0x10FF0001u + (uint)_characters.Count, jobId, (byte)(_characters.Count == 0 ? stats[0] : 100)));
+            GameState.Current.PartyMembers.Add((name, _characters[^1].EntityId));
         }
 
         var pluginAssembly = typeof(RentaRia.Configuration).Assembly;
