@@ -63,6 +63,8 @@ public class LogParsingTests
         // Damage: the local player's hits go under "YOU", the others under their names.
         Assert.False(_encounter.AbilityBreakdowns.ContainsKey("Aria Tide"));
         Assert.Equal(12880 + 13100 + 12650, _encounter.AbilityBreakdowns["YOU"].Abilities["1F"].TotalDamage);
+        // Amounts with the 0x40 flag carry a third byte (11EC4001 is 70,123): the total matches IINACT's.
+        Assert.Equal(434803, _encounter.AbilityBreakdowns["YOU"].Abilities.Values.Sum(a => a.TotalDamage));
         Assert.Equal(293750, _encounter.AbilityBreakdowns["Kai Storm"].Abilities.Values.Sum(a => a.TotalDamage));
         Assert.Equal(190850, _encounter.AbilityBreakdowns["Ifrit"].Abilities.Values.Sum(a => a.TotalDamage));
 

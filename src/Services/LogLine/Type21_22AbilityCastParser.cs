@@ -305,8 +305,8 @@ public class Type21_22AbilityCastParser {
         var isCritHeal = (value & 0x4000) != 0;
 
         if (isCritHeal) {
-            // Extended: value = byte3(lowest) + byte1(highest) + byte2(middle)
-            return (b3 << 16) | (b1 << 8) | b2;
+            // Extended: value = byte3(lowest), byte1, then byte2 less byte3
+            return (b3 << 16) | (b1 << 8) | ((b2 - b3) & 0xFF);
         } else {
             // Normal: value = 2 bytes
             return (b1 << 8) | b2;

@@ -161,7 +161,7 @@ public class Type38_39HpParser
     /// </summary>
     private void AttributeShieldToRecentCast(string targetId, string targetName, long shieldHp)
     {
-        var now = DateTime.UtcNow;
+        var now = DateTime.Now;
         var targetKey = !string.IsNullOrEmpty(targetName)
             ? _context.NamingHelper.GetCombatantKey(targetName)
             : targetId; // Fallback to ID if name not available
