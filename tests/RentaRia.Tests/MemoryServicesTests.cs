@@ -1,6 +1,7 @@
 using System.Collections;
 using Dalamud.Game.Addon.Lifecycle;
 using Dalamud.Game.Addon.Lifecycle.AddonArgTypes;
+using Dalamud.Game.ClientState.Conditions;
 using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
@@ -12,6 +13,8 @@ using FFXIVClientStructs;
 using FFXIVClientStructs.FFXIV.Client.Game.Character;
 using Lumina.Excel;
 using ClassJob = Lumina.Excel.Sheets.ClassJob;
+using RentaRia.Services;
+using RentaRia.Services.LogLine;
 using RentaRia.Services.Memory;
 using Xunit;
 using Status = Dalamud.Game.ClientState.Statuses.Status;
@@ -74,6 +77,47 @@ public class MemoryServicesTests
         Assert.Equal(new[] { ("0030", (ushort)4650, "YOU", true) }, mine.Select(e => (e.StatusIdHex, e.Param, e.SourceKey, e.SourceIsPlayer)));
         Assert.True(service.TryGetStatusesOn("4000A1B2", out var onIfrit));
         Assert.Equal(new[] { ("0F1F", "", false), ("0759", "Mira Solis", true) }, onIfrit.Select(e => (e.StatusIdHex, e.SourceKey, e.SourceIsPlayer)));
+    }
+
+    [Fact]
+    public void CombatStartOpensSynthesizedIntervalsForPrePullStatusesAndClosesThemWhenGone()
+    {
+        var (me, mira, _) = Party();
+        me.Statuses.Add(new Status(48, 4650, me.EntityId));   // food eaten before the pull: no 26 line
+        me.Statuses.Add(new Status(0x756, 0, mira.EntityId)); // Divination, announced by its 26 line
+        var config = new RentaRia.Configuration();
+        var log = new FakeLog();
+        var objects = new FakeObjectTable(me, mira);
+        var framework = new FakeFramework();
+        var condition = new FakeCondition();
+        var ws = new IinactWebSocketService(config, log, Path.GetTempPath(), null!, objects, null!);
+        var context = ws.LogParsingContext;
+        var service = new StatusSnapshotService(framework, objects, config, log);
+        ws.SetStatusSnapshotService(service);
+        service.SetReconciler(new StatusIntervalReconciler(context, service, condition, new FakeData(), log));
+        context.NamingHelper.CachedPlayerName = "Aria Tide";
+        new Type26_30StatusParser(config, log, context).Parse(
+            "26|2025-06-01T20:00:06.02+00:00|756|Divination|20.00|10FF0002|Mira Solis|10FF0001|Aria Tide|00|210000|118000|0".Split('|'));
+        var encounter = context.CurrentEncounter;
+
+        framework.Tick();
+        Assert.Single(encounter.StatusIntervals);
+        condition.InCombat = true;
+        framework.Tick();
+        var food = encounter.OpenStatusIntervals[("0030", "10FF0001")];
+        Assert.Equal(("Well Fed", "YOU", "YOU", true, (DateTime?)null), (food.StatusName, food.SourceKey, food.TargetKey, food.Synthesized, food.RemovedAt));
+        Assert.False(encounter.OpenStatusIntervals[("0756", "10FF0001")].Synthesized);
+        Assert.Equal(2, encounter.StatusIntervals.Count);
+
+        // The meter resets its encounter after the pull; the food is still up, so its interval comes back.
+        encounter.Clear();
+        framework.Tick();
+        Assert.Same(food, Assert.Single(encounter.StatusIntervals));
+
+        me.Statuses.RemoveAll(st => st.StatusId == 48);
+        framework.Tick();
+        Assert.NotNull(food.RemovedAt);
+        Assert.Empty(encounter.OpenStatusIntervals);
     }
 
     [Fact]
@@ -187,6 +231,12 @@ public class MemoryServicesTests
         public void RegisterListener(AddonEvent eventType, string addonName, IAddonLifecycle.AddonEventDelegate handler) => _listeners.Add((eventType, addonName, handler));
         public void UnregisterListener(AddonEvent eventType, string addonName, IAddonLifecycle.AddonEventDelegate? handler = null) => _listeners.RemoveAll(l => l.Type == eventType && l.Name == addonName);
         public void Fire(AddonEvent type, string name) => _listeners.Where(l => l.Type == type && l.Name == name).ToList().ForEach(l => l.Handler(type, new AddonArgs(name, 0)));
+    }
+
+    private sealed class FakeCondition : ICondition
+    {
+        public bool InCombat;
+        public bool this[ConditionFlag flag] => flag == ConditionFlag.InCombat && InCombat;
     }
 
     internal sealed class FakeData : IDataManager

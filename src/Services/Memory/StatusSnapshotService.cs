@@ -10,7 +10,8 @@ namespace RentaRia.Services.Memory;
 /// <summary>
 /// Snapshots the statuses on the battle characters of the object table every framework tick,
 /// keyed by upper-case 8-digit hex entity id (the id form of the log lines). The snapshot is
-/// swapped in whole, so the log-parsing thread always reads a complete one.
+/// swapped in whole, so the log-parsing thread always reads a complete one. At the InCombat rising
+/// edge it hands the snapshot to its <see cref="StatusIntervalReconciler"/>.
 /// </summary>
 public sealed class StatusSnapshotService : IDisposable
 {
@@ -29,7 +30,9 @@ public sealed class StatusSnapshotService : IDisposable
     private readonly IObjectTable _objectTable;
     private readonly Configuration _config;
     private readonly IPluginLog _log;
+    private StatusIntervalReconciler? _reconciler;
     private volatile Snapshot? _snapshot;
+    private bool _wasInCombat;
 
     public StatusSnapshotService(IFramework framework, IObjectTable objectTable, Configuration config, IPluginLog log)
     {
@@ -42,6 +45,11 @@ public sealed class StatusSnapshotService : IDisposable
 
     /// <summary>Time since the last snapshot; <see cref="TimeSpan.MaxValue"/> before the first.</summary>
     public TimeSpan SnapshotAge => _snapshot is { } snapshot ? DateTime.Now - snapshot.TakenAt : TimeSpan.MaxValue;
+
+    public void SetReconciler(StatusIntervalReconciler reconciler)
+    {
+        _reconciler = reconciler;
+    }
 
     /// <summary>The statuses the last snapshot saw on the character with this upper-case hex entity id.</summary>
     public bool TryGetStatusesOn(string entityIdHex, out IEnumerable<StatusSnapshotEntry> statuses)
@@ -58,7 +66,24 @@ public sealed class StatusSnapshotService : IDisposable
 
     private void OnFrameworkUpdate(IFramework framework)
     {
-        _snapshot = TakeSnapshot();
+        var snapshot = TakeSnapshot();
+        _snapshot = snapshot;
+
+        var reconciler = _reconciler;
+        if (reconciler == null)
+            return;
+
+        // At the InCombat rising edge the reconciler opens intervals for the statuses already up.
+        var inCombat = reconciler.IsInCombat;
+        if (inCombat && !_wasInCombat)
+        {
+            if (_config.DebugMode)
+                _log.Info($"[STATUS-SNAPSHOT] Combat start: {snapshot.Statuses.Count} characters in the snapshot");
+            reconciler.OnCombatStart(snapshot);
+        }
+        _wasInCombat = inCombat;
+
+        reconciler.Reconcile(snapshot);
     }
 
     private Snapshot TakeSnapshot()
