@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Numerics;
 using Dalamud.Bindings.ImGui;
@@ -95,7 +94,7 @@ public partial class MainWindow
         var data = entry.EncounterData;
         return entry.IsOverall
             ? $"{data.Title} - {entry.ZoneName} ({entry.EncounterCount})"
-            : $"{data.Title} ({data.Duration}) {data.StartTime.ToString("HH:mm", CultureInfo.InvariantCulture)}";
+            : $"{data.Title} ({data.Duration})";
     }
 
     private void DrawTable(MeterViewModel vm, ref bool first)

@@ -1,0 +1,199 @@
+using DalamudHost;
+using Newtonsoft.Json;
+using RentaRia.Services.Blacklist;
+using Xunit;
+
+namespace RentaRia.Tests;
+
+public class MainWindowTests
+{
+    private static readonly string Session = Path.Combine(AppContext.BaseDirectory, "sessions", "ifrit-sample.jsonl");
+
+    // The session's fight is over (and saved to history) after about 2.8 s at speed 10.
+    private const string AfterFight = ":wait 3.5";
+
+    /// <summary>A host whose plugin starts with this configuration (ImGui render mode unless set otherwise).</summary>
+    private static Host Start(Action<Configuration>? configure = null, string? session = null, string? configDir = null)
+    {
+        configDir ??= Directory.CreateTempSubdirectory("rentaria-main").FullName;
+        var config = new Configuration { EnableSpellBreakdown = true };
+        configure?.Invoke(config);
+        File.WriteAllText(Path.Combine(configDir, "RentaRia.json"), JsonConvert.SerializeObject(config, new JsonSerializerSettings
+        {
+            TypeNameHandling = TypeNameHandling.Objects,
+            TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
+        }));
+        var args = new List<string> { "--config-dir", configDir, "--speed", "10" };
+        if (session != "")
+            args.AddRange(new[] { "--session", session ?? Session });
+        return new Host(args.ToArray());
+    }
+
+    private static Configuration ConfigOf(Host host) => ((Plugin)host.Plugin!).Configuration;
+
+    private static void Change(Host host, Action<Configuration> change)
+    {
+        change(ConfigOf(host));
+        ((Plugin)host.Plugin!).SaveConfiguration();
+    }
+
+    private static string Row(string frame, string name) => frame.Split('\n').First(l => l.Contains(name));
+
+    [Fact]
+    public void TheMeterShowsTheLiveFightAndItsTablesFollowTheCommands()
+    {
+        using var host = Start();
+        host.Execute(":wait 1.6");
+        var during = host.Execute(":frame");
+        Assert.Contains("== RentaRia", during);
+        Assert.Contains("Aria Tide", during);
+        Assert.Contains("Kai Storm", during);
+
+        host.Execute(AfterFight);
+        var after = host.Execute(":frame");
+        Assert.Contains("Ifrit - The Bowl of Embers | 00:20 | Connected", after);
+        Assert.Contains("Job | Name | DPS | Damage | D% | C.Hit | Deaths", after);
+        // "YOU" is shown by name; DPS, damage, damage share, crit rate and deaths of the fight, best first.
+        Assert.Contains("| Aria Tide | 21.7K | 435K | 50.5% | 31.0% | 0", after);
+        Assert.Contains("| Kai Storm | 15.5K | 310K | 36.0% | 7.0% | 1", after);
+        Assert.True(after.IndexOf("| Aria Tide", StringComparison.Ordinal) < after.IndexOf("| Kai Storm", StringComparison.Ordinal));
+        Assert.True(after.IndexOf("| Kai Storm", StringComparison.Ordinal) < after.IndexOf("| Mira Solis", StringComparison.Ordinal));
+        Assert.Contains("Job | Name | HPS | Healed | H% | OV.H% | Deaths", after);
+        Assert.DoesNotContain("DTPS", after);
+
+        host.Execute("/brarerex disable hps");
+        host.Execute("/brarerex enable dt");
+        var tables = host.Execute(":frame");
+        Assert.DoesNotContain("| HPS |", tables);
+        Assert.Contains("Job | Name | DTPS | Dmg Taken | Deaths", tables);
+        // Two damage-taken rows by default: the most damage taken first.
+        Assert.True(tables.IndexOf("| Kai Storm | 5.7K | 113K", StringComparison.Ordinal)
+                    < tables.IndexOf("| Aria Tide | 3.9K | 77.6K", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void StartHiddenToggleAndAutoHideHideTheMeter()
+    {
+        using var host = Start(c =>
+        {
+            c.StartHidden = true;
+            c.AutoHide = true;
+            c.AutoHideTime = 1;
+        });
+        Assert.DoesNotContain("== RentaRia", host.Execute(":frame"));
+
+        host.Execute(":wait 1.6");
+        Assert.Contains("== RentaRia", host.Execute(":frame"));
+        host.Execute("/brarerex");
+        Assert.DoesNotContain("== RentaRia", host.Execute(":frame"));
+        host.Execute("/brarerex");
+        Assert.Contains("== RentaRia", host.Execute(":frame"));
+
+        // Combat ends at 2.3 s; one second later the meter hides itself.
+        host.Execute(":wait 3");
+        Assert.DoesNotContain("== RentaRia", host.Execute(":frame"));
+        host.Execute("/brarerex");
+        Assert.Contains("== RentaRia", host.Execute(":frame"));
+    }
+
+    [Fact]
+    public void APickedHistoryEntryReplacesTheLiveFight()
+    {
+        var dir = Directory.CreateTempSubdirectory("rentaria-main").FullName;
+        using (var first = Start(c => c.ShowHistory = true, configDir: dir))
+            first.Execute(AfterFight);
+
+        // A new start with no fight: the saved fight can be picked, and "Live" returns to the (empty) live data.
+        using var host = Start(c => c.ShowHistory = true, session: "", configDir: dir);
+        var live = host.Execute(":frame");
+        Assert.Contains("History: Live", live);
+        Assert.DoesNotContain("Aria Tide", live);
+
+        host.Execute(":set History Ifrit (00:20)");
+        var picked = host.Execute(":frame");
+        Assert.Contains("History: Ifrit (00:20)", picked);
+        Assert.Contains("Ifrit - The Bowl of Embers | 00:20", picked);
+        Assert.Contains("| Aria Tide | 21.7K | 435K", picked);
+
+        host.Execute(":set History Live");
+        Assert.DoesNotContain("Aria Tide", host.Execute(":frame"));
+    }
+
+    [Fact]
+    public void ADeathsCellOpensTheDeathRecapAndARowTheBreakdown()
+    {
+        using var host = Start();
+        host.Execute(AfterFight);
+
+        host.Execute(":click 1"); // Kai Storm's deaths cell
+        var recap = host.Execute(":frame");
+        Assert.Contains("== Death Recap", recap);
+        Assert.Contains("Kai Storm - 1 death (Ifrit)", recap);
+        Assert.Contains("] Killed by Ifrit - ", recap);
+        Assert.Contains("Time | Source | Ability | Amount | HP", recap);
+
+        Assert.Equal("", host.Execute(":click Mira Solis"));
+        Assert.Contains("Mira Solis", host.Execute(":frame").Split("== RentaRia")[0]);
+    }
+
+    [Fact]
+    public void RowsFollowSortFiltersRowCapBlacklistAndMergePets()
+    {
+        var session = Path.Combine(Directory.CreateTempSubdirectory("rentaria-main").FullName, "pets.jsonl");
+        static string Combatant(string name, string job, long damage) =>
+            $"\"{name}\":{{\"name\":\"{name}\",\"Job\":\"{job}\",\"encdps\":\"{damage / 10}\",\"damage\":\"{damage}\",\"deaths\":\"0\"}}";
+        File.WriteAllLines(session, new[]
+        {
+            "{\"t\":0,\"inCombat\":true,\"msg\":{\"type\":\"CombatData\",\"Encounter\":{\"title\":\"Dummy\",\"duration\":\"00:10\",\"DURATION\":\"10\"," +
+            "\"damage\":\"26000\",\"CurrentZoneName\":\"Somewhere\"},\"Combatant\":{" + string.Join(",",
+                Combatant("YOU", "War", 10000), Combatant("Mira Solis", "Ast", 3000), Combatant("Eos (Mira Solis)", "", 5000),
+                Combatant("Kai Storm", "Blm", 7000), Combatant("Helper", "", 1000)) + "},\"isActive\":\"true\"}}",
+        });
+
+        using var host = Start(c =>
+        {
+            c.DpsColumns = new() { Configuration.CreateLegacyColumnDef("name"), Configuration.CreateLegacyColumnDef("mergedDamage") };
+            c.DpsSortColumn = "mergedDamage";
+            c.ShowHpsTable = false;
+        }, session);
+        host.Execute(":wait 0.5");
+
+        // The pet's damage counts in its owner's row; the job-less helper is filtered out.
+        var frame = host.Execute(":frame");
+        Assert.Contains("| Aria Tide | 10K", frame);
+        Assert.Contains("| Mira Solis | 8K", frame);
+        Assert.DoesNotContain("Eos", frame);
+        Assert.DoesNotContain("Helper", frame);
+        Assert.True(frame.IndexOf("Mira Solis", StringComparison.Ordinal) < frame.IndexOf("Kai Storm", StringComparison.Ordinal));
+
+        Change(host, c =>
+        {
+            c.SortAscending = true;
+            c.MaxDpsRows = 2;
+        });
+        frame = host.Execute(":frame");
+        Assert.True(frame.IndexOf("Kai Storm", StringComparison.Ordinal) < frame.IndexOf("Mira Solis", StringComparison.Ordinal));
+        Assert.DoesNotContain("Aria Tide", frame);
+
+        Change(host, c =>
+        {
+            c.SortAscending = false;
+            c.MaxDpsRows = 4;
+            c.DpsShowHealers = false;
+            c.FilterUnknowns = false;
+        });
+        frame = host.Execute(":frame");
+        Assert.DoesNotContain("Mira Solis", frame);
+        Assert.Contains("| Helper | 1K", frame);
+        Assert.Contains("| Kai Storm | 7K", frame);
+    }
+
+    [Fact]
+    public void ABlacklistedAbilityLeavesTheRows()
+    {
+        using var host = Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DC4", AbilityName = "Fell Cleave" }));
+        host.Execute(AfterFight);
+        var row = Row(host.Execute(":frame"), "| Aria Tide");
+        Assert.DoesNotContain("435K", row);
+    }
+}
