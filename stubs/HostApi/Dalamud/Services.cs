@@ -1,10 +1,14 @@
 // Stands in for Dalamud's injected services (Dalamud.Plugin.Services); the host program implements them.
+using Dalamud.Game.Addon.Lifecycle;
+using Dalamud.Game.Addon.Lifecycle.AddonArgTypes;
 using Dalamud.Game.ClientState.Conditions;
 using Dalamud.Game.ClientState.Objects.SubKinds;
 using Dalamud.Game.ClientState.Objects.Types;
 using Dalamud.Game.ClientState.Party;
 using Dalamud.Game.Command;
 using Dalamud.Game.NativeWrapper;
+using Dalamud.Interface.Textures;
+using Dalamud.Interface.Textures.TextureWraps;
 using Lumina.Excel;
 
 namespace Dalamud.Plugin.Services
@@ -89,10 +93,36 @@ namespace Dalamud.Plugin.Services
 
     public interface ITextureProvider
     {
+        /// <summary>A texture from raw pixels; the host keeps only its size.</summary>
+        IDalamudTextureWrap CreateFromRaw(RawImageSpecification specs, ReadOnlySpan<byte> bytes, string? debugName = null)
+            => new RawTextureWrap(specs.Width, specs.Height);
     }
 
     public interface IAddonLifecycle
     {
+        public delegate void AddonEventDelegate(AddonEvent type, AddonArgs args);
+
+        void RegisterListener(AddonEvent eventType, string addonName, AddonEventDelegate handler);
+        void UnregisterListener(AddonEvent eventType, string addonName, AddonEventDelegate? handler = null);
+    }
+}
+
+namespace Dalamud.Game.Addon.Lifecycle
+{
+    public enum AddonEvent
+    {
+        PreSetup,
+        PostSetup,
+        PreFinalize,
+    }
+}
+
+namespace Dalamud.Game.Addon.Lifecycle.AddonArgTypes
+{
+    public class AddonArgs(string addonName, nint addon)
+    {
+        public string AddonName { get; } = addonName;
+        public nint Addon { get; } = addon;
     }
 }
 
