@@ -141,7 +141,7 @@ public partial class MainWindow
             {
                 if (c > 0)
                     ImGui.TableNextColumn();
-                DrawCell(vm, row, c);
+                DrawCell(vm, row, c, "RentaRiaCell" + vm.Kind + r + "_" + c);
             }
         }
 
@@ -170,74 +170,87 @@ public partial class MainWindow
         }
     }
 
-    private void DrawCell(MeterViewModel vm, MeterRowViewModel row, int index)
+    /// <summary>
+    /// One cell: an invisible button takes the click and the hover; the icon or the text is drawn on the
+    /// window's draw list, so window clipping hides or clips it like the bar.
+    /// </summary>
+    private void DrawCell(MeterViewModel vm, MeterRowViewModel row, int index, string id)
     {
         var column = vm.Columns[index];
-        if (column.Kind == MeterCellKind.Icon)
-        {
-            var size = MathF.Max(1f, MathF.Min(_config.BarHeight - 2f, 20f));
-            var path = Path.Combine(IconDirectory, row.JobKey + ".png");
-            if (_config.ShowJobIcons && row.JobKey.Length > 0 && IconExists(path)
-                && _textureProvider.GetFromFile(path).GetWrapOrDefault() is { } icon)
-                ImGui.Image(icon.Handle, new Vector2(size, size));
-            else
-                ImGui.Dummy(new Vector2(size, size));
-        }
-        else
-        {
-            var text = index < row.CellTexts.Length ? row.CellTexts[index] : "";
-            var runs = index < row.CellRuns.Length ? row.CellRuns[index] : default;
-            var offsetY = (_config.BarHeight - ImGui.GetTextLineHeight()) / 2f;
-            if (offsetY > 0)
-                ImGui.SetCursorPosY(ImGui.GetCursorPosY() + offsetY);
-            if (column.Def.RightAlign && column.Kind == MeterCellKind.Value)
-            {
-                var free = ImGui.GetContentRegionAvail().X - ImGui.CalcTextSize(text).X;
-                if (free > 0)
-                    ImGui.SetCursorPosX(ImGui.GetCursorPosX() + free);
-            }
+        var text = column.Kind == MeterCellKind.Icon || index >= row.CellTexts.Length ? "" : row.CellTexts[index];
+        var pos = ImGui.GetCursorScreenPos();
+        var size = new Vector2(MathF.Max(1f, ImGui.GetContentRegionAvail().X), _config.BarHeight);
+        // "###" keeps the id stable while the value in the label changes.
+        var clicked = ImGui.InvisibleButton(text + "###" + id, size);
+        var hovered = ImGui.IsItemHovered();
 
-            if (runs.HasRuns)
-            {
-                for (var i = 0; i < runs.Count; i++)
-                {
-                    if (i > 0)
-                        ImGui.SameLine(0, 0);
-                    var run = runs.Runs![i];
-                    DrawOutline(run.Text);
-                    ImGui.TextColored(run.Color == TagColors.None ? new Vector4(1, 1, 1, 1) : TagColors.ToVector4(run.Color), run.Text);
-                }
-            }
+        DrawHelper.DrawInWindow(id, pos, size, _clipRectsHelper, _config, drawList =>
+        {
+            if (column.Kind == MeterCellKind.Icon)
+                DrawIcon(drawList, row, pos);
             else
-            {
-                DrawOutline(text);
-                ImGui.TextUnformatted(text);
-            }
-        }
+                DrawText(drawList, column, index < row.CellRuns.Length ? row.CellRuns[index] : default, text, pos, size);
+        });
 
-        if (ImGui.IsItemClicked())
+        if (clicked)
             HandleCellClick(vm.Kind, row, column.Click);
-        else if (_config.ShowTooltips && column.RdpsTooltip && ImGui.IsItemHovered())
+        else if (hovered && _config.ShowTooltips && column.RdpsTooltip)
             ImGui.SetTooltip(RdpsTooltip(row.Combatant));
     }
 
-    /// <summary>TextOutlineStyle: "outline" draws the text dark around it, "shadow" below-right, "none" nothing.</summary>
-    private void DrawOutline(string text)
+    /// <summary>The job icon, when ShowJobIcons is on and the icon set has a file for the job.</summary>
+    private void DrawIcon(ImDrawListPtr drawList, MeterRowViewModel row, Vector2 pos)
     {
+        if (!_config.ShowJobIcons || row.JobKey.Length == 0)
+            return;
+        var path = Path.Combine(IconDirectory, row.JobKey + ".png");
+        if (!IconExists(path) || _textureProvider.GetFromFile(path).GetWrapOrDefault() is not { } icon)
+            return;
+
+        var size = MathF.Max(1f, MathF.Min(_config.BarHeight - 2f, 20f));
+        var min = pos + new Vector2(2f, (_config.BarHeight - size) / 2f);
+        drawList.AddImage(icon.Handle, min, min + new Vector2(size, size));
+    }
+
+    /// <summary>The cell text, centered vertically, right-aligned when the column says so; colored runs side by side.</summary>
+    private void DrawText(ImDrawListPtr drawList, MeterColumnViewModel column, TagRunList runs, string text, Vector2 pos, Vector2 size)
+    {
+        var textSize = ImGui.CalcTextSize(text);
+        var x = pos.X + 2f;
+        if (column.Def.RightAlign && column.Kind == MeterCellKind.Value)
+            x = MathF.Max(x, pos.X + size.X - textSize.X - 2f);
+        var y = pos.Y + MathF.Max(0f, (size.Y - textSize.Y) / 2f);
+        var white = ImGui.GetColorU32(ImGuiCol.Text);
+
+        if (!runs.HasRuns)
+        {
+            DrawOutlinedText(drawList, new Vector2(x, y), text, white);
+            return;
+        }
+        for (var i = 0; i < runs.Count; i++)
+        {
+            var run = runs.Runs![i];
+            DrawOutlinedText(drawList, new Vector2(x, y), run.Text,
+                run.Color == TagColors.None ? white : TagColors.ToImGuiU32(run.Color));
+            x += ImGui.CalcTextSize(run.Text).X;
+        }
+    }
+
+    /// <summary>TextOutlineStyle: "outline" draws the text dark around it, "shadow" below-right, "none" neither.</summary>
+    private void DrawOutlinedText(ImDrawListPtr drawList, Vector2 pos, string text, uint color)
+    {
+        if (text.Length == 0)
+            return;
         var offsets = _config.TextOutlineStyle switch
         {
             "outline" => OutlineOffsets,
             "shadow" => ShadowOffsets,
-            _ => null,
+            _ => Array.Empty<Vector2>(),
         };
-        if (offsets == null || text.Length == 0)
-            return;
-
-        var pos = ImGui.GetCursorScreenPos();
-        var color = ImGui.GetColorU32(new Vector4(0, 0, 0, 0.85f));
-        var drawList = ImGui.GetWindowDrawList();
+        var dark = ImGui.GetColorU32(new Vector4(0f, 0f, 0f, 0.85f));
         foreach (var offset in offsets)
-            drawList.AddText(pos + offset, color, text);
+            drawList.AddText(pos + offset, dark, text);
+        drawList.AddText(pos, color, text);
     }
 
     private string RdpsTooltip(Combatant combatant)

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using DalamudHost;
 using Newtonsoft.Json;
 using RentaRia.Services.Blacklist;
@@ -9,21 +11,25 @@ public class MainWindowTests
 {
     private static readonly string Session = Path.Combine(AppContext.BaseDirectory, "sessions", "ifrit-sample.jsonl");
 
-    // The session's fight is over (and saved to history) after about 2.8 s at speed 10.
-    private const string AfterFight = ":wait 3.5";
+    // At speed 5 the session's fight is over (and saved to history) after about 5 s; its log lines are all parsed.
+    private const string AfterFight = ":wait 5.5";
 
     /// <summary>A host whose plugin starts with this configuration (ImGui render mode unless set otherwise).</summary>
     private static Host Start(Action<Configuration>? configure = null, string? session = null, string? configDir = null)
     {
         configDir ??= Directory.CreateTempSubdirectory("rentaria-main").FullName;
-        var config = new Configuration { EnableSpellBreakdown = true };
+        // Other hosts may run meanwhile: the IINACT stand-in listens on a port of its own.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var config = new Configuration { EnableSpellBreakdown = true, WebSocketPort = ((IPEndPoint)listener.LocalEndpoint).Port };
+        listener.Stop();
         configure?.Invoke(config);
         File.WriteAllText(Path.Combine(configDir, "RentaRia.json"), JsonConvert.SerializeObject(config, new JsonSerializerSettings
         {
             TypeNameHandling = TypeNameHandling.Objects,
             TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
         }));
-        var args = new List<string> { "--config-dir", configDir, "--speed", "10" };
+        var args = new List<string> { "--config-dir", configDir, "--speed", "5" };
         if (session != "")
             args.AddRange(new[] { "--session", session ?? Session });
         return new Host(args.ToArray());
@@ -37,13 +43,11 @@ public class MainWindowTests
         ((Plugin)host.Plugin!).SaveConfiguration();
     }
 
-    private static string Row(string frame, string name) => frame.Split('\n').First(l => l.Contains(name));
-
     [Fact]
     public void TheMeterShowsTheLiveFightAndItsTablesFollowTheCommands()
     {
         using var host = Start();
-        host.Execute(":wait 1.6");
+        host.Execute(":wait 2.5");
         var during = host.Execute(":frame");
         Assert.Contains("== RentaRia", during);
         Assert.Contains("Aria Tide", during);
@@ -52,13 +56,13 @@ public class MainWindowTests
         host.Execute(AfterFight);
         var after = host.Execute(":frame");
         Assert.Contains("Ifrit - The Bowl of Embers | 00:20 | Connected", after);
-        Assert.Contains("Job | Name | DPS | Damage | D% | C.Hit | Deaths", after);
-        // "YOU" is shown by name; DPS, damage, damage share, crit rate and deaths of the fight, best first.
-        Assert.Contains("| Aria Tide | 21.7K | 435K | 50.5% | 31.0% | 0", after);
-        Assert.Contains("| Kai Storm | 15.5K | 310K | 36.0% | 7.0% | 1", after);
+        Assert.Contains("Job | Name | DPS | D% | Damage | C.Hit | Deaths", after);
+        // "YOU" is shown by name; DPS, damage share, damage, crit rate and deaths of the fight, best first.
+        Assert.Contains("| Aria Tide | 21.7K | 50.5% | 435K | 31.0% | 0", after);
+        Assert.Contains("| Kai Storm | 15.5K | 36.0% | 310K | 7.0% | 1", after);
         Assert.True(after.IndexOf("| Aria Tide", StringComparison.Ordinal) < after.IndexOf("| Kai Storm", StringComparison.Ordinal));
         Assert.True(after.IndexOf("| Kai Storm", StringComparison.Ordinal) < after.IndexOf("| Mira Solis", StringComparison.Ordinal));
-        Assert.Contains("Job | Name | HPS | Healed | H% | OV.H% | Deaths", after);
+        Assert.Contains("Job | Name | HPS | H% | Healed | OV.H% | Deaths", after);
         Assert.DoesNotContain("DTPS", after);
 
         host.Execute("/brarerex disable hps");
@@ -66,9 +70,9 @@ public class MainWindowTests
         var tables = host.Execute(":frame");
         Assert.DoesNotContain("| HPS |", tables);
         Assert.Contains("Job | Name | DTPS | Dmg Taken | Deaths", tables);
-        // Two damage-taken rows by default: the most damage taken first.
-        Assert.True(tables.IndexOf("| Kai Storm | 5.7K | 113K", StringComparison.Ordinal)
-                    < tables.IndexOf("| Aria Tide | 3.9K | 77.6K", StringComparison.Ordinal));
+        // Two damage-taken rows by default, the most damage taken first.
+        var kai = tables.IndexOf("| Kai Storm | 5.7K | 113K | 1", StringComparison.Ordinal);
+        Assert.True(kai >= 0 && kai < tables.IndexOf("| Aria Tide | 3.9K | 78K | 0", StringComparison.Ordinal));
     }
 
     [Fact]
@@ -82,15 +86,15 @@ public class MainWindowTests
         });
         Assert.DoesNotContain("== RentaRia", host.Execute(":frame"));
 
-        host.Execute(":wait 1.6");
+        host.Execute(":wait 2.5");
         Assert.Contains("== RentaRia", host.Execute(":frame"));
         host.Execute("/brarerex");
         Assert.DoesNotContain("== RentaRia", host.Execute(":frame"));
         host.Execute("/brarerex");
         Assert.Contains("== RentaRia", host.Execute(":frame"));
 
-        // Combat ends at 2.3 s; one second later the meter hides itself.
-        host.Execute(":wait 3");
+        // Combat ends at 5.1 s; one second later the meter hides itself.
+        host.Execute(":wait 4.5");
         Assert.DoesNotContain("== RentaRia", host.Execute(":frame"));
         host.Execute("/brarerex");
         Assert.Contains("== RentaRia", host.Execute(":frame"));
@@ -113,7 +117,7 @@ public class MainWindowTests
         var picked = host.Execute(":frame");
         Assert.Contains("History: Ifrit (00:20)", picked);
         Assert.Contains("Ifrit - The Bowl of Embers | 00:20", picked);
-        Assert.Contains("| Aria Tide | 21.7K | 435K", picked);
+        Assert.Contains("| Aria Tide | 21.7K | 50.5% | 435K", picked);
 
         host.Execute(":set History Live");
         Assert.DoesNotContain("Aria Tide", host.Execute(":frame"));
@@ -133,7 +137,7 @@ public class MainWindowTests
         Assert.Contains("Time | Source | Ability | Amount | HP", recap);
 
         Assert.Equal("", host.Execute(":click Mira Solis"));
-        Assert.Contains("Mira Solis", host.Execute(":frame").Split("== RentaRia")[0]);
+        Assert.Contains("== Ability Breakdown\nMira Solis (AST)", host.Execute(":frame"));
     }
 
     [Fact]
@@ -160,8 +164,8 @@ public class MainWindowTests
 
         // The pet's damage counts in its owner's row; the job-less helper is filtered out.
         var frame = host.Execute(":frame");
-        Assert.Contains("| Aria Tide | 10K", frame);
-        Assert.Contains("| Mira Solis | 8K", frame);
+        Assert.Contains("Aria Tide | 10K", frame);
+        Assert.Contains("Mira Solis | 8K", frame);
         Assert.DoesNotContain("Eos", frame);
         Assert.DoesNotContain("Helper", frame);
         Assert.True(frame.IndexOf("Mira Solis", StringComparison.Ordinal) < frame.IndexOf("Kai Storm", StringComparison.Ordinal));
@@ -184,16 +188,16 @@ public class MainWindowTests
         });
         frame = host.Execute(":frame");
         Assert.DoesNotContain("Mira Solis", frame);
-        Assert.Contains("| Helper | 1K", frame);
-        Assert.Contains("| Kai Storm | 7K", frame);
+        Assert.Contains("Helper | 1K", frame);
+        Assert.Contains("Kai Storm | 7K", frame);
     }
 
     [Fact]
     public void ABlacklistedAbilityLeavesTheRows()
     {
-        using var host = Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DC4", AbilityName = "Fell Cleave" }));
+        using var host = Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DDD", AbilityName = "Fell Cleave" }));
         host.Execute(AfterFight);
-        var row = Row(host.Execute(":frame"), "| Aria Tide");
-        Assert.DoesNotContain("435K", row);
+        // Fell Cleave's 210,543 damage is gone from the player's row.
+        Assert.Contains("| Aria Tide | 11.2K | 34.5% | 224K |", host.Execute(":frame"));
     }
 }

@@ -1,4 +1,4 @@
-// Stands in for Dalamud's UI builder, managed font atlas, texture wraps and raw image specifications.
+// Stands in for Dalamud's UI builder, managed font atlas, texture wraps (raw and file textures) and raw image specifications.
 using System.Numerics;
 using Dalamud.Bindings.ImGui;
 using Dalamud.Interface.ManagedFontAtlas;
@@ -71,6 +71,18 @@ namespace Dalamud.Interface.Textures
     public readonly record struct RawImageSpecification(int Width, int Height, int Pitch, int DxgiFormat)
     {
         public static RawImageSpecification Rgba32(int width, int height) => new(width, height, width * 4, 28);
+    }
+
+    public interface ISharedImmediateTexture
+    {
+        TextureWraps.IDalamudTextureWrap? GetWrapOrDefault(TextureWraps.IDalamudTextureWrap? defaultWrap = null);
+    }
+
+    /// <summary>A texture of an image file: a sizeless wrap while the file exists, no image.</summary>
+    public sealed class FileTexture(string path) : ISharedImmediateTexture
+    {
+        public TextureWraps.IDalamudTextureWrap? GetWrapOrDefault(TextureWraps.IDalamudTextureWrap? defaultWrap = null)
+            => File.Exists(path) ? new RawTextureWrap(0, 0) : defaultWrap;
     }
 
     /// <summary>A texture made from raw pixels: its size, no image.</summary>

@@ -96,6 +96,9 @@ namespace Dalamud.Plugin.Services
         /// <summary>A texture from raw pixels; the host keeps only its size.</summary>
         IDalamudTextureWrap CreateFromRaw(RawImageSpecification specs, ReadOnlySpan<byte> bytes, string? debugName = null)
             => new RawTextureWrap(specs.Width, specs.Height);
+
+        /// <summary>A texture loaded from an image file; the host loads no image.</summary>
+        ISharedImmediateTexture GetFromFile(string path) => new FileTexture(path);
     }
 
     public interface IAddonLifecycle

@@ -67,6 +67,7 @@ public static partial class ImGui
     private static string? _lastItem;
     private static int _hidden;
     private static string? _comboValue;
+    private static readonly List<(Vector2 Pos, string Text)> DrawnTexts = new();
     private static (bool Open, ImGuiCond Cond)? _nextOpen;
     private static Vector2? _nextWindowPos;
     private static Vector2? _nextWindowSize;
@@ -92,6 +93,7 @@ public static partial class ImGui
         _lastItem = null;
         _hidden = 0;
         _comboValue = null;
+        DrawnTexts.Clear();
     }
 
     private static string Scope(string id) => _window + "/" + string.Join("/", IdStack.Reverse()) + "/" + id;
@@ -117,6 +119,16 @@ public static partial class ImGui
             return;
         }
         ImGuiHost.Lines.Add(text);
+    }
+
+    /// <summary>Draw-list text: the same text drawn again within two pixels (an outline or shadow, or the same text
+    /// clipped into several rectangles) shows once.</summary>
+    internal static void RecordDrawnText(Vector2 pos, string text)
+    {
+        if (DrawnTexts.Any(d => d.Text == text && Math.Abs(d.Pos.X - pos.X) <= 2f && Math.Abs(d.Pos.Y - pos.Y) <= 2f))
+            return;
+        DrawnTexts.Add((pos, text));
+        Record(text);
     }
 
     private static List<string>[] NewRow(TableState table)

@@ -1,4 +1,4 @@
-// Stands in for the pointer and value types of Dalamud.Bindings.ImGui: draw lists (AddText records its text),
+// Stands in for the pointer and value types of Dalamud.Bindings.ImGui: draw lists (AddText records its text, once per spot),
 // the main viewport (1920x1080), fonts, texture ids, style and IO.
 using System.Numerics;
 
@@ -23,8 +23,8 @@ public readonly struct ImDrawListPtr
     public void AddTriangleFilled(Vector2 p1, Vector2 p2, Vector2 p3, uint col) { }
     public void AddImage(ImTextureID textureId, Vector2 min, Vector2 max) { }
     public void AddImage(ImTextureID textureId, Vector2 min, Vector2 max, Vector2 uvMin, Vector2 uvMax, uint col = 0xFFFFFFFF) { }
-    public void AddText(Vector2 pos, uint col, string text) => ImGui.Record(text);
-    public void AddText(ImFontPtr font, float fontSize, Vector2 pos, uint col, string text) => ImGui.Record(text);
+    public void AddText(Vector2 pos, uint col, string text) => ImGui.RecordDrawnText(pos, text);
+    public void AddText(ImFontPtr font, float fontSize, Vector2 pos, uint col, string text) => ImGui.RecordDrawnText(pos, text);
     public void PushClipRect(Vector2 clipRectMin, Vector2 clipRectMax, bool intersectWithCurrentClipRect = false) { }
     public void PopClipRect() { }
 }
