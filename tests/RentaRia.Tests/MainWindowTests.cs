@@ -198,6 +198,9 @@ public class MainWindowTests
         using var host = Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DDD", AbilityName = "Fell Cleave" }));
         host.Execute(AfterFight);
         // Fell Cleave's 210,543 damage is gone from the player's row.
-        Assert.Contains("| Aria Tide | 11.2K | 34.5% | 224K |", host.Execute(":frame"));
+        var frame = host.Execute(":frame");
+        Assert.Contains("| Aria Tide | 11.2K | 34.5% | 224K |", frame);
+        // Healing shares still count shields on both sides: the only healer keeps 100%.
+        Assert.Contains("| Mira Solis | 4.5K | 100.0% |", frame);
     }
 }

@@ -57,7 +57,7 @@ public class EncounterBlacklistFilter
         RemoveFromTimelineEvents(clone);
 
         clone.TotalDamage = clone.Combatants.Values.Sum(c => c.Damage);
-        clone.TotalHealing = clone.Combatants.Values.Sum(c => c.EffHealed);
+        clone.TotalHealing = clone.Combatants.Values.Sum(c => c.EffHealed + c.DamageShield);
 
         if (clone.DurationSeconds > 0)
         {
@@ -71,7 +71,7 @@ public class EncounterBlacklistFilter
                 ? (double)combatant.Damage / clone.TotalDamage * 100
                 : 0;
             combatant.HealedPct = clone.TotalHealing > 0
-                ? (double)combatant.EffHealed / clone.TotalHealing * 100
+                ? (double)(combatant.EffHealed + combatant.DamageShield) / clone.TotalHealing * 100
                 : 0;
             combatant.OverHealPct = combatant.Healed > 0
                 ? (double)combatant.OverHeal / combatant.Healed * 100
