@@ -22,7 +22,8 @@ public class NativeMeterTests
 
     /// <summary>The `:native` lines of one window.</summary>
     private static List<string> Window(string native, string name) =>
-        native.Split('\n').SkipWhile(l => l != "== " + name).Skip(1).TakeWhile(l => !l.StartsWith("== ")).ToList();
+        native.Split('\n', StringSplitOptions.RemoveEmptyEntries).SkipWhile(l => l != "== " + name).Skip(1)
+            .TakeWhile(l => !l.StartsWith("== ")).ToList();
 
     [Fact]
     public void DpsWindowShowsTheFightWithTheHealingTableAndANameClickOpensTheBreakdown()

@@ -20,6 +20,7 @@ internal sealed class NativeMeterWindow : NativeAddon
     private const float Padding = 4f;
     private const float HeaderHeight = 22f;
     private const float ColumnHeaderHeight = 18f;
+    private const float MinStretchWidth = 60f;
     private const uint HeaderFontSize = 14;
     private const uint ColumnHeaderFontSize = 12;
     private const int MaxRenderFailures = 3;
@@ -325,12 +326,15 @@ internal sealed class NativeMeterWindow : NativeAddon
                 stretchCount++;
         }
 
-        var stretchWidth = stretchCount > 0 ? MathF.Max(0f, _style.Width - fixedWidth) / stretchCount : 0f;
+        // too narrow a window shrinks the fixed columns so that each stretching one keeps its minimum
+        var room = MathF.Max(0f, _style.Width - stretchCount * MinStretchWidth);
+        var scale = fixedWidth > room ? room / fixedWidth : 1f;
+        var stretchWidth = stretchCount > 0 ? MathF.Max(0f, _style.Width - fixedWidth * scale) / stretchCount : 0f;
         var cursor = 0f;
         for (var i = 0; i < count; i++)
         {
             x[i] = cursor;
-            w[i] = vm.Columns[i].Def.Width > 0f ? vm.Columns[i].Def.Width : stretchWidth;
+            w[i] = vm.Columns[i].Def.Width > 0f ? vm.Columns[i].Def.Width * scale : stretchWidth;
             cursor += w[i];
         }
 
