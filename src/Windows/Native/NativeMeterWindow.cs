@@ -105,7 +105,7 @@ internal sealed class NativeMeterWindow : NativeAddon
         };
         if (x < 0f || y < 0f)
         {
-            // default: center-right of the screen, the aux windows below the DPS window
+            // default: center-right of the screen, the HPS and damage-taken windows cascaded 40 px lower each
             var screen = ImGui.GetMainViewport().Size;
             var size = Size;
             var offset = _kind switch { MeterTableKind.Hps => 1, MeterTableKind.DamageTaken => 2, _ => 0 } * 40f;
