@@ -277,6 +277,12 @@ public sealed class Host : IDisposable
             case ":examine":
                 Examine(rest);
                 break;
+            case ":openconfig":   // the plugin installer's settings button
+                _uiBuilder.RaiseOpenConfigUi();
+                break;
+            case ":openmain":     // the plugin installer's open button
+                _uiBuilder.RaiseOpenMainUi();
+                break;
             case ":quit":
                 Quit();
                 break;

@@ -1,6 +1,8 @@
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using Dalamud.Interface.Windowing;
 using DalamudHost;
 using Newtonsoft.Json;
 using Xunit;
@@ -79,8 +81,19 @@ public class PluginCommandTests
     public void ConfigAndTheInstallerButtonsOpenTheirWindows()
     {
         using var host = Start(c => c.StartHidden = false);
+        Assert.DoesNotContain("== RentaRia Settings", host.Execute(":frame"));
         host.Execute("/brarerex config");
         Assert.Contains("== RentaRia Settings", host.Execute(":frame"));
+
+        using var other = Start(c => c.StartHidden = false);
+        other.Execute(":openconfig");
+        Assert.Contains("== RentaRia Settings", other.Execute(":frame"));
+
+        // The installer's open button reopens a closed main window at once.
+        var mainWindow = (Window)typeof(Plugin).GetProperty("MainWindow", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(other.Plugin)!;
+        mainWindow.IsOpen = false;
+        other.Execute(":openmain");
+        Assert.True(mainWindow.IsOpen);
     }
 
     [Fact]
