@@ -1,34 +1,13 @@
-using System.Net;
-using System.Net.Sockets;
 using DalamudHost;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace RentaRia.Tests;
 
 public class BreakdownAndSettingsTests
 {
-    private static readonly string Session = Path.Combine(AppContext.BaseDirectory, "sessions", "ifrit-sample.jsonl");
-
     // At speed 5 the session's fight is over and saved after about 5.5 s. The pre-combat buffer of
     // ability lines merges 2 s of wall time after combat starts, so a faster replay loses the breakdown.
     private const string AfterFight = ":wait 6";
-
-    /// <summary>A host in ImGui render mode replaying the sample fight, with its IINACT stand-in on a free port.</summary>
-    private static Host Start(out Configuration config)
-    {
-        var dir = Directory.CreateTempSubdirectory("rentaria-breakdown").FullName;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        File.WriteAllText(Path.Combine(dir, "RentaRia.json"), JsonConvert.SerializeObject(
-            new Configuration { EnableSpellBreakdown = true, WebSocketPort = port },
-            new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple }));
-        var host = new Host("--config-dir", dir, "--speed", "5", "--session", Session);
-        config = ((Plugin)host.Plugin!).Configuration;
-        return host;
-    }
 
     private static string Window(string frame, string name)
     {
@@ -41,7 +20,7 @@ public class BreakdownAndSettingsTests
     [Fact]
     public void ARowClickShowsYourAbilitiesTargetsAndTimeline()
     {
-        using var host = Start(out _);
+        using var host = TestHost.Start();
         host.Execute(AfterFight);
         host.Execute(":click Aria Tide");
         var breakdown = Window(host.Execute(":frame"), "Ability Breakdown");
@@ -64,7 +43,8 @@ public class BreakdownAndSettingsTests
     [Fact]
     public void AHiddenAbilityLeavesEveryTableUntilTheSettingsRemoveIt()
     {
-        using var host = Start(out var config);
+        using var host = TestHost.Start();
+        var config = TestHost.Config(host);
         host.Execute(AfterFight);
         host.Execute(":click Aria Tide");
         // The first hide button is the biggest ability's, Fell Cleave.
@@ -88,7 +68,8 @@ public class BreakdownAndSettingsTests
     [Fact]
     public void SwitchingToWebSocketReconnectsAndTheFightArrivesOverIt()
     {
-        using var host = Start(out var config);
+        using var host = TestHost.Start();
+        var config = TestHost.Config(host);
         host.Execute("/brarerex config");
         Assert.Contains("IINACT IPC: available", host.Execute(":frame"));
         var log = host.Execute(":set \"Connection mode\" websocket");
@@ -103,7 +84,8 @@ public class BreakdownAndSettingsTests
     [Fact]
     public void AColumnAddedOrRemovedInTheSettingsShowsInTheMeter()
     {
-        using var host = Start(out var config);
+        using var host = TestHost.Start();
+        var config = TestHost.Config(host);
         host.Execute("/brarerex config");
         host.Execute(":click Columns");
         host.Execute(":set \"Add DPS column\" Swing");

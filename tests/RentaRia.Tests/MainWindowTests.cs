@@ -1,7 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
 using DalamudHost;
-using Newtonsoft.Json;
 using RentaRia.Services.Blacklist;
 using Xunit;
 
@@ -9,44 +6,19 @@ namespace RentaRia.Tests;
 
 public class MainWindowTests
 {
-    private static readonly string Session = Path.Combine(AppContext.BaseDirectory, "sessions", "ifrit-sample.jsonl");
-
     // At speed 5 the session's fight is over (and saved to history) after about 5 s; its log lines are all parsed.
     private const string AfterFight = ":wait 5.5";
 
-    /// <summary>A host whose plugin starts with this configuration (ImGui render mode unless set otherwise).</summary>
-    private static Host Start(Action<Configuration>? configure = null, string? session = null, string? configDir = null)
-    {
-        configDir ??= Directory.CreateTempSubdirectory("rentaria-main").FullName;
-        // Other hosts may run meanwhile: the IINACT stand-in listens on a port of its own.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var config = new Configuration { EnableSpellBreakdown = true, WebSocketPort = ((IPEndPoint)listener.LocalEndpoint).Port };
-        listener.Stop();
-        configure?.Invoke(config);
-        File.WriteAllText(Path.Combine(configDir, "RentaRia.json"), JsonConvert.SerializeObject(config, new JsonSerializerSettings
-        {
-            TypeNameHandling = TypeNameHandling.Objects,
-            TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
-        }));
-        var args = new List<string> { "--config-dir", configDir, "--speed", "5" };
-        if (session != "")
-            args.AddRange(new[] { "--session", session ?? Session });
-        return new Host(args.ToArray());
-    }
-
-    private static Configuration ConfigOf(Host host) => ((Plugin)host.Plugin!).Configuration;
-
     private static void Change(Host host, Action<Configuration> change)
     {
-        change(ConfigOf(host));
+        change(TestHost.Config(host));
         ((Plugin)host.Plugin!).SaveConfiguration();
     }
 
     [Fact]
     public void TheMeterShowsTheLiveFightAndItsTablesFollowTheCommands()
     {
-        using var host = Start();
+        using var host = TestHost.Start();
         host.Execute(":wait 2.5");
         var during = host.Execute(":frame");
         Assert.Contains("== RentaRia", during);
@@ -78,7 +50,7 @@ public class MainWindowTests
     [Fact]
     public void StartHiddenToggleAndAutoHideHideTheMeter()
     {
-        using var host = Start(c =>
+        using var host = TestHost.Start(c =>
         {
             c.StartHidden = true;
             c.AutoHide = true;
@@ -104,11 +76,11 @@ public class MainWindowTests
     public void APickedHistoryEntryReplacesTheLiveFight()
     {
         var dir = Directory.CreateTempSubdirectory("rentaria-main").FullName;
-        using (var first = Start(c => c.ShowHistory = true, configDir: dir))
+        using (var first = TestHost.Start(c => c.ShowHistory = true, dir))
             first.Execute(AfterFight);
 
         // A new start with no fight: the saved fight can be picked, and "Live" returns to the (empty) live data.
-        using var host = Start(c => c.ShowHistory = true, session: "", configDir: dir);
+        using var host = TestHost.Start(c => c.ShowHistory = true, dir, session: "");
         var live = host.Execute(":frame");
         Assert.Contains("History: Live", live);
         Assert.DoesNotContain("Aria Tide", live);
@@ -126,7 +98,7 @@ public class MainWindowTests
     [Fact]
     public void ADeathsCellOpensTheDeathRecapAndARowTheBreakdown()
     {
-        using var host = Start();
+        using var host = TestHost.Start();
         host.Execute(AfterFight);
 
         host.Execute(":click 1"); // Kai Storm's deaths cell
@@ -154,12 +126,12 @@ public class MainWindowTests
                 Combatant("Kai Storm", "Blm", 7000), Combatant("Helper", "", 1000)) + "},\"isActive\":\"true\"}}",
         });
 
-        using var host = Start(c =>
+        using var host = TestHost.Start(c =>
         {
             c.DpsColumns = new() { Configuration.CreateLegacyColumnDef("name"), Configuration.CreateLegacyColumnDef("mergedDamage") };
             c.DpsSortColumn = "mergedDamage";
             c.ShowHpsTable = false;
-        }, session);
+        }, session: session);
         host.Execute(":wait 0.5");
 
         // The pet's damage counts in its owner's row; the job-less helper is filtered out.
@@ -195,7 +167,7 @@ public class MainWindowTests
     [Fact]
     public void ABlacklistedAbilityLeavesTheRows()
     {
-        using var host = Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DDD", AbilityName = "Fell Cleave" }));
+        using var host = TestHost.Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DDD", AbilityName = "Fell Cleave" }));
         host.Execute(AfterFight);
         // Fell Cleave's 210,543 damage is gone from the player's row.
         var frame = host.Execute(":frame");

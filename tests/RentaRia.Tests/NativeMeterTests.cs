@@ -5,20 +5,16 @@ namespace RentaRia.Tests;
 
 public class NativeMeterTests
 {
-    private static readonly string Session = Path.Combine(AppContext.BaseDirectory, "sessions", "ifrit-sample.jsonl");
-
     /// <summary>A fresh install (native render mode) that logs in and replays the sample fight in about a second.</summary>
     private static Host Start(Action<Configuration>? configure = null)
     {
         var host = new Host("--config-dir", Directory.CreateTempSubdirectory("rr-native").FullName,
-            "--session", Session, "--speed", "25", "--logged-out");
-        configure?.Invoke(Config(host));
+            "--session", TestHost.Session, "--speed", "25", "--logged-out");
+        configure?.Invoke(TestHost.Config(host));
         host.Execute(":login");
         host.Execute(":wait 2");
         return host;
     }
-
-    private static Configuration Config(Host host) => ((Plugin)host.Plugin!).Configuration;
 
     /// <summary>The `:native` lines of one window.</summary>
     private static List<string> Window(string native, string name) =>
@@ -56,7 +52,7 @@ public class NativeMeterTests
     public void RepeatedRenderFailuresFallBackToImGui()
     {
         using var host = Start();
-        var config = Config(host);
+        var config = TestHost.Config(host);
 
         config.IconSet = null!; // the icon directory cannot be built
         var log = host.Execute(":wait 1");
@@ -74,7 +70,7 @@ public class NativeMeterTests
             c.PartyListMeterEnabled = true;
             c.PartyListMeterTemplate = "{encdps}";
         });
-        var config = Config(host);
+        var config = TestHost.Config(host);
 
         var labels = Window(host.Execute(":native"), "_PartyList");
         Assert.Equal(3, labels.Count);

@@ -1,10 +1,7 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Dalamud.Interface.Windowing;
 using DalamudHost;
-using Newtonsoft.Json;
 using Xunit;
 
 namespace RentaRia.Tests;
@@ -12,28 +9,10 @@ namespace RentaRia.Tests;
 /// <summary>The start-up, login, logout, unload and /brarerex jobs, run through the host program's own class.</summary>
 public class PluginCommandTests
 {
-    private static readonly string Session = Path.Combine(AppContext.BaseDirectory, "sessions", "ifrit-sample.jsonl");
-
-    /// <summary>A host in ImGui render mode, its IINACT stand-in replaying the sample fight at speed 5 on a free port.</summary>
-    private static Host Start(Action<Configuration>? configure = null, params string[] args)
-    {
-        var dir = Directory.CreateTempSubdirectory("rentaria-plugin").FullName;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var config = new Configuration { WebSocketPort = ((IPEndPoint)listener.LocalEndpoint).Port, EnableSpellBreakdown = true };
-        listener.Stop();
-        configure?.Invoke(config);
-        File.WriteAllText(Path.Combine(dir, "RentaRia.json"), JsonConvert.SerializeObject(config,
-            new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects, TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple }));
-        return new Host(["--config-dir", dir, "--speed", "5", "--session", Session, .. args]);
-    }
-
-    private static Configuration Config(Host host) => ((Plugin)host.Plugin!).Configuration;
-
     [Fact]
     public void StartUpAndLoginFillTheMeterAndUnloadKeepsTheFightInHistory()
     {
-        var host = Start();
+        var host = TestHost.Start();
         host.Execute(":wait 6");
         var frame = host.Execute(":frame");
 
@@ -52,7 +31,7 @@ public class PluginCommandTests
     [Fact]
     public void LogoutClosesTheMeterAndDisconnects()
     {
-        using var host = Start(c => c.RenderMode = RenderMode.Native);
+        using var host = TestHost.Start(c => c.RenderMode = RenderMode.Native);
         host.Execute(":wait 1");
         Assert.Contains("== RentaRiaDps", host.Execute(":native"));
 
@@ -66,7 +45,7 @@ public class PluginCommandTests
     [Fact]
     public void TheBareCommandHidesAndShowsTheMeter()
     {
-        using var host = Start(c => c.StartHidden = false);
+        using var host = TestHost.Start(c => c.StartHidden = false);
         Assert.Contains("Job | Name | DPS", host.Execute(":frame"));
 
         host.Execute("/brarerex");
@@ -80,12 +59,12 @@ public class PluginCommandTests
     [Fact]
     public void ConfigAndTheInstallerButtonsOpenTheirWindows()
     {
-        using var host = Start(c => c.StartHidden = false);
+        using var host = TestHost.Start(c => c.StartHidden = false);
         Assert.DoesNotContain("== RentaRia Settings", host.Execute(":frame"));
         host.Execute("/brarerex config");
         Assert.Contains("== RentaRia Settings", host.Execute(":frame"));
 
-        using var other = Start(c => c.StartHidden = false);
+        using var other = TestHost.Start(c => c.StartHidden = false);
         other.Execute(":openconfig");
         Assert.Contains("== RentaRia Settings", other.Execute(":frame"));
 
@@ -99,7 +78,7 @@ public class PluginCommandTests
     [Fact]
     public void ConnectAndDisconnectSwitchTheLink()
     {
-        using var host = Start(c => c.StartHidden = false);
+        using var host = TestHost.Start(c => c.StartHidden = false);
         Assert.Contains("| Connected", host.Execute(":frame"));
 
         Assert.Contains("Manually disconnected from IINACT", host.Execute("/brarerex disconnect"));
@@ -112,7 +91,7 @@ public class PluginCommandTests
     [Fact]
     public void EnableDisableAndToggleChooseTheTables()
     {
-        using var host = Start(c => { c.StartHidden = false; c.ShowDamageTakenTable = false; });
+        using var host = TestHost.Start(c => { c.StartHidden = false; c.ShowDamageTakenTable = false; });
 
         host.Execute("/brarerex disable dps");
         host.Execute("/brarerex enable dt");
@@ -120,14 +99,14 @@ public class PluginCommandTests
         Assert.DoesNotContain("Job | Name | DPS", frame);
         Assert.Contains("Job | Name | HPS", frame);
         Assert.Contains("Job | Name | DTPS", frame);
-        Assert.False(Config(host).ShowDpsTable);
+        Assert.False(TestHost.Config(host).ShowDpsTable);
 
         Assert.Contains("[chat] Usage: /brarerex disable dps|hps|dt", host.Execute("/brarerex disable"));
 
         host.Execute("/brarerex toggle");
         frame = host.Execute(":frame");
         Assert.DoesNotContain("Job | Name", frame);
-        Assert.Equal(["hps", "dt"], Config(host).MeterToggleMemory);
+        Assert.Equal(["hps", "dt"], TestHost.Config(host).MeterToggleMemory);
 
         host.Execute("/brarerex toggle");
         frame = host.Execute(":frame");
@@ -139,7 +118,7 @@ public class PluginCommandTests
     [Fact]
     public void HelpAndAnUnknownWordListTheCommandsInChat()
     {
-        using var host = Start();
+        using var host = TestHost.Start();
         var help = host.Execute("/brarerex help");
         Assert.Contains("[chat] Commands:", help);
         Assert.Contains("[chat] /brarerex toggle →", help);
@@ -152,7 +131,7 @@ public class PluginCommandTests
     [Fact]
     public void StatsTestAndExamStatsLogTheCharactersStats()
     {
-        using var host = Start(null, "--stats", "90,2500,1500,2000");
+        using var host = TestHost.Start(args: ["--stats", "90,2500,1500,2000"]);
         host.Execute(":wait 1.1");
         var stats = host.Execute("/brarerex statstest");
         // Level 90: sub 400, div 1900.
@@ -168,7 +147,7 @@ public class PluginCommandTests
     [Fact]
     public void NativeTestSwitchesTheRenderMode()
     {
-        using var host = Start(c => c.StartHidden = false);
+        using var host = TestHost.Start(c => c.StartHidden = false);
         host.Execute("/brarerex nativetest");
         host.Execute(":wait 0.2");
         Assert.Contains("== RentaRiaDps", host.Execute(":native"));
@@ -183,7 +162,7 @@ public class PluginCommandTests
     [Fact]
     public void PartyListTestWritesProbeLabels()
     {
-        using var host = Start();
+        using var host = TestHost.Start();
         host.Execute("/brarerex pltest");
         host.Execute(":wait 0.2");
         Assert.Contains("Kai Storm", host.Execute(":native"));
@@ -196,7 +175,7 @@ public class PluginCommandTests
     [Fact]
     public void EscapeTestLogsTheWindowsAndWatchRepeatsIt()
     {
-        using var host = Start(c => c.RenderMode = RenderMode.Native);
+        using var host = TestHost.Start(c => c.RenderMode = RenderMode.Native);
         host.Execute(":addon SystemMenu on");
         host.Execute(":wait 0.2");
         var esc = host.Execute("/brarerex esctest");
