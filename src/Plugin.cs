@@ -154,6 +154,7 @@ public sealed partial class Plugin : IDalamudPlugin
         MainWindow = new MainWindow(this, CombatDataService, ClipRectsHelper, Log, textureProvider,
             condition, clientState, objectTable, WebSocketService,
             AbilityBreakdownWindow, AbilityBlacklistService, EncounterBlacklistFilter);
+        AbilityBreakdownWindow.FormatName = MainWindow.FormatCombatantName;
 
         PartyListMeterService = new PartyListMeterService(Configuration, PartyListAttachment,
             CombatDataService, MainWindow, Log);
@@ -653,8 +654,11 @@ public sealed partial class Plugin : IDalamudPlugin
 
     private void DrawMainUI()
     {
-        if (ClientState.IsLoggedIn)
-            MainWindow.IsOpen = true;
+        if (!ClientState.IsLoggedIn)
+            return;
+        if (MainWindow.IsMeterHidden)
+            MainWindow.Toggle();
+        MainWindow.IsOpen = true;
     }
 
     private void LoadCustomFont()

@@ -73,6 +73,11 @@ public class PluginCommandTests
         mainWindow.IsOpen = false;
         other.Execute(":openmain");
         Assert.True(mainWindow.IsOpen);
+
+        // ...and brings back a meter that /brarerex hid.
+        other.Execute("/brarerex");
+        other.Execute(":openmain");
+        Assert.Contains("Job | Name | DPS", other.Execute(":frame"));
     }
 
     [Fact]
