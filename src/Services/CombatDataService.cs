@@ -179,7 +179,9 @@ public class CombatDataService : IDisposable
                 _log.Info($"[CombatDataService] Zone changed - saving previous: {_currentEncounter.Title} / {_currentEncounter.ZoneName}");
                 SaveToHistory(_currentEncounter);
             }
-            _currentEncounterSaved = false;
+            // In combat the new zone's fight is still to be saved; out of combat the frozen fight is the previous
+            // zone's, saved by now.
+            _currentEncounterSaved = !isInCombat;
         }
 
         // Reset observation flag when a new encounter begins (combat starts)

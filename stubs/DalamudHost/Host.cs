@@ -303,7 +303,7 @@ public sealed class Host : IDisposable
             var next = frames * FrameSeconds;
             var delay = next - watch.Elapsed.TotalSeconds;
             if (delay > 0)
-                Thread.Sleep(TimeSpan.FromSeconds(Math.Min(delay, seconds - watch.Elapsed.TotalSeconds + 0.001)));
+                Thread.Sleep(TimeSpan.FromSeconds(Math.Max(0, Math.Min(delay, seconds - watch.Elapsed.TotalSeconds + 0.001))));
         }
     }
 
@@ -360,10 +360,17 @@ public sealed class Host : IDisposable
     }
 
     /// <summary>A 26 (status gained) or 30 (status lost) log line the session sends changes that character's status
-    /// list the same way, as in the game.</summary>
+    /// list the same way, as in the game; a 01 line into another zone changes the territory.</summary>
     public void ApplyLogLine(string rawLine)
     {
         var parts = rawLine.Split('|');
+        if (parts.Length > 2 && parts[0] == "01" && ushort.TryParse(parts[2], NumberStyles.HexNumber, null, out var zone)
+            && zone != _clientState.TerritoryType)
+        {
+            _clientState.TerritoryType = zone;
+            _framework.RunOnFrameworkThread(() => _clientState.RaiseTerritoryChanged(zone));
+            return;
+        }
         if (parts.Length < 10 || (parts[0] != "26" && parts[0] != "30")
             || !uint.TryParse(parts[2], NumberStyles.HexNumber, null, out var statusId)
             || !uint.TryParse(parts[7], NumberStyles.HexNumber, null, out var targetId)

@@ -1,4 +1,6 @@
 using DalamudHost;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using RentaRia.Services.Blacklist;
 using Xunit;
 
@@ -93,6 +95,40 @@ public class MainWindowTests
 
         host.Execute(":set History Live");
         Assert.DoesNotContain("Aria Tide", host.Execute(":frame"));
+    }
+
+    [Fact]
+    public void EachFightIsSavedOnceAndAZoneVisitBetweenTwoFightsSplitsTheOverall()
+    {
+        // The sample's CombatData twice (the second fight a second longer) in The Bowl of Embers, a visit to The
+        // Navel between them (01 lines), then a CombatData from The Navel out of combat.
+        var fight = File.ReadLines(TestHost.Session).Select(JObject.Parse).Where(l => (string?)l["msg"]!["type"] == "CombatData").ToList();
+        var lines = fight.Select(l => l.DeepClone()).ToList();
+        foreach (var (t, zone) in new[] { (25.0, "CE|The Navel"), (25.2, "CA|The Bowl of Embers") })
+            lines.Add(JObject.FromObject(new { t, inCombat = false, msg = new { type = "LogLine", rawLine = $"01|2025-06-01T20:00:22.0000000+00:00|{zone}|0" } }));
+        foreach (var l in fight.Select(l => l.DeepClone()))
+        {
+            l["t"] = (double)l["t"]! + 29;
+            if ((double)l["t"]! >= 49)
+                l["msg"]!["Encounter"]!["duration"] = "00:21";
+            lines.Add(l);
+        }
+        var navel = lines[^1].DeepClone();
+        navel["t"] = 54.0;
+        navel["msg"]!["Encounter"]!["CurrentZoneName"] = "The Navel";
+        lines.Add(navel);
+        var session = Path.Combine(Directory.CreateTempSubdirectory("rentaria-main").FullName, "zones.jsonl");
+        File.WriteAllLines(session, lines.Select(l => l.ToString(Formatting.None)));
+
+        foreach (var separate in new[] { false, true })
+        {
+            using var host = TestHost.Start(c => { c.ShowHistory = true; c.SeparateOverallPerZoneVisit = separate; }, session: session);
+            host.Execute(":wait 11.5");
+            Assert.Equal(2, host.Transcript.Split("Added to history: Ifrit (The Bowl of Embers)").Length - 1);
+            // Both fights share one Overall entry unless the zone visit split them.
+            host.Execute(":set History Overall Data - The Bowl of Embers (2)");
+            Assert.Contains(separate ? "History: Live" : "History: Overall Data - The Bowl of Embers (2)", host.Execute(":frame"));
+        }
     }
 
     [Fact]
