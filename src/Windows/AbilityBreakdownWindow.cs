@@ -65,6 +65,8 @@ public partial class AbilityBreakdownWindow : Window, IDisposable
     public IDataManager DataManager { get; set; } = null!;
     public Func<IFontHandle?> FontProvider { get; set; } = null!;
     public ExamineStatsService ExamineStatsService { get; set; } = null!;
+    /// <summary>Names a combatant as the meter does.</summary>
+    public Func<string, string> FormatName { get; set; } = null!;
 
     /// <summary>
     /// Shows one combatant (by combatant key) of the given encounter for one table kind, and opens.
@@ -158,7 +160,7 @@ public partial class AbilityBreakdownWindow : Window, IDisposable
     {
         encounter.Combatants.TryGetValue(_combatantKey, out var combatant);
         var job = string.IsNullOrEmpty(combatant?.Job) ? "" : $" ({combatant.Job})";
-        ImGui.TextUnformatted($"{_combatantKey}{job} - {KindLabel(_kind)} - {encounter.Title} ({encounter.Duration})");
+        ImGui.TextUnformatted($"{FormatName(combatant?.Name ?? _combatantKey)}{job} - {KindLabel(_kind)} - {encounter.Title} ({encounter.Duration})");
 
         if (ExamineStatsService != null && ExamineStatsService.TryGetStatsByName(combatant?.Name ?? _combatantKey, out var stats))
         {
@@ -336,7 +338,7 @@ public partial class AbilityBreakdownWindow : Window, IDisposable
         foreach (var row in rows)
         {
             ImGui.TableNextRow();
-            Cell(row.Name);
+            Cell(FormatName(row.Name));
             Cell(row.Total.ToString("N0"));
             Cell($"{(total > 0 ? (double)row.Total / total * 100d : 0d):F1}%");
             Cell(row.Uses.ToString());
@@ -445,11 +447,11 @@ public partial class AbilityBreakdownWindow : Window, IDisposable
         ImGui.EndTable();
     }
 
-    private static void DeathRow(TimelineDeath death)
+    private void DeathRow(TimelineDeath death)
     {
         ImGui.TableNextRow();
         Cell(FormatMs(death.Ms));
-        Cell($"Death: {death.Ability} by {death.Killer}");
+        Cell($"Death: {death.Ability} by {FormatName(death.Killer)}");
     }
 
     private void DrawTimelineGraph(Encounter encounter, List<TimelineUse> uses)

@@ -25,7 +25,8 @@ public class BreakdownAndSettingsTests
         host.Execute(":click Aria Tide");
         var breakdown = Window(host.Execute(":frame"), "Ability Breakdown");
 
-        Assert.Contains("YOU (WAR) - Damage - Ifrit (00:20)", breakdown);
+        // Named as the meter names the player.
+        Assert.Contains("Aria Tide (WAR) - Damage - Ifrit (00:20)", breakdown);
         Assert.Contains("Ability | Total | Share | Uses | Hits N/C/D/CD | Crit % | DH % | Min | Max | Avg", breakdown);
         // Three crit direct hits: both rates count them.
         Assert.Contains("Fell Cleave | 210,543 | 48.4% | 3 | 0/0/0/3 | 100.0% | 100.0% | 69,880 | 70,540 | 70,181 | [Hide]", breakdown);
