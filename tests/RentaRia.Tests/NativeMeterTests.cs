@@ -37,6 +37,17 @@ public class NativeMeterTests
     }
 
     [Fact]
+    public void AWindowTheGameClosesComesBack()
+    {
+        using var host = Start();
+        host.Execute(":addon RentaRiaDps off");
+        Assert.DoesNotContain("== RentaRiaDps", host.Execute(":native"));
+
+        host.Execute(":wait 2");
+        Assert.Contains(Window(host.Execute(":native"), "RentaRiaDps"), l => l.StartsWith("Aria Tide | "));
+    }
+
+    [Fact]
     public void DetachedHealingTableGetsItsOwnWindow()
     {
         using var host = Start(c => c.HpsDetached = true);

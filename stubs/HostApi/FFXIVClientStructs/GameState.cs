@@ -75,12 +75,16 @@ public sealed unsafe class GameState
         }
     }
 
+    /// <summary>Raised with a game window's name when the game closes it, before it is freed.</summary>
+    public event Action<string>? AddonClosing;
+
     public void CloseAddon(string name)
     {
         lock (_addons)
         {
             if (_addons.Remove(name, out var addon))
             {
+                AddonClosing?.Invoke(name);
                 if (name == "_PartyList")
                     FreePartySlots((AddonPartyList*)addon);
                 NativeMemory.Free(((AtkUnitBase*)addon)->RootNode);

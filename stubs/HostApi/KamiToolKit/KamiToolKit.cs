@@ -1,6 +1,6 @@
 // Stands in for KamiToolKit's library entry point and NativeAddon: a native game window the host keeps a list of,
-// running OnSetup on Open, OnUpdate each frame, OnHide/OnFinalize on Close or Dispose. Its nodes form a tree the
-// host walks for `:native`.
+// running OnSetup on Open, OnUpdate each frame, OnHide/OnFinalize on Close, Dispose or when the game closes the
+// window. Its nodes form a tree the host walks for `:native`.
 using System.Numerics;
 using Dalamud.Plugin;
 using FFXIVClientStructs;
@@ -24,6 +24,7 @@ namespace KamiToolKit
         private static readonly List<NativeAddon> OpenList = new();
 
         private AtkUnitBase* _addon;
+        private GameState? _game;
         private Vector2 _size;
 
         /// <summary>The native addons that are open, for the host's frames and `:native`.</summary>
@@ -68,7 +69,9 @@ namespace KamiToolKit
         {
             if (IsOpen)
                 return;
-            _addon = (AtkUnitBase*)GameState.Current.OpenAddon(InternalName);
+            _game = GameState.Current;
+            _addon = (AtkUnitBase*)_game.OpenAddon(InternalName);
+            _game.AddonClosing += OnGameClosing;
             WindowNode = CreateWindowNode?.Invoke() ?? new WindowNode();
             WindowNode.Size = Size;
             WindowNode.AttachNode(RootNode, Enums.NodePosition.AsFirstChild);
@@ -91,8 +94,16 @@ namespace KamiToolKit
             foreach (var child in RootNode.Children.ToList())
                 child.Dispose();
             WindowNode = null;
-            GameState.Current.CloseAddon(InternalName);
+            _game!.AddonClosing -= OnGameClosing;
+            _game.CloseAddon(InternalName);
             _addon = null;
+        }
+
+        /// <summary>The game closed this window: the addon is closed, as the game finalizes it.</summary>
+        private void OnGameClosing(string name)
+        {
+            if (name == InternalName)
+                Close();
         }
 
         public void Toggle()
