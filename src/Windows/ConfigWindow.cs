@@ -127,8 +127,6 @@ public class ConfigWindow : Window, IDisposable
         Checkbox("Auto-hide out of combat", c.AutoHide, v => c.AutoHide = v);
         SliderInt("Auto-hide delay (s)", c.AutoHideTime, 1, 60, v => c.AutoHideTime = v);
         Checkbox("Show on new combat data", c.AutoShowOnNewCombatData, v => c.AutoShowOnNewCombatData = v);
-        Checkbox("Hide tables separately", c.SeparateWindowHiding, v => c.SeparateWindowHiding = v);
-        Checkbox("Only unhide from the main table", c.OnlyUnhideFromMain, v => c.OnlyUnhideFromMain = v);
         Checkbox("Detach HPS table", c.HpsDetached, v => c.HpsDetached = v);
         Checkbox("Detach damage taken table", c.DamageTakenDetached, v => c.DamageTakenDetached = v);
         Checkbox("Group DPS in header", c.ShowGroupDpsInHeader, v => c.ShowGroupDpsInHeader = v);
