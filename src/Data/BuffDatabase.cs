@@ -216,7 +216,7 @@ public static class BuffDatabase
                 Scope = BuffScope.PartyBuff,
                 Job = "BRD",
                 AffectsAllies = true,
-                AffectsSelf = true,
+                AffectsSelf = false,
             },
 
             new BuffDefinition

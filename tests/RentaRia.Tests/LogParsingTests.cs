@@ -1,3 +1,4 @@
+using Dalamud.Game.ClientState.Objects.Enums;
 using Dalamud.Plugin.Services;
 using Newtonsoft.Json.Linq;
 using RentaRia.Models;
@@ -5,7 +6,9 @@ using RentaRia.Models.Buffs;
 using RentaRia.Models.Combat;
 using RentaRia.Services.Attribution;
 using RentaRia.Services.Breakdown;
+using RentaRia.Services;
 using RentaRia.Services.Calculation;
+using RentaRia.Services.Combat;
 using RentaRia.Services.LogLine;
 using RentaRia.Services.LogParsing;
 using RentaRia.Utilities;
@@ -123,8 +126,11 @@ public class LogParsingTests
         var snapshot = _context.BuffSnapshotBuilder.Build(DateTime.Now, "10FF0001", "4000A1B2", 0, null);
         Assert.Equal(0.31, snapshot.UnbuffedCritRate, 3);
 
-        // DerivedStatsCalculator finds the actor of a combatant with untracked (DoT) damage.
-        new DerivedStatsCalculator(_config, new TestLog(), _naming, new BreakdownService()).UpdateDerivedStats(_encounter, _context);
+        // DerivedStatsCalculator finds the actor of a combatant with untracked (DoT) damage, and counts it once
+        // however often the encounter is updated.
+        var derived = new DerivedStatsCalculator(_config, new TestLog(), _naming, new BreakdownService());
+        derived.UpdateDerivedStats(_encounter, _context);
+        derived.UpdateDerivedStats(_encounter, _context);
         Assert.Equal(5000, _context.CombatantStates["YOU"].TotalMissingDamage);
 
         // CritDhRecalculator credits a crit buff's re-allocation to the combatant that gave it.
@@ -138,6 +144,88 @@ public class LogParsingTests
         _context.CritDhRecalculator.RecalculateHits("Mira Solis", mira, _encounter.Combatants["Mira Solis"]);
         Assert.True(mira.BuffDamageGainedFromOthers > 0);
         Assert.Equal(mira.BuffDamageGainedFromOthers, _context.CombatantStates["YOU"].BuffDamageGivenToOthers, 6);
+    }
+
+    private static AuraInstance Aura(string sourceId, BuffPrimaryType type, double bonus, string sourceName = "", bool external = true) => new()
+    {
+        SourceId = sourceId, SourceName = sourceName, IsExternal = external, ActualDamageBonus = type == BuffPrimaryType.Damage ? bonus : 0,
+        Definition = new BuffDefinition
+        {
+            Name = sourceId + "'s buff", StatusId = 1, PrimaryType = type, IsExternalRaidBuff = external,
+            CritRateBonus = type == BuffPrimaryType.CritRate ? bonus : 0, DirectHitRateBonus = type == BuffPrimaryType.DirectHitRate ? bonus : 0,
+        },
+    };
+
+    [Fact]
+    public void BuffsAreCreditedOnlyForWhatTheyCaused()
+    {
+        // 20% crit and DH raised to 30% by rate buffs, a 10% damage buff: prod 1.1, crit x1.5, DH x1.25.
+        BuffSnapshot Snapshot(bool autoCrit = false) => new()
+        {
+            UnbuffedCritRate = 0.2, BuffedCritRate = 0.3, UnbuffedDhRate = 0.2, BuffedDhRate = 0.3, IsAutoCrit = autoCrit,
+            TotalDamageMultiplier = 1.1, DamageBuffs = [Aura("D", BuffPrimaryType.Damage, 0.1)],
+            CritRateBuffs = [Aura("C", BuffPrimaryType.CritRate, 0.1)], DirectHitRateBuffs = [Aura("H", BuffPrimaryType.DirectHitRate, 0.1)],
+        };
+        var math = _context.BuffAllocationMath;
+
+        // Neutral damage strips the crit (DH) multiplier and the damage buffs, whatever caused the crit (DH).
+        Assert.Equal(10000, math.AllocateHit(new HitEvent { Damage = 16500, HitType = HitType.Crit }, Snapshot()).NeutralDamage, 3);
+        Assert.Equal(10000, math.AllocateHit(new HitEvent { Damage = 13750, HitType = HitType.DirectHit }, Snapshot()).NeutralDamage, 3);
+
+        // A guaranteed crit credits no crit rate buff, also when it direct hits.
+        var autoCrit = math.AllocateHit(new HitEvent { Damage = 20625, HitType = HitType.CritDirectHit }, Snapshot(autoCrit: true));
+        Assert.DoesNotContain(autoCrit.BuffAllocations.Keys, k => k.StartsWith("C:"));
+        Assert.Contains(autoCrit.BuffAllocations.Keys, k => k.StartsWith("H:"));
+
+        // Recalculated crit direct hit: a crit buff that barely moved the crit rate (20% -> 20.8%) earns less than a DH
+        // buff that tripled the DH rate (20% -> 60%).
+        _context.ActorIdByName["Aria Tide"] = "10FF0001";
+        _context.ActorIdByName["Kai Storm"] = "10FF0003";
+        foreach (var name in new[] { "YOU", "Kai Storm", "Mira Solis" })
+            _encounter.Combatants[name] = new Combatant { Name = name, CritHitPct = 20, DirectHitPct = 20 };
+        _context.CombatantStates["YOU"] = new InternalCombatantState();
+        _context.CombatantStates["Kai Storm"] = new InternalCombatantState();
+        var mira = new InternalCombatantState();
+        mira.StoredCritDhHits.Add(new CritDhHitEvent
+        {
+            Damage = 10000, IsCrit = true, IsDirectHit = true,
+            CritBuffs = [Aura("10FF0001", BuffPrimaryType.CritRate, 0.01)], DhBuffs = [Aura("10FF0003", BuffPrimaryType.DirectHitRate, 0.5)],
+        });
+        _context.CritDhRecalculator.RecalculateHits("Mira Solis", mira, _encounter.Combatants["Mira Solis"]);
+        Assert.True(_context.CombatantStates["Kai Storm"].BuffDamageGivenToOthers > _context.CombatantStates["YOU"].BuffDamageGivenToOthers);
+    }
+
+    [Fact]
+    public void RecalculatedBuffDamageGoesToTheGiverOnly()
+    {
+        // The local player's state is keyed "YOU"; buff snapshots name buff sources by their real names.
+        var config = new Configuration { ConnectionMode = "websocket", AutoReconnect = false };
+        var service = new IinactWebSocketService(config, new TestLog(), Path.GetTempPath(), null!,
+            new MemoryServicesTests.FakeObjectTable(new MemoryServicesTests.FakeChara("Aria Tide", 0x10FF0001, 21, ObjectKind.Player)), null!);
+        service.Update();
+
+        static StoredDamageEvent Hit(AuraInstance buff) => new()
+        {
+            Damage = 11000, HitType = HitType.Normal, Snapshot = new BuffSnapshot { TotalDamageMultiplier = 1.1, DamageBuffs = [buff] },
+        };
+        var encounter = new Encounter { DurationSeconds = 10 };
+        encounter.Combatants["YOU"] = new Combatant { Name = "YOU", Damage = 11000 };
+        encounter.Combatants["Mira Solis"] = new Combatant { Name = "Mira Solis", Damage = 11000 };
+        encounter.CombatantStates["YOU"] = new InternalCombatantState
+        {
+            StoredDamageEvents = [Hit(Aura("10FF0001", BuffPrimaryType.Damage, 0.1, "Aria Tide", external: false))],
+        };
+        encounter.CombatantStates["Mira Solis"] = new InternalCombatantState
+        {
+            StoredDamageEvents = [Hit(Aura("10FF0009", BuffPrimaryType.Damage, 0.1, "Somebody Untracked"))],
+        };
+
+        new ComputationalBuffCalculator(service, config, new TestLog()).RecalculateEncounter(encounter);
+
+        // The player's own buff is no gift to others, and nobody is credited for the untracked source's buff.
+        Assert.Equal(0, encounter.CombatantStates["YOU"].BuffDamageGivenToOthers);
+        Assert.Equal(1100, encounter.Combatants["YOU"].rDPS, 3);
+        Assert.Equal(1000, encounter.CombatantStates["YOU"].BuffDamageGainedFromSelf, 3);
     }
 
     private sealed class TestLog : IPluginLog

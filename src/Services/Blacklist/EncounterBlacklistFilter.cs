@@ -354,7 +354,7 @@ public class EncounterBlacklistFilter
         }
 
         combatant.EncHps = enc.DurationSeconds > 0
-            ? (double)combatant.EffHealed / enc.DurationSeconds
+            ? (double)(combatant.EffHealed + combatant.DamageShield) / enc.DurationSeconds
             : 0;
 
         if (removedAbilityNames.Contains(combatant.MaxHealName))

@@ -351,6 +351,12 @@ public class DerivedStatsCalculator
         }
 
         var state = context.CombatantStates[combatantKey];
+
+        // dotDamage is the encounter's running total; earlier passes allocated what they saw of it
+        dotDamage -= (long)state.TotalMissingDamage;
+        if (dotDamage <= 0)
+            return;
+
         if (!encounter.Combatants.TryGetValue(combatantKey, out _))
         {
             if (_config.DebugMode) _log.Warning($"[DOT-ALLOC] {combatantKey}: Combatant not found in encounter");

@@ -362,7 +362,7 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
         double actualDamageCrit = actualDamage * pCrit;
         double prodDamage = snapshot.TotalDamageMultiplier;
 
-        double denominatorNoCrit = m_C;
+        double denominatorNoCrit = m_C * prodDamage;
         double denominatorCrit = m_C * prodDamage;
 
         double neutralDamageNoCrit = actualDamageNoCrit / denominatorNoCrit;
@@ -432,7 +432,7 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
         double actualDamageDh = actualDamage * pDh;
         double prodDamage = snapshot.TotalDamageMultiplier;
 
-        double denominatorNoDh = m_D;
+        double denominatorNoDh = m_D * prodDamage;
         double denominatorDh = m_D * prodDamage;
 
         double neutralDamageNoDh = actualDamageNoDh / denominatorNoDh;
@@ -473,7 +473,8 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
         double m_D = snapshot.DhMultiplier;
 
         // This shortcut applies only when both outcomes are automatic. A hit with just one forced
-        // outcome goes through the rate split below.
+        // outcome goes through the rate split below, where the forced side counts as unchanged by
+        // rate buffs, as in the plain auto-crit and auto-DH paths.
         if (snapshot.IsAutoCrit && snapshot.IsAutoDh) {
             double autoCritRate = 1.0;
             double autoDhRate = 1.0;
@@ -481,8 +482,8 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
             return;
         }
 
-        bool critCorrelated = Math.Abs(m_c - m_cb) < 0.001;
-        bool dhCorrelated = Math.Abs(m_d - m_db) < 0.001;
+        bool critCorrelated = snapshot.IsAutoCrit || Math.Abs(m_c - m_cb) < 0.001;
+        bool dhCorrelated = snapshot.IsAutoDh || Math.Abs(m_d - m_db) < 0.001;
 
         if (critCorrelated && dhCorrelated) {
             // Fully correlated: the hit is ALWAYS a crit + DH

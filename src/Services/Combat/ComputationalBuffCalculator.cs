@@ -100,11 +100,12 @@ public class ComputationalBuffCalculator
         if (string.Equals(cachedPlayerName, "YOU", StringComparison.OrdinalIgnoreCase))
             return null;
 
+        // Only the local player goes by two names: "YOU" and the cached player name.
         var alias = string.Equals(name, "YOU", StringComparison.OrdinalIgnoreCase)
             ? cachedPlayerName
-            : "YOU";
+            : string.Equals(name, cachedPlayerName, StringComparison.OrdinalIgnoreCase) ? "YOU" : null;
 
-        if (encounter.CombatantStates.TryGetValue(alias, out directState))
+        if (alias != null && encounter.CombatantStates.TryGetValue(alias, out directState))
             return directState;
 
         return null;
@@ -175,7 +176,7 @@ public class ComputationalBuffCalculator
             var applierState = TryGetCombatantState(encounter, sourceName);
             if (applierState == null) continue;
 
-            bool isExternal = sourceName != combatantKey;
+            bool isExternal = applierState != state;
 
             // BuffDamageTakenByBuff: always populated, even for self-buffs.
             if (!state.BuffDamageTakenByBuff.ContainsKey(sourceName))

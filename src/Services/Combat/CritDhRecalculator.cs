@@ -292,9 +292,10 @@ public class CritDhRecalculator
         if (sumBuffedCritOrDhMixedEvents <= 0.0)
             return;
 
-        // Weights for buffs being the cause of a mixed-event
-        double weightBuffedCritOrDhMixedEvents = buffedCritChance * normalDhChance / sumBuffedCritOrDhMixedEvents;
-        double weightBuffedDhOrCritMixedEvents = normalCritChance * buffedDhChance / sumBuffedCritOrDhMixedEvents;
+        // Weights for buffs being the cause of a mixed-event: normal*Chance is the share the buffs
+        // caused, buffed*Chance the share that would have happened anyway
+        double weightBuffedCritOrDhMixedEvents = normalCritChance * buffedDhChance / sumBuffedCritOrDhMixedEvents;
+        double weightBuffedDhOrCritMixedEvents = buffedCritChance * normalDhChance / sumBuffedCritOrDhMixedEvents;
         double weightBuffedCritAndDh = buffedCritChance * buffedDhChance / sumBuffedCritOrDhMixedEvents;
         double weightBuffedNeither = 1.0 - weightBuffedCritOrDhMixedEvents - weightBuffedDhOrCritMixedEvents - weightBuffedCritAndDh;
 
