@@ -628,8 +628,9 @@ public sealed partial class Plugin : IDalamudPlugin
         {
             WindowSystem.Draw();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            Log.Error(ex, "Failed to draw the windows");
         }
     }
 

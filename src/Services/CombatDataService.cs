@@ -246,9 +246,15 @@ public class CombatDataService : IDisposable
             else if (_frozenEncounter != null && encounter.Title != "Encounter"
                 && _frozenEncounter.Title != encounter.Title)
             {
-                // Keep the frozen encounter's title in sync with the latest update
+                // Keep the frozen encounter's title in sync with the latest update, and save it under that title
                 _frozenEncounter.Title = encounter.Title;
                 OnEncounterUpdate?.Invoke(_frozenEncounter);
+                if (_frozenEncounter.Combatants.Count > 0 && _frozenEncounter.TotalDamage > 0)
+                {
+                    _log.Info($"[CombatDataService] Title updated post-combat - saving: {_frozenEncounter.Title} / {_frozenEncounter.ZoneName}");
+                    SaveToHistory(_frozenEncounter.Clone());
+                    _currentEncounterSaved = true;
+                }
             }
         }
 
@@ -502,11 +508,12 @@ public class CombatDataService : IDisposable
             _encounterHistory.Insert(0, newEntry);
             saved = _encounterHistory.Count;
 
-            // Drop the new entry if it duplicates the previous one (same zone, title and duration)
-            if (_encounterHistory.Count >= 2)
+            // Drop the new entry if it duplicates the previous fight (same zone, title and duration); Overall entries are passed over
+            var previous = _encounterHistory.Skip(1).FirstOrDefault(e => !e.IsOverall);
+            if (previous != null)
             {
                 var currentEncounterData = $"{_encounterHistory[0].EncounterData.ZoneName}_{_encounterHistory[0].EncounterData.Title}_{_encounterHistory[0].EncounterData.Duration}";
-                var lastEncounterData = $"{_encounterHistory[1].EncounterData.ZoneName}_{_encounterHistory[1].EncounterData.Title}_{_encounterHistory[1].EncounterData.Duration}";
+                var lastEncounterData = $"{previous.EncounterData.ZoneName}_{previous.EncounterData.Title}_{previous.EncounterData.Duration}";
 
                 if (currentEncounterData == lastEncounterData)
                 {

@@ -107,6 +107,8 @@ public class IinactWebSocketService : IDisposable
     private const int MESSAGE_BUFFER_DELAY_MS = 50;
     private readonly List<(DateTime timestamp, string logLine)> _messageBuffer = new();
     private readonly object _messageBufferLock = new();
+    // LogLines (timer thread) and CombatData (socket or IPC thread) change the same encounter state, one at a time.
+    private readonly object _encounterStateLock = new();
     private Timer? _messageProcessingTimer;
     private bool _shouldCalculateDoTsOnNextTick;
     private string? _playerName;
@@ -186,7 +188,8 @@ public class IinactWebSocketService : IDisposable
                         case "CombatData":
                             if (data["msg"] is JObject msg)
                             {
-                                HandleCombatData(msg);
+                                lock (_encounterStateLock)
+                                    HandleCombatData(msg);
                             }
                             else
                             {
@@ -204,7 +207,8 @@ public class IinactWebSocketService : IDisposable
                     break;
 
                 case "CombatData":
-                    HandleCombatData(data);
+                    lock (_encounterStateLock)
+                        HandleCombatData(data);
                     break;
 
                 case "LogLine":
@@ -667,7 +671,8 @@ public class IinactWebSocketService : IDisposable
             {
                 try
                 {
-                    HandleLogLine(logLine);
+                    lock (_encounterStateLock)
+                        HandleLogLine(logLine);
                 }
                 catch (Exception ex)
                 {
@@ -789,8 +794,12 @@ public class IinactWebSocketService : IDisposable
         var isInCombat = _combatDataService?.IsInCombat ?? false;
         if (!isInCombat && (DateTime.Now - _lastBufferCleanup).TotalSeconds >= 60)
         {
-            var bufferSize = _preCombatBuffer.Count;
-            _preCombatBuffer.Clear();
+            int bufferSize;
+            lock (_encounterStateLock)
+            {
+                bufferSize = _preCombatBuffer.Count;
+                _preCombatBuffer.Clear();
+            }
             _lastBufferCleanup = DateTime.Now;
             if (bufferSize > 0 && _config.DebugMode)
             {
@@ -930,10 +939,13 @@ public class IinactWebSocketService : IDisposable
     /// </summary>
     private void UpdateDerivedDoTsHoTs()
     {
-        // First, process any pending estimations that should now be upgraded to exact values
-        _logLineService.ProcessPendingEstimations();
+        lock (_encounterStateLock)
+        {
+            // First, process any pending estimations that should now be upgraded to exact values
+            _logLineService.ProcessPendingEstimations();
 
-        _derivedStatsCalculator.UpdateDerivedStats(CurrentEncounter, _logParsingContext);
+            _derivedStatsCalculator.UpdateDerivedStats(CurrentEncounter, _logParsingContext);
+        }
     }
 
     /// <summary>
@@ -1490,7 +1502,7 @@ public class IinactWebSocketService : IDisposable
 
                 // Preserve the higher previous duration when the incoming one dropped
                 // to a small transient value
-                if (encounterDurationSeconds > 3 && encounterDurationSeconds < previousDurationSeconds && previousDurationSeconds > 0)
+                if (encounterDurationSeconds <= 3 && encounterDurationSeconds < previousDurationSeconds && previousDurationSeconds > 0)
                 {
                     CurrentEncounter.ParseDuration(FormatDuration(previousDurationSeconds));
                     if (_config.DebugMode)

@@ -132,6 +132,17 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void AFightWhoseTitleArrivesAfterCombatIsSavedWithIt()
+    {
+        // The sample ends combat titled "Encounter"; the one update after it carries the title, then nothing comes.
+        var session = Path.Combine(Directory.CreateTempSubdirectory("rentaria-main").FullName, "title.jsonl");
+        File.WriteAllLines(session, File.ReadLines(TestHost.Session).Where(l => (double)JObject.Parse(l)["t"]! <= 23));
+        using var host = TestHost.Start(session: session);
+        host.Execute(AfterFight);
+        Assert.Contains("Added to history: Ifrit (The Bowl of Embers)", host.Transcript);
+    }
+
+    [Fact]
     public void ADeathsCellOpensTheDeathRecapAndARowTheBreakdown()
     {
         using var host = TestHost.Start();
@@ -203,12 +214,17 @@ public class MainWindowTests
     [Fact]
     public void ABlacklistedAbilityLeavesTheRows()
     {
-        using var host = TestHost.Start(c => c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DDD", AbilityName = "Fell Cleave" }));
+        using var host = TestHost.Start(c =>
+        {
+            c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "DDD", AbilityName = "Fell Cleave" });
+            c.BlacklistedAbilities.Add(new BlacklistedAbilityEntry { AbilityId = "E1A", AbilityName = "Benefic II" });
+        });
         host.Execute(AfterFight);
         // Fell Cleave's 210,543 damage is gone from the player's row.
         var frame = host.Execute(":frame");
         Assert.Contains("| Aria Tide | 11.2K | 34.5% | 224K |", frame);
-        // Healing shares still count shields on both sides: the only healer keeps 100%.
-        Assert.Contains("| Mira Solis | 4.5K | 100.0% |", frame);
+        // Healing shares and HPS still count shields: the only healer keeps 100%, and without Benefic II's 28,300
+        // her 62,410 healing (16,800 of it shields) over 20 s is 3.1K HPS.
+        Assert.Contains("| Mira Solis | 3.1K | 100.0% | 62K |", frame);
     }
 }

@@ -29,7 +29,7 @@ public class Type03CombatantParser
 
             var entityId = parts[2];
             var entityName = parts[3];
-            var job = parts[5];
+            var job = parts[4];
             var ownerId = parts[6];
 
             if (ownerId != "00" && ownerId != "E0000000" && job != "0")

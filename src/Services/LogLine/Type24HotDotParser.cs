@@ -91,8 +91,8 @@ public class Type24HotDotParser
         string targetName = parts[3];
         string statusIdHex = parts[5];
         long amount = System.Convert.ToInt64(parts[6], 16);
-        long currentHp = System.Convert.ToInt64(parts[7], 16);
-        long maxHp = System.Convert.ToInt64(parts[8], 16);
+        long.TryParse(parts[7], System.Globalization.NumberStyles.HexNumber, null, out long currentHp);
+        long.TryParse(parts[8], System.Globalization.NumberStyles.HexNumber, null, out long maxHp);
 
         if (_config.DebugMode)
         {

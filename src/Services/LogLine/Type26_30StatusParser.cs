@@ -64,9 +64,12 @@ public class Type26_30StatusParser
                 ProcessStatusLoss(parts);
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // Silently fail
+            if (_config.DebugMode)
+            {
+                _log.Error(ex, "[26/30] Error processing status change");
+            }
         }
     }
 
