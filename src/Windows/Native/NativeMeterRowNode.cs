@@ -429,7 +429,7 @@ internal sealed class NativeMeterRowNode : ResNode
         /// and no refresh is forced.</summary>
         public void Stamp(string text, float box, bool force)
         {
-            if (!force && MathF.Abs(AppliedBox - box) <= 00.5f && string.Equals(AppliedString, text, StringComparison.Ordinal))
+            if (!force && MathF.Abs(AppliedBox - box) <= 0.5f && string.Equals(AppliedString, text, StringComparison.Ordinal))
                 return;
 
             AppliedString = text;
@@ -502,7 +502,7 @@ internal sealed class NativeMeterRowNode : ResNode
         {
             primary.SetVisible(true);
             primary.SetColor((0));
-            primary.SetAlignment((align));
+            primary.SetAlignment(align);
             primary.Text.Position = new Vector2(textLeft, offsetY);
             primary.Text.Size = new Vector2(width, trimmedHeight);
             primary.Shadow.Position = new Vector2(textLeft + 1f, offsetY + 1f);
