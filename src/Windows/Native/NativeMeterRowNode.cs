@@ -501,7 +501,7 @@ internal sealed class NativeMeterRowNode : ResNode
         if (!runList.HasRuns)
         {
             primary.SetVisible(true);
-            primary.SetColor((0));
+            primary.SetColor(TagColors.None);
             primary.SetAlignment(align);
             primary.Text.Position = new Vector2(textLeft, offsetY);
             primary.Text.Size = new Vector2(width, trimmedHeight);
@@ -515,7 +515,7 @@ internal sealed class NativeMeterRowNode : ResNode
             return;
         }
 
-        var runCount = Math.Min(runList.Count, 8);
+        var runCount = Math.Min(runList.Count, TagTemplate.MaxRuns);
 
         EnsureRunPairs(cell, runCount, in style);
 
