@@ -343,7 +343,7 @@ internal sealed class NativeMeterWindow : NativeAddon
 
     private bool RefreshStyle(Configuration config, float width)
     {
-        var font = (FontType)(int)config.NativeMeterFont;
+        var font = (FontType)config.NativeMeterFont;
         var style = new Style
         {
             Width = MathF.Max(0f, width),
