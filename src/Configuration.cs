@@ -48,7 +48,7 @@ public class Configuration : IPluginConfiguration
 
     public bool EnableSpellBreakdown { get; set; } = false;
 
-    // New window-level settings
+    // Window-level settings
     public bool IsLocked { get; set; } = false;      // Prevent moving/resizing window
     public bool DebugMode { get; set; } = false;     // Show debug header info
     public bool DebugRdps { get; set; } = false;     // Show rDPS debug info
