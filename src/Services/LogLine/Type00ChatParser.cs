@@ -45,12 +45,12 @@ public class Type00ChatParser
             if (parts.Length < 5 || parts[0] != "00")
                 return;
 
-            var messageType = parts[4];
+            var message = parts[4];
 
             // YOU CAST/USED: Track for breakdown
-            if (messageType.StartsWith("You cast "))
+            if (message.StartsWith("You cast "))
             {
-                var abilityName = messageType.Substring("You cast ".Length).TrimEnd('.');
+                var abilityName = message.Substring("You cast ".Length).TrimEnd('.');
 
                 // SKIP: Buff abilities - casting them on other targets shouldn't count as heals on our deployments
                 if (BuffAbilities.Contains(abilityName))
@@ -70,9 +70,9 @@ public class Type00ChatParser
                     _log.Info($"[Breakdown] YOU cast {_lastAbilityName}");
                 }
             }
-            else if (messageType.StartsWith("You use "))
+            else if (message.StartsWith("You use "))
             {
-                var abilityName = messageType.Substring("You use ".Length).TrimEnd('.');
+                var abilityName = message.Substring("You use ".Length).TrimEnd('.');
 
                 // SKIP: Buff abilities - casting them on other targets shouldn't count as heals on our deployments
                 if (BuffAbilities.Contains(abilityName))
@@ -93,41 +93,41 @@ public class Type00ChatParser
                 }
             }
             // Track combatant casts/uses
-            else if (messageType.Contains(" casts "))
+            else if (message.Contains(" casts "))
             {
-                var castIndex = messageType.IndexOf(" casts ");
+                var castIndex = message.IndexOf(" casts ");
                 if (castIndex > 0)
                 {
-                    var casterName = messageType.Substring(0, castIndex).Trim();
-                    var abilityName = messageType.Substring(castIndex + " casts ".Length).TrimEnd('.');
+                    var casterName = message.Substring(0, castIndex).Trim();
+                    var abilityName = message.Substring(castIndex + " casts ".Length).TrimEnd('.');
                     ProcessCasterAbility(casterName, abilityName, "cast");
                 }
             }
-            else if (messageType.Contains(" uses "))
+            else if (message.Contains(" uses "))
             {
-                var usesIndex = messageType.IndexOf(" uses ");
+                var usesIndex = message.IndexOf(" uses ");
                 if (usesIndex > 0)
                 {
-                    var casterName = messageType.Substring(0, usesIndex).Trim();
-                    var abilityName = messageType.Substring(usesIndex + " uses ".Length).TrimEnd('.');
+                    var casterName = message.Substring(0, usesIndex).Trim();
+                    var abilityName = message.Substring(usesIndex + " uses ".Length).TrimEnd('.');
                     ProcessCasterAbility(casterName, abilityName, "used");
                 }
             }
             // TAKES DAMAGE: Track damage from abilities with crit/DH
-            else if (messageType.Contains(" takes ") && messageType.Contains(" damage."))
+            else if (message.Contains(" takes ") && message.Contains(" damage."))
             {
-                ProcessDamageMessage(messageType);
+                ProcessDamageMessage(message);
             }
             // HIT: Track auto-attacks with crit/DH
-            else if ((messageType.Contains("You hit ") || messageType.Contains(" hits ")) &&
-                     messageType.Contains(" for ") && messageType.Contains(" damage."))
+            else if ((message.Contains("You hit ") || message.Contains(" hits ")) &&
+                     message.Contains(" for ") && message.Contains(" damage."))
             {
-                ProcessAutoAttackMessage(messageType);
+                ProcessAutoAttackMessage(message);
             }
             // HEALING: Track healing received from abilities - detects combatant's heal on us OR our heal on ourselves
-            else if ((messageType.Contains(" recover") && messageType.Contains(" HP")))
+            else if ((message.Contains(" recover") && message.Contains(" HP")))
             {
-                ProcessHealingMessage(parts, messageType);
+                ProcessHealingMessage(parts, message);
             }
         }
         catch (Exception ex)
