@@ -77,8 +77,8 @@ public class Type21_22AbilityCastParser {
                 _context.RecentCastsBySourceId[sourceId] = new List<RecentAbilityCast>();
             }
 
-            var ras = _context.RecentCastsBySourceId[sourceId];
-            ras.Add(new RecentAbilityCast {
+            var recentCasts = _context.RecentCastsBySourceId[sourceId];
+            recentCasts.Add(new RecentAbilityCast {
                 AbilityId = abilityId,
                 AbilityName = abilityName,
                 SourceId = sourceId,
@@ -90,7 +90,7 @@ public class Type21_22AbilityCastParser {
 
             // Clean old casts (older than 5 seconds)
             var cutoff = castTime.AddSeconds(-5);
-            ras.RemoveAll(c => c.Time < cutoff);
+            recentCasts.RemoveAll(c => c.Time < cutoff);
 
             // Utility action counts (interrupts/dispels/raises). Cast-time only - no execution packet needed.
             RecordUtilityCounts(sourceId, sourceName, abilityId, targetName, castTime);
@@ -247,9 +247,9 @@ public class Type21_22AbilityCastParser {
                     // Parse overheal: cur HP and max HP are last 2 fields
                     long overheal = 0;
                     if (parts.Length >= 26 && long.TryParse(parts[24], out var curHp) && long.TryParse(parts[25], out var maxHp)) {
-                        var heal_target = maxHp - curHp;
-                        if (amount > heal_target) {
-                            overheal = amount - heal_target;
+                        var missingHp = maxHp - curHp;
+                        if (amount > missingHp) {
+                            overheal = amount - missingHp;
                         }
                     }
 
@@ -302,9 +302,9 @@ public class Type21_22AbilityCastParser {
         var b3 = (byte)(value & 0xFF);
 
         // Check for extended amount bit (0x4000 = bit 14)
-        var isCritHeal = (value & 0x4000) != 0;
+        var hasExtendedAmount = (value & 0x4000) != 0;
 
-        if (isCritHeal) {
+        if (hasExtendedAmount) {
             // Extended: value = byte3(lowest), byte1, then byte2 less byte3
             return (b3 << 16) | (b1 << 8) | ((b2 - b3) & 0xFF);
         } else {
