@@ -562,7 +562,7 @@ public class Type21_22AbilityCastParser {
         // Appends are guarded by the shared TimelineEventsLock.
         lock (_context.TimelineEventsLock) {
             var events = encounter.TimelineEvents;
-            if (events.Count >= 20000) {
+            if (events.Count >= TimelineEvent.MaxPerEncounter) {
                 encounter.TimelineTruncated = true;
                 return;
             }
