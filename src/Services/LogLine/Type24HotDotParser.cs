@@ -843,14 +843,14 @@ public class Type24HotDotParser
         if (candidates.Count == 0)
             return;
 
-        string casterKey = _context.NamingHelper.GetCombatantKey(targetName);
+        string targetKey = _context.NamingHelper.GetCombatantKey(targetName);
 
         if (candidates.Count == 1)
         {
             var owner = candidates[0];
             if (owner.Def.DetonatesOnExpiry)
             {
-                WriteEstimatedTick(owner.SourceKey, casterKey, owner.StatusIdHex, owner.Def, amount,
+                WriteEstimatedTick(owner.SourceKey, targetKey, owner.StatusIdHex, owner.Def, amount,
                     isHot, tickTime);
                 return;
             }
@@ -860,12 +860,12 @@ public class Type24HotDotParser
             {
                 // A tick far above the source's recorded weight is capped at the weight
                 // and not recorded as a sample.
-                WriteEstimatedTick(owner.SourceKey, casterKey, owner.StatusIdHex, owner.Def,
+                WriteEstimatedTick(owner.SourceKey, targetKey, owner.StatusIdHex, owner.Def,
                     (long)soleAmount, isHot, tickTime);
                 return;
             }
             _context.DotCalibration.RecordSample(owner.StatusIdHex, owner.SourceKey, amount);
-            WriteEstimatedTick(owner.SourceKey, casterKey, owner.StatusIdHex, owner.Def, amount,
+            WriteEstimatedTick(owner.SourceKey, targetKey, owner.StatusIdHex, owner.Def, amount,
                 isHot, tickTime);
             return;
         }
@@ -1021,7 +1021,7 @@ public class Type24HotDotParser
         {
             if (shares[i] <= 0) continue;
             var c = candidates[i];
-            WriteEstimatedTick(c.SourceKey, casterKey, c.StatusIdHex, c.Def, shares[i], isHot, tickTime, false);
+            WriteEstimatedTick(c.SourceKey, targetKey, c.StatusIdHex, c.Def, shares[i], isHot, tickTime, false);
         }
     }
 
