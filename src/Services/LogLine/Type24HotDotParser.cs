@@ -929,8 +929,7 @@ public class Type24HotDotParser
             {
                 if (individualWeights[i].HasValue)
                 {
-                    double w = individualWeights[i]!.Value;
-                    long upper = (long)(w * 1.5);
+                    long upper = (long)(individualWeights[i]!.Value * 1.5);
                     if (share > upper) share = upper;
                 }
                 else if (pooled.HasValue)
@@ -986,8 +985,7 @@ public class Type24HotDotParser
                 long unknownAmount = surplus;
                 if (pooled.HasValue)
                 {
-                    double pw = pooled.Value;
-                    long upper = (long)(candidates[unknownIndex].Def.Potency * pw * 1.5);
+                    long upper = (long)(candidates[unknownIndex].Def.Potency * pooled.Value * 1.5);
                     if (unknownAmount > upper) unknownAmount = upper;
                 }
                 shares[unknownIndex] = unknownAmount;
