@@ -150,11 +150,10 @@ public class Type26_30StatusParser
         var encounter = _context.CurrentEncounter;
         lock (_context.StatusIntervalsLock)
         {
-            var openKey = (statusId, targetId);
-            if (encounter.OpenStatusIntervals.TryGetValue(openKey, out var staleInterval))
+            if (encounter.OpenStatusIntervals.TryGetValue(key, out var staleInterval))
             {
                 staleInterval.RemovedAt = appliedAt;
-                encounter.OpenStatusIntervals.Remove(openKey);
+                encounter.OpenStatusIntervals.Remove(key);
             }
 
             var interval = new StatusInterval
@@ -167,7 +166,7 @@ public class Type26_30StatusParser
                 AppliedAt = appliedAt
             };
             encounter.StatusIntervals.Add(interval);
-            encounter.OpenStatusIntervals[openKey] = interval;
+            encounter.OpenStatusIntervals[key] = interval;
         }
 
         if (_config.DebugMode)
