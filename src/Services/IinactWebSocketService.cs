@@ -38,7 +38,7 @@ public class IinactWebSocketService : IDisposable
     private DateTime _lastReconnectAttempt = DateTime.MinValue;
     private readonly Dictionary<string, ActorState> _actorStateById = new();
     private readonly Dictionary<string, string> _actorIdByName = new();
-    private readonly Dictionary<string, (long currentHp, int shieldPercent)> _lastShieldPercentByTarget = new();
+    private readonly Dictionary<string, (long maxHp, int shieldPercent)> _lastShieldPercentByTarget = new();
 
     // Active status tracking per actor (applied via Type 26, removed via Type 30)
     private readonly Dictionary<(string TargetId, string StatusId), ActiveStatus> _activeStatuses = new();

@@ -127,16 +127,15 @@ public class Type38_39HpParser
     /// </summary>
     private void HandleShieldDelta(string actorId, string actorName, long maxHp, int currentShieldPct)
     {
-        var key = actorId;
         int previousShieldPct = 0;
 
-        if (_context.LastShieldPercentByTarget.TryGetValue(key, out var last))
+        if (_context.LastShieldPercentByTarget.TryGetValue(actorId, out var last))
         {
-            previousShieldPct = last.Item2;
+            previousShieldPct = last.shieldPercent;
         }
 
         // Store current state
-        _context.LastShieldPercentByTarget[key] = (maxHp, currentShieldPct);
+        _context.LastShieldPercentByTarget[actorId] = (maxHp, currentShieldPct);
 
         // Calculate delta (only care about increases)
         var deltaPct = currentShieldPct - previousShieldPct;

@@ -30,7 +30,7 @@ public class LogParsingContext
 
     public Dictionary<string, ActorState> ActorStateById { get; }
     public Dictionary<string, string> ActorIdByName { get; }  // raw log name → actor ID
-    public Dictionary<string, (long currentHp, int shieldPercent)> LastShieldPercentByTarget { get; }
+    public Dictionary<string, (long maxHp, int shieldPercent)> LastShieldPercentByTarget { get; }
     public Dictionary<(string TargetId, string StatusId), ActiveStatus> ActiveStatuses { get; }
     public HashSet<(string StatusId, string TargetId)> CountedShields { get; }
     public Dictionary<string, List<RecentAbilityCast>> RecentCastsBySourceId { get; }
@@ -65,7 +65,7 @@ public class LogParsingContext
         BreakdownService breakdownService,
         Dictionary<string, ActorState> actorStateById,
         Dictionary<string, string> actorIdByName,
-        Dictionary<string, (long currentHp, int shieldPercent)> lastShieldPercentByTarget,
+        Dictionary<string, (long maxHp, int shieldPercent)> lastShieldPercentByTarget,
         Dictionary<(string TargetId, string StatusId), ActiveStatus> activeStatuses,
         HashSet<(string StatusId, string TargetId)> countedShields,
         Dictionary<string, List<RecentAbilityCast>> recentCastsBySourceId,
