@@ -164,7 +164,7 @@ public class CombatDataService : IDisposable
     public void ProcessCombatData(Encounter encounter)
     {
         var isInCombat = _condition[ConditionFlag.InCombat];
-        var hasAnyMember = encounter.Combatants.ContainsKey("YOU");
+        var hasLocalPlayer = encounter.Combatants.ContainsKey("YOU");
 
         // Check if we've entered a new encounter (e.g., moved to a new boss area while still in combat)
         // This detects new boss zones by checking if zone/content has changed
@@ -202,7 +202,7 @@ public class CombatDataService : IDisposable
         OnEncounterUpdate?.Invoke(_frozenEncounter ?? encounter);
 
         // Combat just ended - freeze the current state
-        if (_wasInCombat && !isInCombat && hasAnyMember)
+        if (_wasInCombat && !isInCombat && hasLocalPlayer)
         {
             // Finalize critical/DH tracking before freezing
             _webSocketService?.FinalizeEncounterCritDh();
@@ -234,7 +234,7 @@ public class CombatDataService : IDisposable
         }
         
         // Title resolved after combat ended - save now if we were waiting for the title
-        if (!isInCombat && !_currentEncounterSaved && hasAnyMember)
+        if (!isInCombat && !_currentEncounterSaved && hasLocalPlayer)
         {
             if (_frozenEncounter != null && _frozenEncounter.Title != "Encounter"
                 && _frozenEncounter.Combatants.Count > 0 && _frozenEncounter.TotalDamage > 0)
