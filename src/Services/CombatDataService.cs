@@ -916,38 +916,38 @@ public class CombatDataService : IDisposable
             }
 
             // Per-target healing breakdowns
-            foreach (var targetBreakdown in srcEncounter.TargetHealingBreakdowns)
+            foreach (var healerKvp in srcEncounter.TargetHealingBreakdowns)
             {
-                var targetName = targetBreakdown.Key;
-                var abilityMap = targetBreakdown.Value;
+                var healerName = healerKvp.Key;
+                var srcTargets = healerKvp.Value;
 
-                if (!overallEntry.EncounterData.TargetHealingBreakdowns.TryGetValue(targetName, out var dstAbilityMap))
+                if (!overallEntry.EncounterData.TargetHealingBreakdowns.TryGetValue(healerName, out var dstTargets))
                 {
-                    dstAbilityMap = new Dictionary<string, CombatantHealingBreakdown>();
-                    overallEntry.EncounterData.TargetHealingBreakdowns[targetName] = dstAbilityMap;
+                    dstTargets = new Dictionary<string, CombatantHealingBreakdown>();
+                    overallEntry.EncounterData.TargetHealingBreakdowns[healerName] = dstTargets;
                 }
 
-                foreach (var abilityKvp in abilityMap)
+                foreach (var targetKvp in srcTargets)
                 {
-                    var abilityId = abilityKvp.Key;
-                    var abilityBreakdown = abilityKvp.Value;
+                    var targetKey = targetKvp.Key;
+                    var targetBreakdown = targetKvp.Value;
 
-                    if (!dstAbilityMap.TryGetValue(abilityId, out var dstAbility))
+                    if (!dstTargets.TryGetValue(targetKey, out var dstBreakdown))
                     {
-                        dstAbility = new CombatantHealingBreakdown { CombatantName = targetName };
-                        dstAbilityMap[abilityId] = dstAbility;
+                        dstBreakdown = new CombatantHealingBreakdown { CombatantName = healerName };
+                        dstTargets[targetKey] = dstBreakdown;
                     }
 
-                    foreach (var abilityItem in abilityBreakdown.Abilities)
+                    foreach (var abilityItem in targetBreakdown.Abilities)
                     {
-                        var healKvp = abilityItem.Value;
-                        var dstHeal = dstAbility.GetOrCreateAbility(abilityItem.Key, healKvp.AbilityName);
-                        dstHeal.PetName = healKvp.PetName;
-                        dstHeal.TotalUses += healKvp.TotalUses;
-                        dstHeal.HealingAmounts.AddRange(healKvp.HealingAmounts);
-                        dstHeal.TotalShield += healKvp.TotalShield;
-                        dstHeal.TotalEffectiveShield += healKvp.TotalEffectiveShield;
-                        dstHeal.TotalOverheal += healKvp.TotalOverheal;
+                        var srcHeal = abilityItem.Value;
+                        var dstHeal = dstBreakdown.GetOrCreateAbility(abilityItem.Key, srcHeal.AbilityName);
+                        dstHeal.PetName = srcHeal.PetName;
+                        dstHeal.TotalUses += srcHeal.TotalUses;
+                        dstHeal.HealingAmounts.AddRange(srcHeal.HealingAmounts);
+                        dstHeal.TotalShield += srcHeal.TotalShield;
+                        dstHeal.TotalEffectiveShield += srcHeal.TotalEffectiveShield;
+                        dstHeal.TotalOverheal += srcHeal.TotalOverheal;
                     }
                 }
             }
