@@ -858,30 +858,30 @@ public class CombatDataService : IDisposable
             }
 
             // Damage taken by attacker, per target
-            foreach (var attackerKvp in srcEncounter.DamageTakenByAttacker)
+            foreach (var victimKvp in srcEncounter.DamageTakenByAttacker)
             {
-                var attackerName = attackerKvp.Key;
-                var srcAttacker = attackerKvp.Value;
+                var victimName = victimKvp.Key;
+                var srcAttackers = victimKvp.Value;
 
-                if (!overallEntry.EncounterData.DamageTakenByAttacker.TryGetValue(attackerName, out var dstAttacker))
+                if (!overallEntry.EncounterData.DamageTakenByAttacker.TryGetValue(victimName, out var dstAttackers))
                 {
-                    dstAttacker = new Dictionary<string, CombatantAbilityBreakdown>();
-                    overallEntry.EncounterData.DamageTakenByAttacker[attackerName] = dstAttacker;
+                    dstAttackers = new Dictionary<string, CombatantAbilityBreakdown>();
+                    overallEntry.EncounterData.DamageTakenByAttacker[victimName] = dstAttackers;
                 }
 
-                foreach (var targetKvp in srcAttacker)
+                foreach (var attackerKvp in srcAttackers)
                 {
-                    if (!dstAttacker.TryGetValue(targetKvp.Key, out var dstTarget))
+                    if (!dstAttackers.TryGetValue(attackerKvp.Key, out var dstAttacker))
                     {
-                        dstTarget = new CombatantAbilityBreakdown { CombatantName = targetKvp.Key };
-                        dstAttacker[targetKvp.Key] = dstTarget;
+                        dstAttacker = new CombatantAbilityBreakdown { CombatantName = attackerKvp.Key };
+                        dstAttackers[attackerKvp.Key] = dstAttacker;
                     }
 
-                    foreach (var abilityKvp in targetKvp.Value.Abilities)
+                    foreach (var abilityKvp in attackerKvp.Value.Abilities)
                     {
                         var abilityId = abilityKvp.Key;
                         var abilityBreakdown = abilityKvp.Value;
-                        MergeDamageAbility(dstTarget.GetOrCreateAbility(abilityId, abilityBreakdown.AbilityName), abilityBreakdown);
+                        MergeDamageAbility(dstAttacker.GetOrCreateAbility(abilityId, abilityBreakdown.AbilityName), abilityBreakdown);
                     }
                 }
             }
