@@ -93,8 +93,8 @@ public class CombatDataParser
 
         // Calculate effective healing: healed - overheal - damageShield
         long effectiveHealing = Math.Max(0, healed - overHeal);
-        long effectiveHealingIndexed = Math.Max(0, healed - overHeal - damageShield);
-        combatant.EffHealed = effectiveHealingIndexed;
+        long effectiveHealingLessShields = Math.Max(0, healed - overHeal - damageShield);
+        combatant.EffHealed = effectiveHealingLessShields;
 
         // HPS is based on healing excluding overheal
         if (_encounter.DurationSeconds > 0)
