@@ -47,7 +47,7 @@ public class IinactWebSocketService : IDisposable
     // Recent ability casts for Type 37 numeric inference (keyed by source ID)
     private readonly Dictionary<string, List<RecentAbilityCast>> _recentCastsBySourceId = new();
 
-    // Pet tracking (new architecture)
+    // Pet tracking
     private readonly Dictionary<string, PetInfo> _petOwnership = new();  // pet ID → info
     private readonly Dictionary<string, List<PendingPetAction>> _pendingPetActions = new();  // pet ID → buffered actions
 
