@@ -230,8 +230,7 @@ public class IinactWebSocketService : IDisposable
 
                 case "ChangePrimaryPlayer":
                     // Primary player changed - sent right after connecting
-                    var playerName = data["charName"]?.ToString();
-                    PlayerName = playerName;
+                    PlayerName = data["charName"]?.ToString();
                     if (_config.DebugMode)
                     {
                         _log.Info("[Breakdown] Got player name from ChangePrimaryPlayer: " + PlayerName);
