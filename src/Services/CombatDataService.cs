@@ -164,7 +164,7 @@ public class CombatDataService : IDisposable
     public void ProcessCombatData(Encounter encounter)
     {
         var isInCombat = _condition[ConditionFlag.InCombat];
-        var hasAnyMember = encounter.Combatants.ContainsKey("YOU");
+        var hasLocalPlayer = encounter.Combatants.ContainsKey("YOU");
 
         // Check if we've entered a new encounter (e.g., moved to a new boss area while still in combat)
         // This detects new boss zones by checking if zone/content has changed
@@ -202,7 +202,7 @@ public class CombatDataService : IDisposable
         OnEncounterUpdate?.Invoke(_frozenEncounter ?? encounter);
 
         // Combat just ended - freeze the current state
-        if (_wasInCombat && !isInCombat && hasAnyMember)
+        if (_wasInCombat && !isInCombat && hasLocalPlayer)
         {
             // Finalize critical/DH tracking before freezing
             _webSocketService?.FinalizeEncounterCritDh();
@@ -234,7 +234,7 @@ public class CombatDataService : IDisposable
         }
         
         // Title resolved after combat ended - save now if we were waiting for the title
-        if (!isInCombat && !_currentEncounterSaved && hasAnyMember)
+        if (!isInCombat && !_currentEncounterSaved && hasLocalPlayer)
         {
             if (_frozenEncounter != null && _frozenEncounter.Title != "Encounter"
                 && _frozenEncounter.Combatants.Count > 0 && _frozenEncounter.TotalDamage > 0)
@@ -858,30 +858,30 @@ public class CombatDataService : IDisposable
             }
 
             // Damage taken by attacker, per target
-            foreach (var attackerKvp in srcEncounter.DamageTakenByAttacker)
+            foreach (var victimKvp in srcEncounter.DamageTakenByAttacker)
             {
-                var attackerName = attackerKvp.Key;
-                var srcAttacker = attackerKvp.Value;
+                var victimName = victimKvp.Key;
+                var srcAttackers = victimKvp.Value;
 
-                if (!overallEntry.EncounterData.DamageTakenByAttacker.TryGetValue(attackerName, out var dstAttacker))
+                if (!overallEntry.EncounterData.DamageTakenByAttacker.TryGetValue(victimName, out var dstAttackers))
                 {
-                    dstAttacker = new Dictionary<string, CombatantAbilityBreakdown>();
-                    overallEntry.EncounterData.DamageTakenByAttacker[attackerName] = dstAttacker;
+                    dstAttackers = new Dictionary<string, CombatantAbilityBreakdown>();
+                    overallEntry.EncounterData.DamageTakenByAttacker[victimName] = dstAttackers;
                 }
 
-                foreach (var targetKvp in srcAttacker)
+                foreach (var attackerKvp in srcAttackers)
                 {
-                    if (!dstAttacker.TryGetValue(targetKvp.Key, out var dstTarget))
+                    if (!dstAttackers.TryGetValue(attackerKvp.Key, out var dstAttacker))
                     {
-                        dstTarget = new CombatantAbilityBreakdown { CombatantName = targetKvp.Key };
-                        dstAttacker[targetKvp.Key] = dstTarget;
+                        dstAttacker = new CombatantAbilityBreakdown { CombatantName = attackerKvp.Key };
+                        dstAttackers[attackerKvp.Key] = dstAttacker;
                     }
 
-                    foreach (var abilityKvp in targetKvp.Value.Abilities)
+                    foreach (var abilityKvp in attackerKvp.Value.Abilities)
                     {
                         var abilityId = abilityKvp.Key;
                         var abilityBreakdown = abilityKvp.Value;
-                        MergeDamageAbility(dstTarget.GetOrCreateAbility(abilityId, abilityBreakdown.AbilityName), abilityBreakdown);
+                        MergeDamageAbility(dstAttacker.GetOrCreateAbility(abilityId, abilityBreakdown.AbilityName), abilityBreakdown);
                     }
                 }
             }
@@ -916,38 +916,38 @@ public class CombatDataService : IDisposable
             }
 
             // Per-target healing breakdowns
-            foreach (var targetBreakdown in srcEncounter.TargetHealingBreakdowns)
+            foreach (var healerKvp in srcEncounter.TargetHealingBreakdowns)
             {
-                var targetName = targetBreakdown.Key;
-                var abilityMap = targetBreakdown.Value;
+                var healerName = healerKvp.Key;
+                var srcTargets = healerKvp.Value;
 
-                if (!overallEntry.EncounterData.TargetHealingBreakdowns.TryGetValue(targetName, out var dstAbilityMap))
+                if (!overallEntry.EncounterData.TargetHealingBreakdowns.TryGetValue(healerName, out var dstTargets))
                 {
-                    dstAbilityMap = new Dictionary<string, CombatantHealingBreakdown>();
-                    overallEntry.EncounterData.TargetHealingBreakdowns[targetName] = dstAbilityMap;
+                    dstTargets = new Dictionary<string, CombatantHealingBreakdown>();
+                    overallEntry.EncounterData.TargetHealingBreakdowns[healerName] = dstTargets;
                 }
 
-                foreach (var abilityKvp in abilityMap)
+                foreach (var targetKvp in srcTargets)
                 {
-                    var abilityId = abilityKvp.Key;
-                    var abilityBreakdown = abilityKvp.Value;
+                    var targetKey = targetKvp.Key;
+                    var targetBreakdown = targetKvp.Value;
 
-                    if (!dstAbilityMap.TryGetValue(abilityId, out var dstAbility))
+                    if (!dstTargets.TryGetValue(targetKey, out var dstBreakdown))
                     {
-                        dstAbility = new CombatantHealingBreakdown { CombatantName = targetName };
-                        dstAbilityMap[abilityId] = dstAbility;
+                        dstBreakdown = new CombatantHealingBreakdown { CombatantName = healerName };
+                        dstTargets[targetKey] = dstBreakdown;
                     }
 
-                    foreach (var abilityItem in abilityBreakdown.Abilities)
+                    foreach (var abilityItem in targetBreakdown.Abilities)
                     {
-                        var healKvp = abilityItem.Value;
-                        var dstHeal = dstAbility.GetOrCreateAbility(abilityItem.Key, healKvp.AbilityName);
-                        dstHeal.PetName = healKvp.PetName;
-                        dstHeal.TotalUses += healKvp.TotalUses;
-                        dstHeal.HealingAmounts.AddRange(healKvp.HealingAmounts);
-                        dstHeal.TotalShield += healKvp.TotalShield;
-                        dstHeal.TotalEffectiveShield += healKvp.TotalEffectiveShield;
-                        dstHeal.TotalOverheal += healKvp.TotalOverheal;
+                        var srcHeal = abilityItem.Value;
+                        var dstHeal = dstBreakdown.GetOrCreateAbility(abilityItem.Key, srcHeal.AbilityName);
+                        dstHeal.PetName = srcHeal.PetName;
+                        dstHeal.TotalUses += srcHeal.TotalUses;
+                        dstHeal.HealingAmounts.AddRange(srcHeal.HealingAmounts);
+                        dstHeal.TotalShield += srcHeal.TotalShield;
+                        dstHeal.TotalEffectiveShield += srcHeal.TotalEffectiveShield;
+                        dstHeal.TotalOverheal += srcHeal.TotalOverheal;
                     }
                 }
             }

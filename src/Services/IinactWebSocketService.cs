@@ -38,7 +38,7 @@ public class IinactWebSocketService : IDisposable
     private DateTime _lastReconnectAttempt = DateTime.MinValue;
     private readonly Dictionary<string, ActorState> _actorStateById = new();
     private readonly Dictionary<string, string> _actorIdByName = new();
-    private readonly Dictionary<string, (long currentHp, int shieldPercent)> _lastShieldPercentByTarget = new();
+    private readonly Dictionary<string, (long maxHp, int shieldPercent)> _lastShieldPercentByTarget = new();
 
     // Active status tracking per actor (applied via Type 26, removed via Type 30)
     private readonly Dictionary<(string TargetId, string StatusId), ActiveStatus> _activeStatuses = new();
@@ -47,7 +47,7 @@ public class IinactWebSocketService : IDisposable
     // Recent ability casts for Type 37 numeric inference (keyed by source ID)
     private readonly Dictionary<string, List<RecentAbilityCast>> _recentCastsBySourceId = new();
 
-    // Pet tracking (new architecture)
+    // Pet tracking
     private readonly Dictionary<string, PetInfo> _petOwnership = new();  // pet ID → info
     private readonly Dictionary<string, List<PendingPetAction>> _pendingPetActions = new();  // pet ID → buffered actions
 
@@ -230,8 +230,7 @@ public class IinactWebSocketService : IDisposable
 
                 case "ChangePrimaryPlayer":
                     // Primary player changed - sent right after connecting
-                    var playerName = data["charName"]?.ToString();
-                    PlayerName = playerName;
+                    PlayerName = data["charName"]?.ToString();
                     if (_config.DebugMode)
                     {
                         _log.Info("[Breakdown] Got player name from ChangePrimaryPlayer: " + PlayerName);
