@@ -65,14 +65,14 @@ public class ComputationalBuffCalculator
                 if (!encounter.Combatants.TryGetValue(combatantKey, out var combatant) || combatant == null)
                     continue;
 
-                double effectiveDamage = combatant.Damage - state.BuffDamageGainedFromOthers;
-                double raiderDamage = combatant.Damage + state.BuffDamageGivenToOthers - state.BuffDamageGainedFromOthers;
+                double neutralDamage = combatant.Damage - state.BuffDamageGainedFromOthers;
+                double raidDamage = combatant.Damage + state.BuffDamageGivenToOthers - state.BuffDamageGainedFromOthers;
 
-                combatant.TotalNeutralDamage = effectiveDamage;
-                combatant.TotalRaidDamage = raiderDamage;
+                combatant.TotalNeutralDamage = neutralDamage;
+                combatant.TotalRaidDamage = raidDamage;
 
-                state.nDPS = effectiveDamage / encounter.DurationSeconds;
-                state.rDPS = raiderDamage / encounter.DurationSeconds;
+                state.nDPS = neutralDamage / encounter.DurationSeconds;
+                state.rDPS = raidDamage / encounter.DurationSeconds;
                 state.aDPS = state.nDPS;
 
                 if (double.IsNaN(state.nDPS) || double.IsInfinity(state.nDPS))
