@@ -153,11 +153,11 @@ public class ComputationalBuffCalculator
             .Concat(evt.Snapshot.DirectHitRateBuffs)
             .ToList();
 
-        var buffNameById = new Dictionary<string, string>();
+        var sourceNameById = new Dictionary<string, string>();
         foreach (var buff in allBuffs)
         {
-            if (!buffNameById.ContainsKey(buff.SourceId))
-                buffNameById[buff.SourceId] = buff.SourceName;
+            if (!sourceNameById.ContainsKey(buff.SourceId))
+                sourceNameById[buff.SourceId] = buff.SourceName;
         }
 
         // Process each buff allocation.
@@ -170,7 +170,7 @@ public class ComputationalBuffCalculator
             var sourceId = parts[0];
             var abilityComponent = parts[1];
 
-            if (!buffNameById.TryGetValue(sourceId, out var sourceName))
+            if (!sourceNameById.TryGetValue(sourceId, out var sourceName))
                 continue;
 
             var applierState = TryGetCombatantState(encounter, sourceName);
