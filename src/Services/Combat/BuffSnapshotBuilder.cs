@@ -254,13 +254,13 @@ public class BuffSnapshotBuilder
         // This is a reverse lookup by value, so the first matching name wins, taken as its combatant
         // key. With no match the key is empty, which the IsNullOrEmpty check catches.
         var sourceName = _context.NamingHelper.GetCombatantKey(_context.ActorIdByName.FirstOrDefault(kvp => kvp.Value == sourceId).Key);
-        if (!string.IsNullOrEmpty(sourceName) && _context.CurrentEncounter.Combatants.TryGetValue(sourceName, out var watcherCombatant))
+        if (!string.IsNullOrEmpty(sourceName) && _context.CurrentEncounter.Combatants.TryGetValue(sourceName, out var sourceCombatant))
         {
             // Parsed percentages such as 25.3 become 0.253. Zero keeps the 0.05 default.
-            if (watcherCombatant.CritHitPct > 0)
-                unbuffedCritRate = watcherCombatant.CritHitPct / 100.0;
-            if (watcherCombatant.DirectHitPct > 0)
-                unbuffedDhRate = watcherCombatant.DirectHitPct / 100.0;
+            if (sourceCombatant.CritHitPct > 0)
+                unbuffedCritRate = sourceCombatant.CritHitPct / 100.0;
+            if (sourceCombatant.DirectHitPct > 0)
+                unbuffedDhRate = sourceCombatant.DirectHitPct / 100.0;
         }
 
         // Fresh local stats (under 10 seconds) apply only to "YOU" and take precedence over
