@@ -239,7 +239,7 @@ public class BuffSnapshotBuilder
         {
             // A param of 0 is treated as carrying no stack value and is skipped.
             if (s.StatusIdHex == targetHex && s.Param != 0)
-                return (int)s.Param;
+                return s.Param;
         }
         return null;
     }
