@@ -79,24 +79,20 @@ public class CritDhRecalculator
         // Classify hit type from the stored crit/DH flags
         var hitType = GetHitType(hit.IsCrit, hit.IsDirectHit);
 
-        // Unbuffed crit/DH rates
-        double cq = currentCritRate;
-        double dq = currentDhRate;
-
         // Buffed crit/DH rates
-        double cb = ComputeBuffedCritRate(cq, hit.CritBuffs);
-        double db = ComputeBuffedDhRate(dq, hit.DhBuffs);
+        double cb = ComputeBuffedCritRate(currentCritRate, hit.CritBuffs);
+        double db = ComputeBuffedDhRate(currentDhRate, hit.DhBuffs);
 
         switch (hitType)
         {
             case HitType.Crit:
-                AllocateCritHit(hit, cq, cb, newAllocations);
+                AllocateCritHit(hit, currentCritRate, cb, newAllocations);
                 break;
             case HitType.DirectHit:
-                AllocateDhHit(hit, dq, db, newAllocations);
+                AllocateDhHit(hit, currentDhRate, db, newAllocations);
                 break;
             case HitType.CritDirectHit:
-                AllocateCritDhHit(hit, cq, cb, dq, db, newAllocations);
+                AllocateCritDhHit(hit, currentCritRate, cb, currentDhRate, db, newAllocations);
                 break;
         }
 
