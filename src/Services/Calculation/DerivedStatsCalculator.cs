@@ -156,8 +156,8 @@ public class DerivedStatsCalculator
                         if (_config.EnableDotHotEstimation)
                         {
                             var phantomMissing = -dotMissing;
-                            var estimatedDotInit = Math.Max(10_000L, (long)(combatant.Damage * 0.02));
-                            if (phantomMissing > estimatedDotInit)
+                            var alarmThreshold = Math.Max(10_000L, (long)(combatant.Damage * 0.02));
+                            if (phantomMissing > alarmThreshold)
                             {
                                 encounter.DotEstimationOverflow[combatantKey] = phantomMissing;
                                 if (!_lastLoggedDotOverflow.TryGetValue(combatantKey, out var lastLogged) || lastLogged != phantomMissing)
@@ -169,7 +169,7 @@ public class DerivedStatsCalculator
                             else if (_config.DebugMode)
                             {
                                 // Small overflow: expected drift below the alarm threshold. Info only — not alarmed.
-                                _log.Debug($"[DoT-Estimation] {combatantName}: Estimated DoT damage exceeds ACT total by {phantomMissing} (below alarm threshold {estimatedDotInit} - expected drift, not alarmed)");
+                                _log.Debug($"[DoT-Estimation] {combatantName}: Estimated DoT damage exceeds ACT total by {phantomMissing} (below alarm threshold {alarmThreshold} - expected drift, not alarmed)");
                             }
                         }
                         else if (_config.DebugMode)
@@ -239,8 +239,8 @@ public class DerivedStatsCalculator
                         if (_config.EnableDotHotEstimation)
                         {
                             var phantomMissing = -hotMissing;
-                            var estimatedHotInit = Math.Max(10_000L, (long)(combatant.EffHealed * 0.02));
-                            if (phantomMissing > estimatedHotInit)
+                            var alarmThreshold = Math.Max(10_000L, (long)(combatant.EffHealed * 0.02));
+                            if (phantomMissing > alarmThreshold)
                             {
                                 encounter.HotEstimationOverflow[combatantKey] = phantomMissing;
                             }
