@@ -527,10 +527,10 @@ public class DerivedStatsCalculator
         foreach (var (buffSourceIdKey, sourceTotal) in inFightSourceTotals)
         {
             // Resolve source name from this fight's snapshots
-            if (!knownSourceIdsThisFight.TryGetValue(buffSourceIdKey, out var distPetName))
+            if (!knownSourceIdsThisFight.TryGetValue(buffSourceIdKey, out var sourceName))
                 continue;
 
-            var distributorKey = context.PetHelper.GetCombatantKeyForSource(buffSourceIdKey, distPetName, encounter);
+            var distributorKey = context.PetHelper.GetCombatantKeyForSource(buffSourceIdKey, sourceName, encounter);
             if (!context.CombatantStates.ContainsKey(distributorKey))
             {
                 context.CombatantStates[distributorKey] = new InternalCombatantState();
