@@ -270,9 +270,9 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
                     if (total > 0) {
                         AllocateByLogWeight(snapshot.DamageBuffs, comp, total, result);
                         if (snapshot.DirectHitRateBuffs.Count > 0) {
-                            double norAlloc = comp * (logM_D / total);
+                            double dhAlloc = comp * (logM_D / total);
                             double totalDHB = snapshot.DirectHitRateBuffs.Sum(b => b.Definition.DirectHitRateBonus);
-                            AllocateByDhRate(snapshot.DirectHitRateBuffs, norAlloc, totalDHB, result);
+                            AllocateByDhRate(snapshot.DirectHitRateBuffs, dhAlloc, totalDHB, result);
                         }
                     }
                 }
@@ -293,9 +293,9 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
                         // Crit and DH rate buffs are both paid from the same comp, each by its own
                         // log share, and the damage buffs take the rest.
                         if (snapshot.DirectHitRateBuffs.Count > 0) {
-                            double norAlloc = comp * (logM_D / totalLog);
+                            double dhAlloc = comp * (logM_D / totalLog);
                             double totalDHB = snapshot.DirectHitRateBuffs.Sum(b => b.Definition.DirectHitRateBonus);
-                            AllocateByDhRate(snapshot.DirectHitRateBuffs, norAlloc, totalDHB, result);
+                            AllocateByDhRate(snapshot.DirectHitRateBuffs, dhAlloc, totalDHB, result);
                         }
                     }
                 }
