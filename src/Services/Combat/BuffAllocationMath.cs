@@ -582,7 +582,7 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
     /// <summary>
     ///     Allocates an auto-crit hit — only damage buffs are credited, since the crit was guaranteed.
     /// </summary>
-    private void AllocateAutoCritHit(double actualDamage, double m_c, double m_cb, BuffSnapshot snapshot,
+    private void AllocateAutoCritHit(double actualDamage, double m_C, double autoCritRate, BuffSnapshot snapshot,
         BuffedEventResult result) {
         // Only damage buffs are removed, so the crit multiplier stays inside the neutral damage.
         double prodDamage = snapshot.TotalDamageMultiplier;
@@ -595,7 +595,7 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
     /// <summary>
     ///     Allocates an auto-DH hit — same logic as auto-crit but for DH.
     /// </summary>
-    private void AllocateAutoDhHit(double actualDamage, double m_d, double m_db, BuffSnapshot snapshot,
+    private void AllocateAutoDhHit(double actualDamage, double m_D, double autoDhRate, BuffSnapshot snapshot,
         BuffedEventResult result) {
         double prodDamage = snapshot.TotalDamageMultiplier;
         double neutralDamage = actualDamage / prodDamage;
@@ -607,7 +607,7 @@ public class BuffAllocationMath(LogParsingContext? context = null) {
     /// <summary>
     ///     Allocates an auto-crit-DH hit — only damage buffs are credited, since both outcomes were guaranteed.
     /// </summary>
-    private void AllocateAutoCritDhHit(double actualDamage, double m_c, double m_d, double m_cb, double m_db,
+    private void AllocateAutoCritDhHit(double actualDamage, double m_C, double m_D, double autoCritRate, double autoDhRate,
         BuffSnapshot snapshot, BuffedEventResult result) {
         double prodDamage = snapshot.TotalDamageMultiplier;
         double neutralDamage = actualDamage / prodDamage;
