@@ -611,16 +611,16 @@ public sealed class TimelineEvent
     public string AbilityId { get; set; } = "";
 
     [JsonIgnore]
-    public bool IsHealing => (Flags & 0x04) != 0;
+    public bool IsHealing => (Flags & (byte)TimelineEventFlags.Healing) != 0;
 
     [JsonIgnore]
-    public bool IsCrit => (Flags & 0x01) != 0;
+    public bool IsCrit => (Flags & (byte)TimelineEventFlags.Crit) != 0;
 
     [JsonIgnore]
-    public bool IsDirectHit => (Flags & 0x02) != 0;
+    public bool IsDirectHit => (Flags & (byte)TimelineEventFlags.DirectHit) != 0;
 
     [JsonIgnore]
-    public bool IsPet => (Flags & 0x08) != 0;
+    public bool IsPet => (Flags & (byte)TimelineEventFlags.Pet) != 0;
 }
 
 /// <summary>One raise landing on a target.</summary>
