@@ -6,7 +6,7 @@ namespace RentaRia.Services.Combat;
 /// Records observed tick values for each (status, caster) pair and derives a tick weight
 /// from them.
 ///
-/// - MIN_SAMPLES_FOR_WEIGHT = 3. Until then no weight is available and the caller falls back
+/// - MinSamplesForWeight = 3. Until then no weight is available and the caller falls back
 ///   to its unweighted estimate.
 /// - Bounded ring buffer per key of 40 samples.
 /// - Lower-quartile estimator resists outliers. Once a key has >= 3 samples, a NEW candidate
@@ -73,7 +73,7 @@ public class DotCalibration
 
     /// <summary>
     /// Get the calibrated weight for a (status, caster) pair, if we have enough samples.
-    /// Returns true when we have MIN_SAMPLES_FOR_WEIGHT samples on record, false otherwise.
+    /// Returns true when we have MinSamplesForWeight samples on record, false otherwise.
     /// </summary>
     public bool TryGetWeight(string statusIdHex, string casterKey, out double weight)
     {
