@@ -457,7 +457,7 @@ public class DerivedStatsCalculator
             }
 
             // Cross-player give-to-take mapping.
-            // Keys are buffSourceId:actorId; self allocations are skipped and
+            // Keys are buffSourceId:buffName; self allocations are skipped and
             // credit is recorded on BOTH sides (giver and taker).
             foreach (var (composite, damage) in dotAlloc.BuffAllocations)
             {
@@ -466,7 +466,7 @@ public class DerivedStatsCalculator
                     continue;
 
                 var buffSourceId = split[0];
-                var beneficiaryActorId = split[1];
+                var buffName = split[1];
                 if (buffSourceId == actorId || !knownSourceIdsThisFight.TryGetValue(buffSourceId, out var sourceName))
                 {
                     continue;
@@ -480,15 +480,15 @@ public class DerivedStatsCalculator
 
                 if (!context.CombatantStates[pkey].BuffDamageGivenByBuff.ContainsKey(combatantKey))
                     context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey] = new Dictionary<string, double>();
-                if (!context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey].ContainsKey(beneficiaryActorId))
-                    context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][beneficiaryActorId] = 0;
-                context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][beneficiaryActorId] += damage;
+                if (!context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey].ContainsKey(buffName))
+                    context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][buffName] = 0;
+                context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][buffName] += damage;
 
                 if (!state.BuffDamageTakenByBuff.ContainsKey(pkey))
                     state.BuffDamageTakenByBuff[pkey] = new Dictionary<string, double>();
-                if (!state.BuffDamageTakenByBuff[pkey].ContainsKey(beneficiaryActorId))
-                    state.BuffDamageTakenByBuff[pkey][beneficiaryActorId] = 0;
-                state.BuffDamageTakenByBuff[pkey][beneficiaryActorId] += damage;
+                if (!state.BuffDamageTakenByBuff[pkey].ContainsKey(buffName))
+                    state.BuffDamageTakenByBuff[pkey][buffName] = 0;
+                state.BuffDamageTakenByBuff[pkey][buffName] += damage;
             }
         }
 
@@ -502,7 +502,7 @@ public class DerivedStatsCalculator
         // ========================================================================
         // Each NON-SELF buff source credits its total in-fight DoT allocation
         // for this player to its own "given to others" total.
-        // Sources are keyed per composite "buffSourceId:beneficiaryActorId".
+        // Sources are keyed per composite "buffSourceId:buffName".
         // ========================================================================
         var inFightSourceTotals = new Dictionary<string, double>(); // sourceId -> total in-fight alloc
 
