@@ -161,14 +161,14 @@ public class ComputationalBuffCalculator
         }
 
         // Process each buff allocation.
-        // Key format from BuffAllocationMath: "sourceId:abilityId" or "sourceId:categoryName".
+        // Key format from BuffAllocationMath: "sourceId:buffName".
         foreach (var kvp in result.BuffAllocations)
         {
             var parts = kvp.Key.Split(':');
             if (parts.Length != 2) continue;
 
             var sourceId = parts[0];
-            var abilityComponent = parts[1];
+            var buffName = parts[1];
 
             if (!sourceNameById.TryGetValue(sourceId, out var sourceName))
                 continue;
@@ -181,18 +181,18 @@ public class ComputationalBuffCalculator
             // BuffDamageTakenByBuff: always populated, even for self-buffs.
             if (!state.BuffDamageTakenByBuff.ContainsKey(sourceName))
                 state.BuffDamageTakenByBuff[sourceName] = new Dictionary<string, double>();
-            if (!state.BuffDamageTakenByBuff[sourceName].ContainsKey(abilityComponent))
-                state.BuffDamageTakenByBuff[sourceName][abilityComponent] = 0;
-            state.BuffDamageTakenByBuff[sourceName][abilityComponent] += kvp.Value;
+            if (!state.BuffDamageTakenByBuff[sourceName].ContainsKey(buffName))
+                state.BuffDamageTakenByBuff[sourceName][buffName] = 0;
+            state.BuffDamageTakenByBuff[sourceName][buffName] += kvp.Value;
 
             if (isExternal)
             {
                 // BuffDamageGivenByBuff: external buffs only.
                 if (!applierState.BuffDamageGivenByBuff.ContainsKey(combatantKey))
                     applierState.BuffDamageGivenByBuff[combatantKey] = new Dictionary<string, double>();
-                if (!applierState.BuffDamageGivenByBuff[combatantKey].ContainsKey(abilityComponent))
-                    applierState.BuffDamageGivenByBuff[combatantKey][abilityComponent] = 0;
-                applierState.BuffDamageGivenByBuff[combatantKey][abilityComponent] += kvp.Value;
+                if (!applierState.BuffDamageGivenByBuff[combatantKey].ContainsKey(buffName))
+                    applierState.BuffDamageGivenByBuff[combatantKey][buffName] = 0;
+                applierState.BuffDamageGivenByBuff[combatantKey][buffName] += kvp.Value;
 
                 applierState.BuffDamageGivenToOthers += kvp.Value;
             }
