@@ -156,8 +156,8 @@ public class DerivedStatsCalculator
                         if (_config.EnableDotHotEstimation)
                         {
                             var phantomMissing = -dotMissing;
-                            var estimatedDotInit = Math.Max(10_000L, (long)(combatant.Damage * 0.02));
-                            if (phantomMissing > estimatedDotInit)
+                            var alarmThreshold = Math.Max(10_000L, (long)(combatant.Damage * 0.02));
+                            if (phantomMissing > alarmThreshold)
                             {
                                 encounter.DotEstimationOverflow[combatantKey] = phantomMissing;
                                 if (!_lastLoggedDotOverflow.TryGetValue(combatantKey, out var lastLogged) || lastLogged != phantomMissing)
@@ -169,7 +169,7 @@ public class DerivedStatsCalculator
                             else if (_config.DebugMode)
                             {
                                 // Small overflow: expected drift below the alarm threshold. Info only — not alarmed.
-                                _log.Debug($"[DoT-Estimation] {combatantName}: Estimated DoT damage exceeds ACT total by {phantomMissing} (below alarm threshold {estimatedDotInit} - expected drift, not alarmed)");
+                                _log.Debug($"[DoT-Estimation] {combatantName}: Estimated DoT damage exceeds ACT total by {phantomMissing} (below alarm threshold {alarmThreshold} - expected drift, not alarmed)");
                             }
                         }
                         else if (_config.DebugMode)
@@ -239,8 +239,8 @@ public class DerivedStatsCalculator
                         if (_config.EnableDotHotEstimation)
                         {
                             var phantomMissing = -hotMissing;
-                            var estimatedHotInit = Math.Max(10_000L, (long)(combatant.EffHealed * 0.02));
-                            if (phantomMissing > estimatedHotInit)
+                            var alarmThreshold = Math.Max(10_000L, (long)(combatant.EffHealed * 0.02));
+                            if (phantomMissing > alarmThreshold)
                             {
                                 encounter.HotEstimationOverflow[combatantKey] = phantomMissing;
                             }
@@ -457,7 +457,7 @@ public class DerivedStatsCalculator
             }
 
             // Cross-player give-to-take mapping.
-            // Keys are buffSourceId:actorId; self allocations are skipped and
+            // Keys are buffSourceId:buffName; self allocations are skipped and
             // credit is recorded on BOTH sides (giver and taker).
             foreach (var (composite, damage) in dotAlloc.BuffAllocations)
             {
@@ -466,7 +466,7 @@ public class DerivedStatsCalculator
                     continue;
 
                 var buffSourceId = split[0];
-                var beneficiaryActorId = split[1];
+                var buffName = split[1];
                 if (buffSourceId == actorId || !knownSourceIdsThisFight.TryGetValue(buffSourceId, out var sourceName))
                 {
                     continue;
@@ -480,15 +480,15 @@ public class DerivedStatsCalculator
 
                 if (!context.CombatantStates[pkey].BuffDamageGivenByBuff.ContainsKey(combatantKey))
                     context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey] = new Dictionary<string, double>();
-                if (!context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey].ContainsKey(beneficiaryActorId))
-                    context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][beneficiaryActorId] = 0;
-                context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][beneficiaryActorId] += damage;
+                if (!context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey].ContainsKey(buffName))
+                    context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][buffName] = 0;
+                context.CombatantStates[pkey].BuffDamageGivenByBuff[combatantKey][buffName] += damage;
 
                 if (!state.BuffDamageTakenByBuff.ContainsKey(pkey))
                     state.BuffDamageTakenByBuff[pkey] = new Dictionary<string, double>();
-                if (!state.BuffDamageTakenByBuff[pkey].ContainsKey(beneficiaryActorId))
-                    state.BuffDamageTakenByBuff[pkey][beneficiaryActorId] = 0;
-                state.BuffDamageTakenByBuff[pkey][beneficiaryActorId] += damage;
+                if (!state.BuffDamageTakenByBuff[pkey].ContainsKey(buffName))
+                    state.BuffDamageTakenByBuff[pkey][buffName] = 0;
+                state.BuffDamageTakenByBuff[pkey][buffName] += damage;
             }
         }
 
@@ -502,7 +502,7 @@ public class DerivedStatsCalculator
         // ========================================================================
         // Each NON-SELF buff source credits its total in-fight DoT allocation
         // for this player to its own "given to others" total.
-        // Sources are keyed per composite "buffSourceId:beneficiaryActorId".
+        // Sources are keyed per composite "buffSourceId:buffName".
         // ========================================================================
         var inFightSourceTotals = new Dictionary<string, double>(); // sourceId -> total in-fight alloc
 
@@ -527,10 +527,10 @@ public class DerivedStatsCalculator
         foreach (var (buffSourceIdKey, sourceTotal) in inFightSourceTotals)
         {
             // Resolve source name from this fight's snapshots
-            if (!knownSourceIdsThisFight.TryGetValue(buffSourceIdKey, out var distPetName))
+            if (!knownSourceIdsThisFight.TryGetValue(buffSourceIdKey, out var sourceName))
                 continue;
 
-            var distributorKey = context.PetHelper.GetCombatantKeyForSource(buffSourceIdKey, distPetName, encounter);
+            var distributorKey = context.PetHelper.GetCombatantKeyForSource(buffSourceIdKey, sourceName, encounter);
             if (!context.CombatantStates.ContainsKey(distributorKey))
             {
                 context.CombatantStates[distributorKey] = new InternalCombatantState();

@@ -65,14 +65,14 @@ public class ComputationalBuffCalculator
                 if (!encounter.Combatants.TryGetValue(combatantKey, out var combatant) || combatant == null)
                     continue;
 
-                double effectiveDamage = combatant.Damage - state.BuffDamageGainedFromOthers;
-                double raiderDamage = combatant.Damage + state.BuffDamageGivenToOthers - state.BuffDamageGainedFromOthers;
+                double neutralDamage = combatant.Damage - state.BuffDamageGainedFromOthers;
+                double raidDamage = combatant.Damage + state.BuffDamageGivenToOthers - state.BuffDamageGainedFromOthers;
 
-                combatant.TotalNeutralDamage = effectiveDamage;
-                combatant.TotalRaidDamage = raiderDamage;
+                combatant.TotalNeutralDamage = neutralDamage;
+                combatant.TotalRaidDamage = raidDamage;
 
-                state.nDPS = effectiveDamage / encounter.DurationSeconds;
-                state.rDPS = raiderDamage / encounter.DurationSeconds;
+                state.nDPS = neutralDamage / encounter.DurationSeconds;
+                state.rDPS = raidDamage / encounter.DurationSeconds;
                 state.aDPS = state.nDPS;
 
                 if (double.IsNaN(state.nDPS) || double.IsInfinity(state.nDPS))
@@ -153,24 +153,24 @@ public class ComputationalBuffCalculator
             .Concat(evt.Snapshot.DirectHitRateBuffs)
             .ToList();
 
-        var buffNameById = new Dictionary<string, string>();
+        var sourceNameById = new Dictionary<string, string>();
         foreach (var buff in allBuffs)
         {
-            if (!buffNameById.ContainsKey(buff.SourceId))
-                buffNameById[buff.SourceId] = buff.SourceName;
+            if (!sourceNameById.ContainsKey(buff.SourceId))
+                sourceNameById[buff.SourceId] = buff.SourceName;
         }
 
         // Process each buff allocation.
-        // Key format from BuffAllocationMath: "sourceId:abilityId" or "sourceId:categoryName".
+        // Key format from BuffAllocationMath: "sourceId:buffName".
         foreach (var kvp in result.BuffAllocations)
         {
             var parts = kvp.Key.Split(':');
             if (parts.Length != 2) continue;
 
             var sourceId = parts[0];
-            var abilityComponent = parts[1];
+            var buffName = parts[1];
 
-            if (!buffNameById.TryGetValue(sourceId, out var sourceName))
+            if (!sourceNameById.TryGetValue(sourceId, out var sourceName))
                 continue;
 
             var applierState = TryGetCombatantState(encounter, sourceName);
@@ -181,18 +181,18 @@ public class ComputationalBuffCalculator
             // BuffDamageTakenByBuff: always populated, even for self-buffs.
             if (!state.BuffDamageTakenByBuff.ContainsKey(sourceName))
                 state.BuffDamageTakenByBuff[sourceName] = new Dictionary<string, double>();
-            if (!state.BuffDamageTakenByBuff[sourceName].ContainsKey(abilityComponent))
-                state.BuffDamageTakenByBuff[sourceName][abilityComponent] = 0;
-            state.BuffDamageTakenByBuff[sourceName][abilityComponent] += kvp.Value;
+            if (!state.BuffDamageTakenByBuff[sourceName].ContainsKey(buffName))
+                state.BuffDamageTakenByBuff[sourceName][buffName] = 0;
+            state.BuffDamageTakenByBuff[sourceName][buffName] += kvp.Value;
 
             if (isExternal)
             {
                 // BuffDamageGivenByBuff: external buffs only.
                 if (!applierState.BuffDamageGivenByBuff.ContainsKey(combatantKey))
                     applierState.BuffDamageGivenByBuff[combatantKey] = new Dictionary<string, double>();
-                if (!applierState.BuffDamageGivenByBuff[combatantKey].ContainsKey(abilityComponent))
-                    applierState.BuffDamageGivenByBuff[combatantKey][abilityComponent] = 0;
-                applierState.BuffDamageGivenByBuff[combatantKey][abilityComponent] += kvp.Value;
+                if (!applierState.BuffDamageGivenByBuff[combatantKey].ContainsKey(buffName))
+                    applierState.BuffDamageGivenByBuff[combatantKey][buffName] = 0;
+                applierState.BuffDamageGivenByBuff[combatantKey][buffName] += kvp.Value;
 
                 applierState.BuffDamageGivenToOthers += kvp.Value;
             }
